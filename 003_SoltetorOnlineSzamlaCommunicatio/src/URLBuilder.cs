@@ -15,9 +15,9 @@ namespace Soltetor.OnlineSzamla.Communication.V3
         /// <returns>The url</returns>
         public static string GetURL(InvoiceEnvironment environment, InvoiceOperation operation)
         {
-            // Any environment value other than Test resolves to the live host. Both base addresses
+            // Any environment value other than UserTest resolves to the live host. Both base addresses
             // end in a slash so the operation name appends as the final path segment.
-            string environmentStr = environment == InvoiceEnvironment.Test ? "https://api-test.onlineszamla.nav.gov.hu/invoiceService/v3/" : "https://api.onlineszamla.nav.gov.hu/invoiceService/v3/";
+            string environmentStr = environment == InvoiceEnvironment.UserTest ? "https://api-test.onlineszamla.nav.gov.hu/invoiceService/v3/" : "https://api.onlineszamla.nav.gov.hu/invoiceService/v3/";
             string operationStr;
             switch (operation)
             {

@@ -17,7 +17,7 @@ namespace Soltetor.OnlineSzamla.Communication.V2
 		{
 			string environmentURLPart;
 
-			if (environment == InvoiceEnvironment.Test)
+			if (environment == InvoiceEnvironment.UserTest)
 			{
 				// The base ends with a slash so the operation name can be appended directly
 				// without a separator.
@@ -25,7 +25,7 @@ namespace Soltetor.OnlineSzamla.Communication.V2
 			}
 			else
 			{
-				// Every value other than Test, including any future environment value, resolves to
+				// Every value other than UserTest, including any future environment value, resolves to
 				// the live server.
 				environmentURLPart = "https://api.onlineszamla.nav.gov.hu/invoiceService/v2/";
 			}
@@ -72,7 +72,7 @@ namespace Soltetor.OnlineSzamla.Communication.V2
 					break;
 			}
 
-			// For example, Test with QueryTaxpayer gives the test base followed by
+			// For example, UserTest with QueryTaxpayer gives the test base followed by
 			// "queryTaxpayer".
 			return $"{environmentURLPart}{operationURLPart}";
 		}
