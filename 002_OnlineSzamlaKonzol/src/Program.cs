@@ -1,5 +1,4 @@
 using Soltetor.OnlineSzamla.Data;
-using Soltetor.OnlineSzamla.Data.Base;
 using Soltetor.Utils;
 using System;
 using System.Net;

@@ -55,7 +55,7 @@ namespace Soltetor.OnlineSzamla.Data
         /// <summary>
         /// Returns the unit-of-measure name for a code, looked up in the table that belongs to the
         /// current program. It returns an empty string when no row matches, so the line then
-        /// carries an empty unitOfMeasure and nothing throws.
+        /// carries an empty unitOfMeasureOwn and nothing throws.
         /// </summary>
         public static string MennyisegiEgyseg(PostgresConnection pc,int mee_kod)
         {
@@ -755,7 +755,8 @@ namespace Soltetor.OnlineSzamla.Data
                                         lineDescription = reader1["nev_teljes"].ToString(),
                                         quantity = decimal.Parse(reader1["mennyiseg"].ToString()),
                                         quantitySpecified = true,
-                                        unitOfMeasure = MennyisegiEgyseg(pc,int.Parse(reader1["mee_kod"].ToString())),
+                                        unitOfMeasure = UnitOfMeasureType.OWN,
+                                        unitOfMeasureOwn = MennyisegiEgyseg(pc,int.Parse(reader1["mee_kod"].ToString())),
                                         unitPrice = decimal.Parse(reader1["netto_egysegar_huf"].ToString()),
                                         unitPriceSpecified = true,
                                         Item = new LineAmountsNormalType

@@ -64,7 +64,7 @@ namespace Soltetor.OnlineSzamla.Data
             // rewritten file, not the serializer's own output.
             XMLModifier.ModifyXMLFile(xmlRequestFileName);
 
-            RequestSender rs = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.manageInvoice));
+            RequestSender rs = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.ManageInvoice));
             string rsResponse = rs.Send(xmlRequestFileName);
 
 
@@ -159,7 +159,7 @@ namespace Soltetor.OnlineSzamla.Data
             }
             XMLModifier.ModifyXMLFile(xmlRequestFileName);
 
-            RequestSender rs = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.queryInvoiceStatus));
+            RequestSender rs = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.QueryInvoiceStatus));
             string rsResponse = rs.Send(xmlRequestFileName);
 
             string xmlResponseFileName = string.Format("{0}/query_inv_status_response_{1}.xml", Directories.XMLDirectory, requestId);

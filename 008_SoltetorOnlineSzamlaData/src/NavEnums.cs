@@ -193,6 +193,8 @@ namespace Soltetor.OnlineSzamla.Data
     {
         [System.Xml.Serialization.XmlEnumAttribute("1.0")]
         Item10,
+        [System.Xml.Serialization.XmlEnumAttribute("1.1")]
+        Item11,
     }
 
     [System.Serializable]

@@ -84,7 +84,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
             XMLModifier.ModifyXMLFile(xmlQueryData);
 
             // Send request
-            RequestSender sender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.manage));
+            RequestSender sender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.ManageInvoice));
             string response = sender.Send(xmlQueryData);
 
             // write response XML into file
@@ -284,7 +284,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
             XMLModifier.ModifyXMLFile(xmlQueryData);
 
             // Send request
-            RequestSender sender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.queryTransactionStatus));
+            RequestSender sender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.QueryTransactionStatus));
             string response = sender.Send(xmlQueryData);
 
             // write response XML into file
