@@ -1,0 +1,41 @@
+using System;
+using Microsoft.VisualStudio.TestTools.UnitTesting;
+
+namespace OnlineSzamla.ProgramTests
+{
+    [TestClass]
+    public class StartTest
+    {
+        internal const string KonzolV1 = "002_OnlineSzamlaKonzol/OnlineSzamlaKonzol";
+        internal const string KonzolV2 = "013_OnlineSzamlaKonzolV2/OnlineSzamlaKonzolV2";
+
+        internal static string V1Central =>
+            TestDatabase.ConnectionString("InfoCenter_Data", "pg.logserver.example", 5432, "InfoCenterUser", "<password>");
+        internal static string V2Central =>
+            TestDatabase.ConnectionString("InfoCenter_Data", "db.example", 65432, "dbuser", "<password>");
+
+        [TestMethod]
+        public void KonzolV1_Start_LogsHeartbeatAndCentralRow() => AssertStarts(KonzolV1, V1Central);
+
+        [TestMethod]
+        public void KonzolV2_Start_LogsHeartbeatAndCentralRow() => AssertStarts(KonzolV2, V2Central);
+
+        private static void AssertStarts(string program, string central)
+        {
+            using (var db = new TestDatabase())
+            using (var runner = new ProgramRunner(program, db.Name))
+            {
+                db.AddKerRendOwner();
+                DateTime started = (DateTime)TestDatabase.Scalar(central, "SELECT localtimestamp");
+
+                string output = runner.RunUntil("Jelenlét jelző futtatása...");
+
+                StringAssert.Contains(output, "A program elindult");
+                StringAssert.Contains(output, "Nincs küldendő számla...");
+                Assert.AreEqual(1L, db.Scalar("SELECT count(*) FROM _currentip_nav WHERE lastsign_date IS NOT NULL AND comm_start IS NOT NULL"));
+                Assert.IsTrue((bool)TestDatabase.Scalar(central,
+                    "SELECT count(*) > 0 FROM kr_2007_nav_kliens_info WHERE adoszam = '12345676-2-42' AND utolso_mukodes >= :started", ("started", started)));
+            }
+        }
+    }
+}
