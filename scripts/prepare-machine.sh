@@ -64,11 +64,14 @@ if ! cmp -s "$certs/ca.crt" /usr/local/share/ca-certificates/onlineszamla-test-c
   cp "$certs/ca.crt" /usr/local/share/ca-certificates/onlineszamla-test-ca.crt
   update-ca-certificates >/dev/null
 fi
+# Mono's TLS reads its own hashed copy of the trusted roots, which cert-sync may leave without it.
+mkdir -p /usr/share/.mono/new-certs/Trust
+cp "$certs/ca.crt" "/usr/share/.mono/new-certs/Trust/$(openssl x509 -hash -noout -in "$certs/ca.crt").0"
 
-# The NAV replacement (stubs/NavService) on 127.0.0.1:443, started once.
-if ! (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; then
-  dotnet build "$root/stubs/NavService/NavService.csproj" -c Release -o "$root/.stub-bin" -v q -nologo >/dev/null
-  nohup dotnet "$root/.stub-bin/NavService.dll" --urls https://127.0.0.1:443 \
-    --cert "$certs/server.crt" --key "$certs/server.key" > "$root/.stub-bin/navservice.log" 2>&1 &
-  for _ in $(seq 1 60); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.5; done
-fi
+# The NAV replacement (stubs/NavService) on 127.0.0.1:443, (re)started with this folder's certificate.
+pkill -f 'NavService.dll --urls' || true
+dotnet build "$root/stubs/NavService/NavService.csproj" -c Release -o "$root/.stub-bin" -v q -nologo >/dev/null
+while (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null; do sleep 0.2; done
+nohup dotnet "$root/.stub-bin/NavService.dll" --urls https://127.0.0.1:443 \
+  --cert "$certs/server.crt" --key "$certs/server.key" > "$root/.stub-bin/navservice.log" 2>&1 &
+for _ in $(seq 1 60); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null && break; sleep 0.5; done

@@ -66,7 +66,8 @@ namespace OnlineSzamla.ProgramTests
                 process.Start();
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
-                found.Wait(TimeSpan.FromSeconds(timeoutSeconds));
+                var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
+                while (!found.Wait(200) && !process.HasExited && DateTime.Now < deadline) { }
                 if (!process.HasExited) Stop(process);
                 process.WaitForExit();
             }
