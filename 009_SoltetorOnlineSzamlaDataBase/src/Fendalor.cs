@@ -65,7 +65,7 @@ namespace Soltetor.OnlineSzamla.Data.Base
                         // carries warning or abort codes, and has not yet been copied
                         // (fendalor_log = 0). LIMIT 3 keeps each run short, and the rest are
                         // picked up on later runs.
-                        availableCommand = new NpgsqlCommand(@"SELECT rmf.szamla_datum as datum, '0:0:0' as ido, 5 as bizonylat_fajta, szamla_bizonylatszam as bizonylatszam, rmf.kod, nav.transaction_id, nav.invoice_status, nav.query_timestamp, nav.inv_stat_response as inv_stat_response
+                        availableCommand = new NpgsqlCommand(@"SELECT rmf.szamla_datum as datum, '0:0:0' as ido, 5 as bizonylat_fajta, szamla_bizonylatszam as bizonylatszam, rmf.kod, nav.transaction_id, nav.invoice_status, nav.query_timestamp, convert_from(nav.inv_stat_response::bytea, 'UTF8') as inv_stat_response
                             FROM szamla rmf
                             INNER JOIN nav_invoices nav ON nav.fej_kod = rmf.kod
                             WHERE (rmf.nav_kuldendo > 0)
@@ -77,7 +77,7 @@ namespace Soltetor.OnlineSzamla.Data.Base
                     {
                         if (pc.MainProgramName == "Ber_Szamla")
                         {
-                            availableCommand = new NpgsqlCommand(@"SELECT rmf.szamla_datum as datum, '0:0:0' as ido, 5 as bizonylat_fajta, szamla_bizonylatszam as bizonylatszam, rmf.kod, nav.transaction_id, nav.invoice_status, nav.query_timestamp, nav.inv_stat_response as inv_stat_response
+                            availableCommand = new NpgsqlCommand(@"SELECT rmf.szamla_datum as datum, '0:0:0' as ido, 5 as bizonylat_fajta, szamla_bizonylatszam as bizonylatszam, rmf.kod, nav.transaction_id, nav.invoice_status, nav.query_timestamp, convert_from(nav.inv_stat_response::bytea, 'UTF8') as inv_stat_response
                             FROM szamla rmf
                             INNER JOIN nav_invoices nav ON nav.fej_kod = rmf.kod
                             WHERE (rmf.nav_kuldendo > 0)
@@ -88,7 +88,7 @@ namespace Soltetor.OnlineSzamla.Data.Base
                         }
                         else
                         {
-                            availableCommand = new NpgsqlCommand(@"SELECT rmf.datum, rmf.ido, rmf.bizonylat_fajta, rmf.bizonylatszam, rmf.kod, nav.transaction_id, nav.invoice_status, nav.query_timestamp, nav.inv_stat_response as inv_stat_response
+                            availableCommand = new NpgsqlCommand(@"SELECT rmf.datum, rmf.ido, rmf.bizonylat_fajta, rmf.bizonylatszam, rmf.kod, nav.transaction_id, nav.invoice_status, nav.query_timestamp, convert_from(nav.inv_stat_response::bytea, 'UTF8') as inv_stat_response
                             FROM raktar_mozgas_fej rmf
                             INNER JOIN nav_invoices nav ON nav.fej_kod = rmf.kod
                             WHERE (rmf.nav_kuldendo > 0)
