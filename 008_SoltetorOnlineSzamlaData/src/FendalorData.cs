@@ -313,7 +313,7 @@ namespace Soltetor.OnlineSzamla.Data
             int k = int.Parse(cAdo.Substring(9, 2));
             // The allowed county codes are 02–20, 22–44 and 51, because the condition rejects only
             // values that fall outside all three ranges.
-            if ((k <= 1 || k >= 21) && (k <= 42 || k >= 45) && k != 51) return -4;
+            if ((k <= 1 || k >= 21) && (k <= 21 || k >= 45) && k != 51) return -4;
 
             // Ellenőrző szám kiszámítása              
             for (int i = 0; i < 7; i++)
@@ -561,7 +561,7 @@ namespace Soltetor.OnlineSzamla.Data
                                             // values kept are those of the last invoice reached,
                                             // the top of the chain.
                                             sztornozott_bizonylat = reader1["bizonylatszam"].ToString();
-                                            sztornozott_kod = int.Parse(reader1["sztornozott_bizonylat_kod"].ToString());
+                                            int.TryParse(reader1["sztornozott_bizonylat_kod"].ToString(), out sztornozott_kod);
                                             // The count of DONE submissions is joined per line, so
                                             // any non-zero value means that invoice was submitted
                                             // successfully.
@@ -589,7 +589,7 @@ namespace Soltetor.OnlineSzamla.Data
                             // the time column to fit the same format. The date must be at least 11
                             // characters after spaces are removed, or Substring throws.
                             var d_t_2 = reader["c_date"].ToString().Replace(" ", "").Substring(0, 11) + reader["c_time"].ToString();
-                            if (!DateTime.TryParseExact(d_t_2, "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out dt5)) LogInfo($"{reader["bizonylatszam"].ToString()} számú számla létrehozás dátuma nem értelmezhető dátumként");
+                            if (!DateTime.TryParseExact(d_t_2, "yyyy.MM.dd.H:m:s", null, DateTimeStyles.None, out dt5)) LogInfo($"{reader["bizonylatszam"].ToString()} számú számla létrehozás dátuma nem értelmezhető dátumként");
                             // Szoftverben sztornózás
                             invoiceExchange.invoiceReference = new InvoiceReferenceType
                             {

@@ -125,6 +125,26 @@ namespace Soltetor.OnlineSzamla.Data
     {
         public int index;
         public InvoiceStatusType invoiceStatus;
+        [XmlElement("technicalValidationMessages")]
+        public TechnicalValidationResultType[] technicalValidationMessages;
+        [XmlElement("businessValidationMessages")]
+        public BusinessValidationResultType[] businessValidationMessages;
+    }
+
+    [Serializable, XmlType(Namespace = NavNs.Api)]
+    public partial class TechnicalValidationResultType
+    {
+        public TechnicalResultCodeType validationResultCode;
+        public string validationErrorCode;
+        public string message;
+    }
+
+    [Serializable, XmlType(Namespace = NavNs.Api)]
+    public partial class BusinessValidationResultType
+    {
+        public BusinessResultCodeType validationResultCode;
+        public string validationErrorCode;
+        public string message;
     }
 
     [Serializable, XmlType(AnonymousType = true, Namespace = NavNs.Api), XmlRoot(Namespace = NavNs.Api, IsNullable = false)]

@@ -45,7 +45,7 @@ namespace OnlineSzamla.ProgramTests
                     fizetesmod_kod, bizonylat_fajta, kelte, c_date, c_time, brutto_arbevetel_vegosszeg, brutto_arbevetel_vegosszeg_huf,
                     netto_arbevetel_vegosszeg, netto_arbevetel_vegosszeg_huf, afa_arbevetel_vegosszeg, afa_arbevetel_vegosszeg_huf,
                     nav_kuldendo, sztornozott_bizonylat_kod)
-                VALUES (current_date, localtime, :number, 'teszt', current_date, current_date + 8, 1, 5, current_date, current_date, localtime,
+                VALUES (current_date, localtime, :number, 'teszt', current_date, current_date + 8, 1, 5, current_date, current_date, localtime(0),
                     :gross, :gross, :net, :net, :vat, :vat, :kuldendo, :sztornozott) RETURNING kod",
                 ("number", number), ("gross", net + vat), ("net", net), ("vat", vat),
                 ("kuldendo", (object)navKuldendo ?? DBNull.Value), ("sztornozott", sztornozott)));
