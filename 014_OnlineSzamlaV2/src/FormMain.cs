@@ -331,6 +331,8 @@ namespace OnlineSzamla.V2
 
 		private void toolStripMenuItemExit_Click(object sender, EventArgs e)
 		{
+			// Mono's Application.Exit raises no FormClosed, so the tray icon goes here too.
+			notifyIconMain.Dispose();
 			Application.Exit();
 		}
 

@@ -39,9 +39,10 @@ namespace OnlineSzamla.ProgramTests
 
         /// <summary>
         /// Runs the program until a line containing <paramref name="untilLine"/> has been printed
-        /// (or the timeout passes), stops it and returns everything it printed.
+        /// (or <paramref name="until"/> holds, or the program ends, or the timeout passes), stops it
+        /// and returns everything it printed.
         /// </summary>
-        public string RunUntil(string untilLine, int timeoutSeconds = 60, bool display = false)
+        public string RunUntil(string untilLine, int timeoutSeconds = 60, bool display = false, Func<bool> until = null)
         {
             var psi = new ProcessStartInfo(display ? "xvfb-run" : "mono", (display ? "-a mono " : "") + $"\"{exePath}\"")
             {
@@ -67,7 +68,7 @@ namespace OnlineSzamla.ProgramTests
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
                 var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
-                while (!found.Wait(200) && !process.HasExited && DateTime.Now < deadline) { }
+                while (!found.Wait(200) && !process.HasExited && !(until?.Invoke() ?? false) && DateTime.Now < deadline) { }
                 if (!process.HasExited) Stop(process);
                 process.WaitForExit();
             }
@@ -76,8 +77,7 @@ namespace OnlineSzamla.ProgramTests
 
         private static void Stop(Process process)
         {
-            // xvfb-run's children (Xvfb, mono) go with its process group.
-            Process.Start("pkill", $"-TERM -g {process.Id}")?.WaitForExit();
+            // xvfb-run's children (Xvfb, mono) go first.
             Process.Start("pkill", $"-TERM -P {process.Id}")?.WaitForExit();
             try { process.Kill(); } catch (InvalidOperationException) { }
         }
