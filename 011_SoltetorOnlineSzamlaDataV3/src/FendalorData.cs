@@ -140,7 +140,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                         case "hó": return UnitOfMeasureType.MONTH;
                                         case "l": return UnitOfMeasureType.LITER;
                                         case "km": return UnitOfMeasureType.KILOMETER;
-                                        case "m2": return UnitOfMeasureType.CUBIC_METER;
+                                        case "m2": return UnitOfMeasureType.OWN;
                                         case "m": return UnitOfMeasureType.METER;
                                         case "fm": return UnitOfMeasureType.LINEAR_METER;
                                         case "dob": return UnitOfMeasureType.CARTON;
@@ -428,10 +428,10 @@ namespace Soltetor.OnlineSzamla.Data.V3
             string customer_cim = reader["cim"].ToString().Trim();
             string customer_orszag = reader["orszag_kod"].ToString().Trim();
             int adoszam_fajta = Int32.Parse(reader["adoszam_fajta"].ToString());
-            // A Hungarian customer of kind 0 or 1 whose tax number does not have 11 characters
-            // after removing separators is treated as having no tax number. This makes the
-            // customer a PRIVATE_PERSON below.
-            if (customer_orszag == "HU")
+            // A Hungarian customer (an empty country code counts as HU, see below) of kind 0 or 1
+            // whose tax number does not have 11 characters after removing separators is treated
+            // as having no tax number. This makes the customer a PRIVATE_PERSON below.
+            if (customer_orszag == "HU" || string.IsNullOrEmpty(customer_orszag))
             {
                 if (adoszam_fajta == 1 || adoszam_fajta == 0)
                     if (customer_adoszam_length != 11)
@@ -742,23 +742,27 @@ namespace Soltetor.OnlineSzamla.Data.V3
                             // the result is MinValue and not today.
                             if (!DateTime.TryParse(rdr["datum"].ToString(), out fiz_nap))
                             {
-                                // This second command runs on the same connection while rdr is
-                                // still open.
-                                NpgsqlCommand cmd2 = new NpgsqlCommand(@"SELECT fiz_hatarido, kelte 
+                                // rdr is still open, so this second command runs on its own
+                                // connection.
+                                using (NpgsqlConnection conn2 = new NpgsqlConnection(pc.GetConnectionString()))
+                                {
+                                    conn2.Open();
+                                    NpgsqlCommand cmd2 = new NpgsqlCommand(@"SELECT fiz_hatarido, kelte 
                                                           FROM raktar_mozgas_fej 
                                                          WHERE raktar_mozgas_fej.kod = (SELECT fej_kod FROM raktar_mozgas WHERE raktar_mozgas.kod = :sorKod LIMIT 1) 
-                                                        LIMIT 1", conn);
-                                cmd2.Parameters.AddWithValue("sorKod", sor_kod);
-                                using (NpgsqlDataReader rdr2 = cmd2.ExecuteReader())
-                                {
-                                    if (rdr2.Read())
+                                                        LIMIT 1", conn2);
+                                    cmd2.Parameters.AddWithValue("sorKod", sor_kod);
+                                    using (NpgsqlDataReader rdr2 = cmd2.ExecuteReader())
                                     {
-
-                                        if (!DateTime.TryParse(rdr2["fiz_hatarido"].ToString(), out fiz_nap))
+                                        if (rdr2.Read())
                                         {
-                                            if (!DateTime.TryParse(rdr2["kelte"].ToString(), out fiz_nap))
-                                            {
 
+                                            if (!DateTime.TryParse(rdr2["fiz_hatarido"].ToString(), out fiz_nap))
+                                            {
+                                                if (!DateTime.TryParse(rdr2["kelte"].ToString(), out fiz_nap))
+                                                {
+
+                                                }
                                             }
                                         }
                                     }

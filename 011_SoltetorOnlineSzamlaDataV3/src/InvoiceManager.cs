@@ -256,11 +256,10 @@ namespace Soltetor.OnlineSzamla.Data.V3
                         // A row is sent only if it is not a storno (referenced code 0), or its
                         // referenced invoice either needs no sending (0) or needs sending (1) and
                         // already has a processing state above 0; in every case feloras must also
-                        // be true. Note that && binds tighter than ||, so feloras is checked only
-                        // on the storno branch as written.
-                        if (sztornozottBizonylatkod == 0 || (
+                        // be true.
+                        if ((sztornozottBizonylatkod == 0 || (
                             sztornozottBizonylatkod > 0 &&
-                            (sztornozottKuldendoAllapot == 0 || (sztornozottKuldendoAllapot == 1 && sztornozottKuldesiAllapot > 0))) && feloras)
+                            (sztornozottKuldendoAllapot == 0 || (sztornozottKuldendoAllapot == 1 && sztornozottKuldesiAllapot > 0)))) && feloras)
                         {
                             string invoiceFileName = $"{Directories.XMLDirectory}/invoice_rmf_{kod}.xml";
                             ManageInvoiceOperationType invoiceOperation;

@@ -210,8 +210,8 @@ namespace Soltetor.OnlineSzamla.Data.V3
         /// <summary>
         /// Inserts one header row taken from the first invoice body, then the lines of every body
         /// under that header's generated key. The caller must pass at least one invoice, otherwise
-        /// indexing the first one fails. Inserts run on one connection with no transaction, so a
-        /// failure part way through leaves the header and the lines written so far in place.
+        /// indexing the first one fails. Inserts run on one connection in one transaction, so a
+        /// failure part way through rolls back the header and the lines written so far.
         /// </summary>
         public void SaveInvoiceData(string invoiceNumber, DateTime invoiceIssueDate, List<InvoiceType> invoices)
         {
@@ -219,6 +219,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
             using (var conn = new NpgsqlConnection(pc.GetConnectionString()))
             {
                 conn.Open();
+                NpgsqlTransaction tran = conn.BeginTransaction();
 
                 // Save invoice main data (header)
                 var invoice = invoices[0];
@@ -227,7 +228,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                      (bizonylatszam, telj_datum, fiz_hatarido, kelte, adoszam, partner_neve, partner_orszag, partner_iszam, partner_telepules, partner_cim, partner_bankszamla, fizetesmod, netto_vegosszeg, afa_vegosszeg, netto_vegosszeg_huf, afa_vegosszeg_huf, brutto_vegosszeg, brutto_vegosszeg_huf)
                                      values
                                      (@bizonylatszam, @telj_datum, @fiz_hatarido, @kelte, @adoszam, @partner_neve, @partner_orszag, @partner_iszam, @partner_telepules, @partner_cim, @partner_bankszamla, @fizetesmod, @netto_vegosszeg, @afa_vegosszeg, @netto_vegosszeg_huf, @afa_vegosszeg_huf, @brutto_vegosszeg, @brutto_vegosszeg_huf)
-                                     returning kod", conn))
+                                     returning kod", conn, tran))
                 {
                     cmd.Parameters.AddWithValue("@bizonylatszam", invoiceNumber);
                     cmd.Parameters.AddWithValue("@telj_datum", (object)invoice.invoiceHead?.invoiceDetail?.invoiceDeliveryDate ?? DBNull.Value);
@@ -342,13 +343,13 @@ namespace Soltetor.OnlineSzamla.Data.V3
                 foreach (var inv in invoices)
                 {
                     // Lines from all bodies of a batch go under the single header above.
-                    foreach (var line in inv.invoiceLines.line)
+                    foreach (var line in inv.invoiceLines?.line ?? new LineType[0])
                     {
                         using (var cmd = new NpgsqlCommand(
                             @"insert into nav_invoices_inbound_unfolded
                                        (fej_kod, tetel_nev, mennyiseg, megjegyzes, netto_egysegar, originalinvoicenumber, mee, mee_nav, netto_osszeg, afa_osszeg, afa_szazalek, brutto_osszeg, szallitoi_kod, vonalkod)
                                        values
-                                       (@fej_kod, @tetel_nev, @mennyiseg, @megjegyzes, @netto_egysegar, @originalinvoicenumber, @mee, @mee_nav, @netto_osszeg, @afa_osszeg, @afa_szazalek, @brutto_osszeg, @szallitoi_kod, @vonalkod)", conn))
+                                       (@fej_kod, @tetel_nev, @mennyiseg, @megjegyzes, @netto_egysegar, @originalinvoicenumber, @mee, @mee_nav, @netto_osszeg, @afa_osszeg, @afa_szazalek, @brutto_osszeg, @szallitoi_kod, @vonalkod)", conn, tran))
                         {
                             cmd.Parameters.AddWithValue("@fej_kod", kod);
                             cmd.Parameters.AddWithValue("@tetel_nev", line.lineDescription ?? string.Empty);
@@ -449,6 +450,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
                         }
                     }
                 }
+                tran.Commit();
             }
         }
 
@@ -475,10 +477,10 @@ namespace Soltetor.OnlineSzamla.Data.V3
 
                 foreach (var invoiceDigest in queryInvoiceDigestResponse.invoiceDigestResult.invoiceDigest)
                 {
-                    // Guards against the same invoice number showing up on more than one page
-                    // within this run; the key is the number alone, so two suppliers using the
-                    // same number are handled only once per run.
-                    if (!processedInvoices.Add(invoiceDigest.invoiceNumber))
+                    // Guards against the same invoice showing up on more than one page within this
+                    // run; the key is the number and the supplier tax number, so two suppliers
+                    // using the same number are both handled.
+                    if (!processedInvoices.Add(invoiceDigest.supplierTaxNumber + "|" + invoiceDigest.invoiceNumber))
                         continue;
 
                     // Skips invoices already stored for this number and supplier tax number, which
