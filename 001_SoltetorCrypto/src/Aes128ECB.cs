@@ -8,7 +8,7 @@ namespace Soltetor.Crypto
         public static byte[] EncryptBlock(string plainText, string key)
         {
             var plainBytes = Encoding.UTF8.GetBytes(plainText);
-            var encryptedBytes = new byte[plainText.Length];
+            var encryptedBytes = new byte[plainBytes.Length];
 
             using (var aes = new AesManaged())
             {
@@ -19,7 +19,7 @@ namespace Soltetor.Crypto
                 aes.Key = Encoding.UTF8.GetBytes(key);
 
                 var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
-                encryptor.TransformBlock(plainBytes, 0, plainText.Length, encryptedBytes, 0);
+                encryptor.TransformBlock(plainBytes, 0, plainBytes.Length, encryptedBytes, 0);
             }
 
             return encryptedBytes;
