@@ -1,6 +1,7 @@
 using Soltetor.Utils;
 using Npgsql;
 using System;
+using System.Configuration;
 using System.Text;
 
 namespace Soltetor.OnlineSzamla.Data
@@ -17,7 +18,7 @@ namespace Soltetor.OnlineSzamla.Data
         /// </summary>
         public static void FendalorNaplozas(PostgresConnection pc, Tulajdonos tulajdonos)
         {
-            string connectionString = PostgresHelper.GetConnectionString("pg.logserver.example", 5432, "InfoCenter_Data", "InfoCenterUser", "<password>");
+            string connectionString = ConfigurationManager.ConnectionStrings["InfoCenter"].ConnectionString;
 
             using (NpgsqlConnection cn = new NpgsqlConnection(connectionString))
             {
@@ -275,7 +276,7 @@ namespace Soltetor.OnlineSzamla.Data
         /// </summary>
         public static void FendalorHibaNaplozas(Tulajdonos tulajdonos, string hiba_uzenet)
         {
-            string connectionString = PostgresHelper.GetConnectionString("pg.logserver.example", 5432, "InfoCenter_Data", "InfoCenterUser", "<password>");
+            string connectionString = ConfigurationManager.ConnectionStrings["InfoCenter"].ConnectionString;
 
             using (NpgsqlConnection cn = new NpgsqlConnection(connectionString))
             {

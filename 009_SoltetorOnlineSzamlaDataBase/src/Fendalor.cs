@@ -3,6 +3,7 @@ using Soltetor.Utils;
 using Npgsql;
 using NpgsqlTypes;
 using System;
+using System.Configuration;
 using System.Text;
 
 namespace Soltetor.OnlineSzamla.Data.Base
@@ -19,9 +20,9 @@ namespace Soltetor.OnlineSzamla.Data.Base
         /// </summary>
         public static void FendalorNaplozas(PostgresConnection pc, Tulajdonos tulajdonos)
         {
-            // The support database is a fixed server separate from the customer database in pc, so
-            // every call opens a second connection.
-            String infoCenterConnString = PostgresHelper.GetConnectionString("db.example", 65432, "InfoCenter_Data", "dbuser", "<password>");
+            // The support database is a server separate from the customer database in pc, named by
+            // the program's InfoCenter connection string, so every call opens a second connection.
+            String infoCenterConnString = ConfigurationManager.ConnectionStrings["InfoCenter"].ConnectionString;
             // Program ki és bekapcsolásának rögzítése a Fendalor-es Postgres adatbázisában
             using (NpgsqlConnection conn_fendalor = new NpgsqlConnection(infoCenterConnString))
             {
@@ -276,7 +277,7 @@ namespace Soltetor.OnlineSzamla.Data.Base
         {
             try
             {
-                String infoCenterConnString = PostgresHelper.GetConnectionString("db.example", 65432, "InfoCenter_Data", "dbuser", "<password>");
+                String infoCenterConnString = ConfigurationManager.ConnectionStrings["InfoCenter"].ConnectionString;
                 using (NpgsqlConnection conn_fendalor = new NpgsqlConnection(infoCenterConnString))
                 {
                     conn_fendalor.Open();

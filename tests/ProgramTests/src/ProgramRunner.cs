@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Security;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace OnlineSzamla.ProgramTests
@@ -33,6 +35,14 @@ namespace OnlineSzamla.ProgramTests
         }
 
         private readonly string exePath;
+
+        /// <summary>Points the program's InfoCenter connection string (in its exe.config) at another central database.</summary>
+        public void SetCentral(string connectionString)
+        {
+            string config = exePath + ".config";
+            File.WriteAllText(config, Regex.Replace(File.ReadAllText(config), "connectionString=\"[^\"]*\"",
+                $"connectionString=\"{SecurityElement.Escape(connectionString)}\""));
+        }
 
         private static string Configuration =>
             new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name;

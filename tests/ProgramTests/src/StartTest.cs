@@ -20,12 +20,20 @@ namespace OnlineSzamla.ProgramTests
         [TestMethod]
         public void KonzolV2_Start_LogsHeartbeatAndCentralRow() => AssertStarts(KonzolV2, V2Central);
 
-        private static void AssertStarts(string program, string central)
+        /// <summary>The central database is the one the program's config names, here the other version's.</summary>
+        [DataTestMethod]
+        [DataRow(KonzolV1, "db.example", 65432, "dbuser")]
+        [DataRow(KonzolV2, "pg.logserver.example", 5432, "InfoCenterUser")]
+        public void Konzol_Start_LogsToTheCentralItsConfigNames(string program, string host, int port, string user) =>
+            AssertStarts(program, TestDatabase.ConnectionString("InfoCenter_Data", host, port, user, "<password>"), configured: true);
+
+        private static void AssertStarts(string program, string central, bool configured = false)
         {
             using (var db = new TestDatabase())
             using (var runner = new ProgramRunner(program, db.Name))
             {
                 db.AddKerRendOwner();
+                if (configured) runner.SetCentral(central);
                 DateTime started = (DateTime)TestDatabase.Scalar(central, "SELECT localtimestamp");
 
                 string output = runner.RunUntil("Jelenlét jelző futtatása...");
