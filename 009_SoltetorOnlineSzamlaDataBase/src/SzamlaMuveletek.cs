@@ -142,9 +142,9 @@ namespace Soltetor.OnlineSzamla.Data.Base
                 var command = new NpgsqlCommand(qs, conn);
                 command.Parameters.AddWithValue("fej_kod", fej_kod);
                 int nav_kuldendo;
-                // NULL comes back as DBNull and stringifies to "", so it falls back to 0. A
-                // missing row returns a null scalar, and ToString throws on it.
-                if (!int.TryParse(command.ExecuteScalar().ToString(), out nav_kuldendo)) nav_kuldendo = 0;
+                // NULL comes back as DBNull and stringifies to "", and a missing row returns a null
+                // scalar; both fall back to 0.
+                if (!int.TryParse(command.ExecuteScalar()?.ToString(), out nav_kuldendo)) nav_kuldendo = 0;
                 conn.Close();
                 return nav_kuldendo;
             }
