@@ -6,7 +6,7 @@ namespace Soltetor.Utils {
 
     public static class ConsoleTest {
         public static bool HasMainWindow() {
-            return Process.GetCurrentProcess().MainWindowHandle == IntPtr.Zero;
+            return Process.GetCurrentProcess().MainWindowHandle != IntPtr.Zero;
         }
 
         /// <summary>
