@@ -118,8 +118,8 @@ namespace Soltetor.OnlineSzamla.Data
                             long k_count = (long)cmdsk.ExecuteScalar();
 
                             // The transaction id is the deduplication key: if the central side
-                            // already has it, nothing is inserted and the local flag stays 0, so
-                            // the same row is picked up again on later calls.
+                            // already has it, nothing is inserted, and the local flag is set
+                            // either way.
                             if (k_count == 0)
                             {
                                 NpgsqlCommand dmsk = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_szamla_kuldes (fej_kod, adoszam, bizonylatszam, letrejott_datum, letrejott_ido, bizonylat_fajta, 
@@ -140,23 +140,23 @@ namespace Soltetor.OnlineSzamla.Data
                                 // same byte content.
                                 dmsk.Parameters.AddWithValue("inv_stat_response", NpgsqlTypes.NpgsqlDbType.Bytea, Encoding.UTF8.GetBytes(inv_stat_response));
                                 dmsk.ExecuteNonQuery();
+                            }
 
-                                // A separate local connection is needed because cnKer still has an
-                                // open reader, and one Npgsql connection cannot run a second
-                                // command while a reader is active.
-                                using (NpgsqlConnection cnMulti = new NpgsqlConnection(connectionStringKer))
-                                {
-                                    cnMulti.Open();
+                            // A separate local connection is needed because cnKer still has an
+                            // open reader, and one Npgsql connection cannot run a second
+                            // command while a reader is active.
+                            using (NpgsqlConnection cnMulti = new NpgsqlConnection(connectionStringKer))
+                            {
+                                cnMulti.Open();
 
-                                    // The flag is set only after the central insert has succeeded;
-                                    // if the insert throws, the row stays unlogged and is retried,
-                                    // never lost.
-                                    NpgsqlCommand cmdNav = new NpgsqlCommand(@"UPDATE nav_invoices SET fendalor_log = 1 WHERE transaction_id = :transaction_id", cnMulti);
-                                    cmdNav.Parameters.AddWithValue("transaction_id", transaction_id);
-                                    cmdNav.ExecuteNonQuery();
+                                // The flag is set only once the central side holds the row; if
+                                // the insert throws, the row stays unlogged and is retried, never
+                                // lost.
+                                NpgsqlCommand cmdNav = new NpgsqlCommand(@"UPDATE nav_invoices SET fendalor_log = 1 WHERE transaction_id = :transaction_id", cnMulti);
+                                cmdNav.Parameters.AddWithValue("transaction_id", transaction_id);
+                                cmdNav.ExecuteNonQuery();
 
-                                    cnMulti.Close();
-                                }
+                                cnMulti.Close();
                             }
 
                         }

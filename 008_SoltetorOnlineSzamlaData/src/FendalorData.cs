@@ -156,8 +156,8 @@ namespace Soltetor.OnlineSzamla.Data
                     // Substring(9, 2) needs 11 characters.
                     if (lenAdo == 11)
                     {
-                        // VAT code 4 is reported as a group member tax number, not as the customer
-                        // tax number.
+                        // VAT code 4 is reported as a group member tax number; the customer tax
+                        // number is then the group's own number (VAT code 5), if it has 11 digits.
                         if (strippedAdo.Substring(8, 1) == "4")
                         {
                             customerInfo.groupMemberTaxNumber = new TaxNumberType
@@ -166,6 +166,15 @@ namespace Soltetor.OnlineSzamla.Data
                                 vatCode = strippedAdo.Substring(8, 1),
                                 countyCode = strippedAdo.Substring(9, 2)
                             };
+                            if (lenCszAdo == 11 && strippedCszAdo.Substring(8, 1) == "5")
+                            {
+                                customerInfo.customerTaxNumber = new TaxNumberType
+                                {
+                                    taxpayerId = strippedCszAdo.Substring(0, 8),
+                                    vatCode = strippedCszAdo.Substring(8, 1),
+                                    countyCode = strippedCszAdo.Substring(9, 2)
+                                };
+                            }
                         }                        
                         else if (strippedAdo.Substring(8, 1) != "5")
                         {
@@ -467,7 +476,8 @@ namespace Soltetor.OnlineSzamla.Data
                                 invoiceAccountingDeliveryDateSpecified = true,
                                 currencyCode = reader["deviza_nev"].ToString(),
                                 selfBillingIndicator = false,
-                                paymentMethod = PaymentMethodType.TRANSFER,
+                                // Only KerRend's fizetesmod table maps the header's payment code.
+                                paymentMethod = pc.MainProgramName == "TH_Szamla" || pc.MainProgramName == "Ber_Szamla" ? PaymentMethodType.TRANSFER : FizetesmodFajta(pc, int.Parse(reader["fizetesmod_kod"].ToString())),
                                 paymentMethodSpecified = true,
                                 paymentDate = dt3,
                                 paymentDateSpecified = true,
@@ -756,12 +766,12 @@ namespace Soltetor.OnlineSzamla.Data
                                         quantity = decimal.Parse(reader1["mennyiseg"].ToString()),
                                         quantitySpecified = true,
                                         unitOfMeasure = UnitOfMeasureType.OWN,
-                                        unitOfMeasureOwn = MennyisegiEgyseg(pc,int.Parse(reader1["mee_kod"].ToString())),
-                                        unitPrice = decimal.Parse(reader1["netto_egysegar_huf"].ToString()),
+                                        unitOfMeasureOwn = MennyisegiEgyseg(pc, int.TryParse(reader1["mee_kod"].ToString(), out int meeKod) ? meeKod : 0),
+                                        unitPrice = decimal.Parse(reader1["netto_egysegar"].ToString()),
                                         unitPriceSpecified = true,
                                         Item = new LineAmountsNormalType
                                         {
-                                            lineNetAmount = decimal.Parse(reader1["netto_arbevetel_huf"].ToString()),
+                                            lineNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
                                             lineVatRate = vatRate,
                                             lineVatAmount = decimal.Parse(reader1["afa_arbevetel"].ToString()),
                                             lineVatAmountSpecified = true,
@@ -802,8 +812,8 @@ namespace Soltetor.OnlineSzamla.Data
                             {
                                 comm2 = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 
-                                         SUM(rm.tetel_osszeg) as netto_arbevetel_huf,
-                                         SUM(rm.tetel_afa) as afa_arbevetel_huf   
+                                         SUM(rm.tetel_osszeg) as netto_arbevetel,
+                                         SUM(rm.tetel_afa) as afa_arbevetel   
                                     FROM tetel rm
                                     WHERE rm.fej_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
@@ -813,8 +823,8 @@ namespace Soltetor.OnlineSzamla.Data
 								{
                                 comm2 = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 
-                                         SUM(rm.tetel_osszeg) as netto_arbevetel_huf,
-                                         SUM(rm.tetel_afa) as afa_arbevetel_huf   
+                                         SUM(rm.tetel_osszeg) as netto_arbevetel,
+                                         SUM(rm.tetel_afa) as afa_arbevetel   
                                     FROM tetel rm
                                     WHERE rm.tetel_szamla_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
@@ -827,8 +837,8 @@ namespace Soltetor.OnlineSzamla.Data
                                 // gross minus net.
                                 comm2 = new NpgsqlCommand(@"SELECT rm.afakulcs, MAX(afa_kulcs.afakulcs) as afa_szazalek, MAX(afa_kulcs.mentes) as afa_mentes,
                                          MAX(afa_kulcs.forditott_adozas) as forditott_adozas, 
-                                         SUM(rm.netto_arbevetel_huf) as netto_arbevetel_huf,
-                                         SUM(rm.brutto_arbevetel_huf) - SUM(rm.netto_arbevetel_huf) as afa_arbevetel_huf   
+                                         SUM(rm.netto_arbevetel) as netto_arbevetel,
+                                         SUM(rm.brutto_arbevetel) - SUM(rm.netto_arbevetel) as afa_arbevetel   
                                     FROM raktar_mozgas rm, bizonylatszoveg bsz, afa_kulcs
                                     WHERE rm.kod = bsz.sor_kod
                                       AND rm.afakulcs = afa_kulcs.kod
@@ -855,7 +865,7 @@ namespace Soltetor.OnlineSzamla.Data
                                                 ItemElementName = ItemChoiceType1.vatDomesticReverseCharge,
                                                 Item = true
                                             },
-                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel_huf"].ToString()),
+                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
                                             vatRateVatAmount = decimal.Zero
                                         });
                                     }
@@ -868,7 +878,7 @@ namespace Soltetor.OnlineSzamla.Data
                                                 ItemElementName = ItemChoiceType1.vatOutOfScope,
                                                 Item = true
                                             },
-                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel_huf"].ToString()),
+                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
                                             vatRateVatAmount = decimal.Zero
                                         });
                                     }
@@ -881,8 +891,8 @@ namespace Soltetor.OnlineSzamla.Data
                                                 ItemElementName = ItemChoiceType1.vatPercentage,
                                                 Item = decimal.Parse(reader1["afa_szazalek"].ToString()) / 100
                                             },
-                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel_huf"].ToString()),
-                                            vatRateVatAmount = decimal.Parse(reader1["afa_arbevetel_huf"].ToString())
+                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
+                                            vatRateVatAmount = decimal.Parse(reader1["afa_arbevetel"].ToString())
                                         });
                                     }
                                 }

@@ -117,12 +117,14 @@ namespace Soltetor.OnlineSzamla.Data
                             this.TulajdonosUtca = sqlDataReader["utca"].ToString();
                             this.TulajdonosTelefon = sqlDataReader["telefon"].ToString();
                             this.TulajdonosAdoszam = sqlDataReader["adoszam"].ToString();
-                            // Unlike the KerRend branch, there is no length check here. A tax
-                            // number shorter than 13 characters throws ArgumentOutOfRangeException
-                            // from this constructor.
-                            this.TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
-                            this.TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(9, 1);
-                            this.TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(11, 2);
+                            // As in the KerRend branch, only a 13-character tax number is split;
+                            // for any other length the parts stay null.
+                            if (TulajdonosAdoszam.Length == 13)
+                            {
+                                this.TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
+                                this.TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(9, 1);
+                                this.TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(11, 2);
+                            }
                             this.TulajdonosAdoszamCsoportos = "";
                             this.TulajdonosAdoszamCsoportos1 = "";
                             this.TulajdonosAdoszamCsoportos2 = "";
@@ -160,9 +162,12 @@ namespace Soltetor.OnlineSzamla.Data
                             this.TulajdonosUtca = sqlDataReader["utca"].ToString();
                             this.TulajdonosTelefon = sqlDataReader["telefon"].ToString();
                             this.TulajdonosAdoszam = sqlDataReader["adoszam"].ToString();
-                            this.TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
-                            this.TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(9, 1);
-                            this.TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(11, 2);
+                            if (TulajdonosAdoszam.Length == 13)
+                            {
+                                this.TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
+                                this.TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(9, 1);
+                                this.TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(11, 2);
+                            }
                             this.TulajdonosAdoszamCsoportos = "";
                             this.TulajdonosAdoszamCsoportos1 = "";
                             this.TulajdonosAdoszamCsoportos2 = "";

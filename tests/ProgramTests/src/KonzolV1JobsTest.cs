@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml.Linq;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace OnlineSzamla.ProgramTests
@@ -79,6 +80,11 @@ namespace OnlineSzamla.ProgramTests
                 Assert.AreEqual("12345676-2-42 ABORTED invoiceNumber missing", TestDatabase.Scalar(StartTest.V1Central,
                     @"SELECT adoszam || ' ' || invoice_status || ' ' || substring(convert_from(inv_stat_response, 'UTF8') from '<message>(.*)</message>')
                       FROM kr_2007_nav_szamla_kuldes WHERE transaction_id = :t AND bizonylat_fajta = 5", ("t", transactionId)));
+
+                // Copied centrally but not flagged (the flag update failed): flagged on the next cycle.
+                db.Execute("UPDATE nav_invoices SET fendalor_log = 0; DELETE FROM _currentip_nav");
+                runner.RunUntil(Heartbeat);
+                Assert.AreEqual(1, db.Scalar("SELECT fendalor_log FROM nav_invoices WHERE transaction_id = :t", ("t", transactionId)));
             }
         }
 
@@ -112,7 +118,7 @@ namespace OnlineSzamla.ProgramTests
                 StringAssert.Contains(runner.RunUntil(Heartbeat), "\nInvalid login or password\n");
                 Assert.AreEqual("ERROR INVALID_USER Invalid login or password", File.ReadAllText(runner.XmlWorkFiles("general_error_response_*.txt").Single()));
 
-                db.Execute("UPDATE raktar_mozgas SET mee_kod = NULL; DELETE FROM _currentip_nav");
+                db.Execute("UPDATE raktar_mozgas_fej SET fizetesmod_kod = NULL; DELETE FROM _currentip_nav");
                 DateTime started = (DateTime)TestDatabase.Scalar(StartTest.V1Central, "SELECT localtimestamp");
                 runner.RunUntil(Heartbeat);
 
@@ -137,6 +143,33 @@ namespace OnlineSzamla.ProgramTests
                 StringAssert.Contains(output, "Az indítás nem lehetséges! (nem régen indult egy kommunikációs folyamat)");
                 Assert.IsFalse(output.Contains("Fendalor naplózás indul!"), output);
                 Assert.AreEqual(DBNull.Value, db.Scalar("SELECT nav_kuldendo FROM raktar_mozgas_fej WHERE kod = :k", ("k", kod)));
+            }
+        }
+
+        /// <summary>
+        /// A foreign-currency invoice goes out in its own currency, with the payment method of its
+        /// code; a group member customer carries the group's number as its tax number.
+        /// </summary>
+        [TestMethod]
+        public void Sending_ForeignCurrencyCashInvoiceToGroupMember()
+        {
+            using (var db = new TestDatabase())
+            using (var runner = new ProgramRunner(StartTest.KonzolV1, db.Name))
+            {
+                Owner(db, "KerRend");
+                int kod = db.AddKerRendInvoice("D-1", 1, 0, (10m, 27m));
+                db.Execute(@"UPDATE raktar_mozgas_fej SET deviza_nev = 'EUR', deviza_arfolyam = 400, netto_arbevetel_vegosszeg_huf = 4000,
+                                 afa_arbevetel_vegosszeg_huf = 1080, brutto_arbevetel_vegosszeg_huf = 5080;
+                             UPDATE raktar_mozgas SET netto_egysegar_huf = 4000, netto_arbevetel_huf = 4000, brutto_arbevetel_huf = 5080;
+                             UPDATE fizetesmod SET keszpenzes = 1, halasztott_fizetesu = 0;
+                             UPDATE bizonylatszoveg_fej SET partner_adoszam = '10000001-4-06', partner_adoszam_csoportos = '12345676-5-42'");
+
+                runner.RunUntil(Heartbeat);
+
+                var xml = XDocument.Parse(Request(db, kod));
+                Func<string, string> value = name => xml.Descendants().Single(e => e.Name.LocalName == name).Value;
+                Assert.AreEqual("CASH 10 10 10", $"{value("paymentMethod")} {value("unitPrice")} {value("lineNetAmount")} {value("vatRateNetAmount")}");
+                Assert.AreEqual("1234567654210000001406", value("customerTaxNumber") + value("groupMemberTaxNumber"));
             }
         }
 
