@@ -124,7 +124,8 @@ namespace Soltetor.OnlineSzamla.Data.Base
                             notLoggedCommand.Parameters.AddWithValue("transaction_id", transaction_id);
                             long howManyNotLogged = (long)notLoggedCommand.ExecuteScalar();
                             // Checking transaction_id in the support table keeps a resend from
-                            // creating a duplicate record even if the customer flag was never set.
+                            // creating a duplicate record if the customer flag was never set; the
+                            // flag is then set below all the same.
                             if (howManyNotLogged == 0)
                             {
                                 NpgsqlCommand newLogCommand = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_szamla_kuldes (fej_kod, adoszam, bizonylatszam, letrejott_datum, letrejott_ido, bizonylat_fajta, 
@@ -144,21 +145,21 @@ namespace Soltetor.OnlineSzamla.Data.Base
                                 // readers must decode it with the same encoding.
                                 newLogCommand.Parameters.AddWithValue("inv_stat_response", NpgsqlDbType.Bytea, System.Text.Encoding.UTF8.GetBytes(inv_stat_response));
                                 newLogCommand.ExecuteNonQuery();
+                            }
 
-                                // A third connection is needed because conn_Customer is still busy
-                                // with the open reader and cannot run another command until the
-                                // reader is closed.
-                                using (NpgsqlConnection conn_Customer_2 = new NpgsqlConnection(customerDBConnString))
-                                {
-                                    conn_Customer_2.Open();
-                                    // The support row is inserted before this flag is set. If the
-                                    // update fails, the transaction_id check above stops a second
-                                    // copy on the next run.
-                                    NpgsqlCommand customerUpdateCommand = new NpgsqlCommand(@"UPDATE nav_invoices SET fendalor_log = 1 WHERE transaction_id = :transaction_id", conn_Customer_2);
-                                    customerUpdateCommand.Parameters.AddWithValue("transaction_id", transaction_id);
-                                    customerUpdateCommand.ExecuteNonQuery();
-                                    conn_Customer_2.Close();
-                                }
+                            // A third connection is needed because conn_Customer is still busy
+                            // with the open reader and cannot run another command until the
+                            // reader is closed.
+                            using (NpgsqlConnection conn_Customer_2 = new NpgsqlConnection(customerDBConnString))
+                            {
+                                conn_Customer_2.Open();
+                                // The support row is inserted before this flag is set. If the
+                                // update fails, the transaction_id check above stops a second
+                                // copy on the next run.
+                                NpgsqlCommand customerUpdateCommand = new NpgsqlCommand(@"UPDATE nav_invoices SET fendalor_log = 1 WHERE transaction_id = :transaction_id", conn_Customer_2);
+                                customerUpdateCommand.Parameters.AddWithValue("transaction_id", transaction_id);
+                                customerUpdateCommand.ExecuteNonQuery();
+                                conn_Customer_2.Close();
                             }
                         }
                     }

@@ -133,11 +133,14 @@ namespace Soltetor.OnlineSzamla.Data.Base
                             TulajdonosAdoszam = reader["adoszam"].ToString();
 
                             // This branch reads the number undashed, 11 characters long:
-                            // "12345678123" gives "12345678", "1" and "23". A shorter value throws
-                            // ArgumentOutOfRangeException.
-                            TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
-                            TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(8, 1);
-                            TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(9, 2);
+                            // "12345678123" gives "12345678", "1" and "23". For any other length
+                            // the parts stay null.
+                            if (TulajdonosAdoszam.Length == 11)
+                            {
+                                TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
+                                TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(8, 1);
+                                TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(9, 2);
+                            }
 
                             TulajdonosAdoszamCsoportos = "";
                             TulajdonosAdoszamCsoportos1 = "";
@@ -183,11 +186,13 @@ namespace Soltetor.OnlineSzamla.Data.Base
                             TulajdonosAdoszam = reader["adoszam"].ToString();
 
                             // Unlike the TH_Szamla branch, these offsets read the dashed
-                            // 13-character form with no length check. A shorter value throws
-                            // ArgumentOutOfRangeException.
-                            TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
-                            TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(9, 1);
-                            TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(11, 2);
+                            // 13-character form. For any other length the parts stay null.
+                            if (TulajdonosAdoszam.Length == 13)
+                            {
+                                TulajdonosAdoszam1 = TulajdonosAdoszam.Substring(0, 8);
+                                TulajdonosAdoszam2 = TulajdonosAdoszam.Substring(9, 1);
+                                TulajdonosAdoszam3 = TulajdonosAdoszam.Substring(11, 2);
+                            }
 
                             TulajdonosAdoszamCsoportos = "";
                             TulajdonosAdoszamCsoportos1 = "";

@@ -182,7 +182,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     case "km":
                                         return Communication.V2.UnitOfMeasureType.KILOMETER;
                                     case "m2":
-                                        return Communication.V2.UnitOfMeasureType.CUBIC_METER;
+                                        return Communication.V2.UnitOfMeasureType.OWN;
                                     case "m":
                                         return Communication.V2.UnitOfMeasureType.METER;
                                     case "fm":
@@ -1081,7 +1081,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                         lineDescription = string.IsNullOrEmpty(reader1["nev_teljes"].ToString()) ? reader1["nev"].ToString() : reader1["nev_teljes"].ToString(),
                                         quantity = decimal.Parse(reader1["mennyiseg"].ToString()),
                                         quantitySpecified = true,
-                                        unitOfMeasure = MennyisegiEgyseg(pc,int.Parse(reader1["mee_kod"].ToString())),
+                                        unitOfMeasure = MennyisegiEgyseg(pc, int.TryParse(reader1["mee_kod"].ToString(), out int meeKod) ? meeKod : 0),
                                         unitOfMeasureSpecified = true,
                                         unitPrice = Math.Round(decimal.Parse(reader1["netto_egysegar_huf"].ToString()), 6),
                                         unitPriceSpecified = true,

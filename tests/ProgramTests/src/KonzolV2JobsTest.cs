@@ -37,6 +37,23 @@ namespace OnlineSzamla.ProgramTests
             }
         }
 
+        /// <summary>A square metre without NAV code, and a unit name that TH_Szamla's unit table lacks, go out as OWN.</summary>
+        [TestMethod]
+        public void Sending_TH_SquareMetreAndUnknownUnitGoOutAsOwn()
+        {
+            using (var db = NewDatabase("TH_Szamla"))
+            using (var runner = new ProgramRunner(StartTest.KonzolV2, db.Name, "TH_Szamla"))
+            {
+                int kod = AddInvoice(db, "TH_Szamla", "V-1", null, 0, null, (100m, 27m), (200m, 5m));
+                db.Execute(@"INSERT INTO szlaszov VALUES (2, 'm2', ''); UPDATE tetel SET tetel_meenev = 'm2' WHERE tetel_afakulcs = 5;
+                             UPDATE tetel SET tetel_meenev = 'zsák' WHERE tetel_afakulcs = 27");
+
+                runner.RunUntil(Heartbeat);
+
+                CollectionAssert.AreEqual(new[] { "OWN", "OWN" }, Values(Xml(runner, $"invoice_rmf_{kod}.xml"), "unitOfMeasure"));
+            }
+        }
+
         [DataTestMethod]
         [DataRow("KerRend")]
         [DataRow("TH_Szamla")]
@@ -89,13 +106,18 @@ namespace OnlineSzamla.ProgramTests
                 int kod = AddInvoice(db, flavour, "V-1", 1, 0, null, (100m, 27m));
                 db.Execute(@"INSERT INTO nav_invoices (fej_kod, transaction_id, invoice_status, query_timestamp, inv_stat_response)
                              VALUES (:kod, :tx, 'ABORTED', now(), :answer)", ("kod", kod), ("tx", tx), ("answer", Encoding.UTF8.GetBytes(answer)));
+                // Copied centrally before, but not flagged (the flag update failed).
+                string copied = "T" + Guid.NewGuid().ToString("N");
+                db.Execute("INSERT INTO nav_invoices (fej_kod, transaction_id, invoice_status, query_timestamp, inv_stat_response) VALUES (:kod, :tx, 'ABORTED', now(), '')",
+                    ("kod", AddInvoice(db, flavour, "V-2", 1, 0, null, (100m, 27m))), ("tx", copied));
+                TestDatabase.Scalar(StartTest.V2Central, "INSERT INTO kr_2007_nav_szamla_kuldes (transaction_id) VALUES (:tx)", ("tx", copied));
                 DateTime started = (DateTime)TestDatabase.Scalar(StartTest.V2Central, "SELECT localtimestamp");
 
                 runner.RunUntil(Heartbeat);
 
                 Assert.AreEqual($"{kod} {adoszam} ABORTED {answer}", TestDatabase.Scalar(StartTest.V2Central,
                     "SELECT fej_kod || ' ' || adoszam || ' ' || invoice_status || ' ' || convert_from(inv_stat_response, 'UTF8') FROM kr_2007_nav_szamla_kuldes WHERE transaction_id = :tx", ("tx", tx)));
-                Assert.AreEqual(1, db.Scalar("SELECT fendalor_log FROM nav_invoices WHERE transaction_id = :tx", ("tx", tx)));
+                Assert.AreEqual("1,1", db.Scalar("SELECT string_agg(fendalor_log::text, ',') FROM nav_invoices WHERE transaction_id IN (:tx, :copied)", ("tx", tx), ("copied", copied)));
                 Assert.IsTrue((bool)TestDatabase.Scalar(StartTest.V2Central,
                     "SELECT count(*) > 0 FROM kr_2007_nav_kliens_info WHERE adoszam = :adoszam AND utolso_mukodes >= :started", ("adoszam", adoszam), ("started", started)));
             }

@@ -27,6 +27,23 @@ namespace OnlineSzamla.ProgramTests
         public void Konzol_Start_LogsToTheCentralItsConfigNames(string program, string host, int port, string user) =>
             AssertStarts(program, TestDatabase.ConnectionString("InfoCenter_Data", host, port, user, "<password>"), configured: true);
 
+        /// <summary>An owner row without a tax number still lets the program start.</summary>
+        [DataTestMethod]
+        [DataRow(KonzolV1, "TH_Szamla")]
+        [DataRow(KonzolV1, "Ber_Szamla")]
+        [DataRow(KonzolV2, "TH_Szamla")]
+        [DataRow(KonzolV2, "Ber_Szamla")]
+        public void Konzol_Start_OwnerWithoutTaxNumber(string program, string flavour)
+        {
+            using (var db = new TestDatabase())
+            using (var runner = new ProgramRunner(program, db.Name, flavour))
+            {
+                db.AddVallalatOwner("");
+
+                StringAssert.Contains(runner.RunUntil("Jelenlét jelző futtatása..."), "A program elindult");
+            }
+        }
+
         private static void AssertStarts(string program, string central, bool configured = false)
         {
             using (var db = new TestDatabase())
