@@ -62,7 +62,11 @@ namespace OnlineSzamla.Konzol
                 {
                     Console.WriteLine(error.result.message);
                     error.LogErrorToFile();
-                }                
+                }
+                else
+                {
+                    LogException(exWeb);
+                }
             }
             catch (Exception exc)
             {
@@ -83,7 +87,11 @@ namespace OnlineSzamla.Konzol
                 if (error != null)
                 {
                     Console.WriteLine(error.result.message);
-                }                
+                }
+                else
+                {
+                    LogException(exWeb);
+                }
             }
             catch (Exception exc)
             {
@@ -149,7 +157,9 @@ namespace OnlineSzamla.Konzol
                 Fendalor.HibaNaplozas(pc, $"{exc.GetType().Name} Message : {exc.Message}");
                 return;
             }
-            tulajdonos = new Tulajdonos(pc);
+            // Built before the loop too, so that the loop's error logging gets the owner where it
+            // can be built; a failure here meets the loop again.
+            try { tulajdonos = new Tulajdonos(pc); } catch (Exception) { }
             int connectAttempt = 1;
             bool connected = false;
             do
@@ -161,7 +171,8 @@ namespace OnlineSzamla.Konzol
                     Directories.CreateXMLDirectory();
                     connected = true;
                 }
-                catch (SocketException ex)
+                // Npgsql throws the SocketException as the inner exception.
+                catch (Exception ex) when (ex is SocketException || ex.InnerException is SocketException)
                 {
                     MultiDebug.WriteException(ex);
                     Fendalor.FendalorHibaNaplozas(tulajdonos, $"program:191: {ex.GetType().Name} Message : {ex.Message} Detail: {ex.StackTrace.ToString()}");

@@ -272,23 +272,31 @@ namespace Soltetor.OnlineSzamla.Data
 
         /// <summary>
         /// Writes an error into the central database under this taxpayer's tax number and name,
-        /// with the server's timestamp.
+        /// with the server's timestamp. Every failure is swallowed, so error logging never throws
+        /// back into the caller's catch block.
         /// </summary>
         public static void FendalorHibaNaplozas(Tulajdonos tulajdonos, string hiba_uzenet)
         {
-            string connectionString = ConfigurationManager.ConnectionStrings["InfoCenter"].ConnectionString;
-
-            using (NpgsqlConnection cn = new NpgsqlConnection(connectionString))
+            try
             {
-                cn.Open();
+                string connectionString = ConfigurationManager.ConnectionStrings["InfoCenter"].ConnectionString;
 
-                NpgsqlCommand cmd = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_hiba (adoszam, esemeny_timestamp, nev, hiba) VALUES (:adoszam, (SELECT current_timestamp), :nev, :hiba_uzenet)", cn);
+                using (NpgsqlConnection cn = new NpgsqlConnection(connectionString))
+                {
+                    cn.Open();
 
-                cmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                cmd.Parameters.AddWithValue("nev", tulajdonos.TulajdonosNev1);
-                cmd.Parameters.AddWithValue("hiba_uzenet", hiba_uzenet);
-                cmd.ExecuteNonQuery();
-                cn.Close();
+                    NpgsqlCommand cmd = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_hiba (adoszam, esemeny_timestamp, nev, hiba) VALUES (:adoszam, (SELECT current_timestamp), :nev, :hiba_uzenet)", cn);
+
+                    cmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                    cmd.Parameters.AddWithValue("nev", tulajdonos.TulajdonosNev1);
+                    cmd.Parameters.AddWithValue("hiba_uzenet", hiba_uzenet);
+                    cmd.ExecuteNonQuery();
+                    cn.Close();
+                }
+            }
+            catch (Exception)
+            {
+                return;
             }
         }
 
@@ -300,17 +308,25 @@ namespace Soltetor.OnlineSzamla.Data
         /// <param name="hiba_uzenet">A naplózandó hibaüzenet.</param>
         public static void HibaNaplozas(PostgresConnection pc, string hiba_uzenet)
         {
-            using (NpgsqlConnection cn = new NpgsqlConnection(pc.GetConnectionString()))
+            // Like FendalorHibaNaplozas, every failure is swallowed.
+            try
             {
-                cn.Open();
+                using (NpgsqlConnection cn = new NpgsqlConnection(pc.GetConnectionString()))
+                {
+                    cn.Open();
 
-                // The timestamp comes from the database server rather than the client clock, as in
-                // every write in this class.
-                NpgsqlCommand cmd = new NpgsqlCommand(@"INSERT INTO nav_hiba (esemeny_timestamp, hiba) VALUES ((SELECT current_timestamp), :hiba_uzenet)", cn);
+                    // The timestamp comes from the database server rather than the client clock, as in
+                    // every write in this class.
+                    NpgsqlCommand cmd = new NpgsqlCommand(@"INSERT INTO nav_hiba (esemeny_timestamp, hiba) VALUES ((SELECT current_timestamp), :hiba_uzenet)", cn);
 
-                cmd.Parameters.AddWithValue("hiba_uzenet", hiba_uzenet);
-                cmd.ExecuteNonQuery();
-                cn.Close();
+                    cmd.Parameters.AddWithValue("hiba_uzenet", hiba_uzenet);
+                    cmd.ExecuteNonQuery();
+                    cn.Close();
+                }
+            }
+            catch (Exception)
+            {
+                return;
             }
         }
 

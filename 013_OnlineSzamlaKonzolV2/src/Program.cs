@@ -55,6 +55,8 @@ namespace OnlineSzamla.Konzol.V2 {
                 if (webErrorResponse != null) {
                     Console.WriteLine(webErrorResponse.result.message);
                     webErrorResponse.LogErrorToFile();
+                } else {
+                    LogException(wex);
                 }
             } catch (Exception ex) {
                 LogException(ex);
@@ -70,6 +72,8 @@ namespace OnlineSzamla.Konzol.V2 {
                 var webErrorResponse = GetWebErrorResponse(wex);
                 if (webErrorResponse != null) {
                     Console.WriteLine(webErrorResponse.result.message);
+                } else {
+                    LogException(wex);
                 }
 
             } catch (Exception ex) {
@@ -113,12 +117,13 @@ namespace OnlineSzamla.Konzol.V2 {
             }
 
             // Built here as well as in the loop, so that error logging in the loop's catch blocks
-            // gets a non-null owner.
-            tulajdonos = new Tulajdonos(pc);
+            // gets a non-null owner where it can be built; a failure here meets the loop again.
+            try { tulajdonos = new Tulajdonos(pc); } catch (Exception) { }
 
             var connectAttempts = 1;
             var hibaVolt = false;
-            // Retries connecting while SocketException is thrown, waiting 10 s between attempts.
+            // Retries connecting while a SocketException is thrown (Npgsql wraps it as the inner
+            // exception), waiting 10 s between attempts.
             // After the fifth failure the program exits, so there are at most five attempts. Any
             // other exception ends the program at once.
             do {
@@ -129,7 +134,7 @@ namespace OnlineSzamla.Konzol.V2 {
                     // Despite its name, this flag means the connection succeeded and ends the
                     // retry loop.
                     hibaVolt = true;
-                } catch (System.Net.Sockets.SocketException sex) {
+                } catch (Exception sex) when (sex is System.Net.Sockets.SocketException || sex.InnerException is System.Net.Sockets.SocketException) {
                     MultiDebug.WriteException(sex);
                     Fendalor.FendalorHibaNaplozas(tulajdonos, $"program:191: {sex.GetType().Name} Message : {sex.Message} Detail: {sex.StackTrace}");
                     Fendalor.HibaNaplozas(pc, $"{sex.GetType().Name} Message : {sex.Message}");

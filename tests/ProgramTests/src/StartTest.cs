@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
 
 namespace OnlineSzamla.ProgramTests
@@ -26,6 +28,24 @@ namespace OnlineSzamla.ProgramTests
         [DataRow(KonzolV2, "pg.logserver.example", 5432, "InfoCenterUser")]
         public void Konzol_Start_LogsToTheCentralItsConfigNames(string program, string host, int port, string user) =>
             AssertStarts(program, TestDatabase.ConnectionString("InfoCenter_Data", host, port, user, "<password>"), configured: true);
+
+        /// <summary>An unreachable database server is tried five times, 10 s apart, before the program gives up.</summary>
+        [DataTestMethod]
+        [DataRow(KonzolV1)]
+        [DataRow(KonzolV2)]
+        public void Konzol_Start_UnreachableServerIsRetried(string program)
+        {
+            using (var runner = new ProgramRunner(program, "kerrend"))
+            {
+                File.WriteAllText(Path.Combine(runner.ProgramDirectory, "KerRend.ini"), "[DataBase]\nHost=127.0.0.1\nPort=1\nDatabase=kerrend\nUser=x\nPassword=x\n");
+
+                runner.RunUntil("\0", 90);
+
+                string log = File.ReadAllText(Directory.GetFiles(Path.Combine(runner.WorkDirectory, "Debug"), "*.log", SearchOption.AllDirectories).Single());
+                StringAssert.Contains(log, "Kapcsolódási kísérlet a szerverhez, 5.");
+                StringAssert.Contains(log, "A program végzetes kapcsolódási hiba miatt leáll.");
+            }
+        }
 
         /// <summary>An owner row without a tax number still lets the program start.</summary>
         [DataTestMethod]
