@@ -62,8 +62,9 @@ namespace OnlineSzamla.V2
 				return;
 			}
 
-			// Only a SocketException is retried: at most 5 attempts, 10 s apart, so up to 40 s of
-			// waiting on the UI thread. Any other error closes at once.
+			// Only a SocketException (Npgsql throws it as the inner exception) is retried: at most
+			// 5 attempts, 10 s apart, so up to 40 s of waiting on the UI thread. Any other error
+			// closes at once.
 			var cntTry = 1;
 
 			var connected = false;
@@ -76,7 +77,7 @@ namespace OnlineSzamla.V2
 					Directories.CreateXMLDirectory();
 					connected = true;
 				}
-				catch (System.Net.Sockets.SocketException ex)
+				catch (Exception ex) when (ex is System.Net.Sockets.SocketException || ex.InnerException is System.Net.Sockets.SocketException)
 				{
 					MultiDebug.WriteException(ex);
 					Fendalor.FendalorHibaNaplozas(tulajdonos,
@@ -154,8 +155,8 @@ namespace OnlineSzamla.V2
 		}
 
 		/// <summary>
-		/// Returns null when the error body cannot be read, and callers then add nothing to the
-		/// text box.
+		/// Returns null when the error body cannot be read, and callers then log the web error
+		/// itself instead.
 		/// </summary>
 		private GeneralErrorResponse GetWebErrorResponse(WebException ex)
 		{
@@ -191,6 +192,8 @@ namespace OnlineSzamla.V2
 					textBoxEredmeny.AppendText(webError.result.message);
 					webError.LogErrorToFile();
 				}
+				else
+					LogException(webException);
 			}
 			catch (Exception e)
 			{
@@ -222,6 +225,8 @@ namespace OnlineSzamla.V2
 				{
 					textBoxEredmeny.AppendText(webError.result.message);
 				}
+				else
+					LogException(webException);
 			}
 			catch (Exception e)
 			{
@@ -231,6 +236,8 @@ namespace OnlineSzamla.V2
 
 		private void timerMain_Tick(object sender, EventArgs e)
 		{
+			// With periodic sending off the timer never ran, and a manual run leaves it off.
+			var timerMainRunning = timerMain.Enabled;
 			try
 			{
 				// Stopping first keeps the interval from running down during a long cycle. The
@@ -275,7 +282,8 @@ namespace OnlineSzamla.V2
 			}
 			finally
 			{
-				timerMain.Start();
+				if (timerMainRunning)
+					timerMain.Start();
 			}
 		}
 
@@ -314,8 +322,9 @@ namespace OnlineSzamla.V2
 			}
 
 			// On non-developer machines, closing the window only hides it. The program ends
-			// through the tray menu's exit, whose close reason is not cancelled here.
-			if (e.CloseReason == CloseReason.UserClosing)
+			// through the tray menu's exit, whose close reason is not cancelled here, or when
+			// startup fails: the heartbeat timer starts only once startup has succeeded.
+			if (e.CloseReason == CloseReason.UserClosing && timerJelenlet.Enabled)
 			{
 				e.Cancel = true;
 				Hide();

@@ -92,6 +92,24 @@ namespace OnlineSzamla.ProgramTests
             try { process.Kill(); } catch (InvalidOperationException) { }
         }
 
+        /// <summary>
+        /// Clicks at (x, y) in the running program's window named <paramref name="window"/>, on the
+        /// display xvfb-run gave it (read from the program's environment); false while it has none.
+        /// </summary>
+        public bool Click(string window, int x, int y)
+        {
+            var pgrep = Process.Start(new ProcessStartInfo("pgrep", $"-f -n \"^mono {exePath}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            string pid = pgrep.StandardOutput.ReadToEnd().Trim();
+            if (pid == "") return false;
+            var xdotool = new ProcessStartInfo("xdotool", $"search --sync --name \"{window}\" mousemove --window %1 {x} {y} click 1") { UseShellExecute = false };
+            foreach (string variable in File.ReadAllText($"/proc/{pid}/environ").Split('\0'))
+                if (variable.StartsWith("DISPLAY=") || variable.StartsWith("XAUTHORITY="))
+                    xdotool.EnvironmentVariables[variable.Split('=')[0]] = variable.Substring(variable.IndexOf('=') + 1);
+            var click = Process.Start(xdotool);
+            click.WaitForExit();
+            return click.ExitCode == 0;
+        }
+
         public string[] XmlWorkFiles(string pattern) =>
             Directory.Exists(Path.Combine(WorkDirectory, "XmlWork"))
                 ? Directory.GetFiles(Path.Combine(WorkDirectory, "XmlWork"), pattern, SearchOption.AllDirectories)
