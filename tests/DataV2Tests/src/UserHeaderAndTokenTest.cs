@@ -13,7 +13,7 @@ namespace Soltetor.OnlineSzamla.Data.V2.Test
         [TestMethod]
         public void RequestSignature_ManageInvoice_AppendsOperationHashes()
         {
-            // The example of 006's TestSha3_512_ExampleRequestSignature.
+            // The example of Soltetor.Crypto.Test's TestSha3_512_ExampleRequestSignature.
             string signature = UserHeaderType.GetRequestSignature("TSTKFT1222564", new DateTime(2017, 12, 30, 18, 25, 45),
                 "ce-8f5e-215119fa7dd621DLMRHRLH2S",
                 (ManageInvoiceOperationType.CREATE, "QWJjZDEyMzQ="), (ManageInvoiceOperationType.MODIFY, "RGNiYTQzMjE="));

@@ -11,7 +11,7 @@ namespace OnlineSzamla.ProgramTests
         public void FormV2_MainTimer_ReportsDueInvoiceAndWritesHeartbeat()
         {
             using (var db = new TestDatabase())
-            using (var runner = new ProgramRunner("014_OnlineSzamlaV2/OnlineSzamlaV2", db.Name))
+            using (var runner = new ProgramRunner("OnlineSzamla.V2/OnlineSzamlaV2", db.Name))
             {
                 db.AddKerRendOwner();
                 db.AddReferenceData();
@@ -35,7 +35,7 @@ namespace OnlineSzamla.ProgramTests
         public void FormV2_ManualSendWithPeriodicSendingOff_RunsOneCycle()
         {
             using (var db = new TestDatabase())
-            using (var runner = new ProgramRunner("014_OnlineSzamlaV2/OnlineSzamlaV2", db.Name))
+            using (var runner = new ProgramRunner("OnlineSzamla.V2/OnlineSzamlaV2", db.Name))
             {
                 DateTime? clicked = null;
 
@@ -53,7 +53,7 @@ namespace OnlineSzamla.ProgramTests
         [TestMethod]
         public void FormV2_StartupFailure_EndsTheProgram()
         {
-            using (var runner = new ProgramRunner("014_OnlineSzamlaV2/OnlineSzamlaV2", "nincs_ilyen_adatbazis"))
+            using (var runner = new ProgramRunner("OnlineSzamla.V2/OnlineSzamlaV2", "nincs_ilyen_adatbazis"))
             {
                 var watch = Stopwatch.StartNew();
 

@@ -18,7 +18,7 @@ namespace OnlineSzamla.ProgramTests
         public string ProgramDirectory { get; }
         public string WorkDirectory { get; }
 
-        /// <param name="project">the part's folder and exe name, e.g. "013_OnlineSzamlaKonzolV2/OnlineSzamlaKonzolV2"</param>
+        /// <param name="project">the part's folder and exe name, e.g. "OnlineSzamla.Konzol.V2/OnlineSzamlaKonzolV2"</param>
         /// <param name="flavour">KerRend, TH_Szamla or Ber_Szamla</param>
         public ProgramRunner(string project, string database, string flavour = "KerRend")
         {

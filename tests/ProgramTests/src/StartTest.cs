@@ -8,8 +8,8 @@ namespace OnlineSzamla.ProgramTests
     [TestClass]
     public class StartTest
     {
-        internal const string KonzolV1 = "002_OnlineSzamlaKonzol/OnlineSzamlaKonzol";
-        internal const string KonzolV2 = "013_OnlineSzamlaKonzolV2/OnlineSzamlaKonzolV2";
+        internal const string KonzolV1 = "OnlineSzamla.Konzol/OnlineSzamlaKonzol";
+        internal const string KonzolV2 = "OnlineSzamla.Konzol.V2/OnlineSzamlaKonzolV2";
 
         internal static string V1Central =>
             TestDatabase.ConnectionString("InfoCenter_Data", "pg.logserver.example", 5432, "InfoCenterUser", "<password>");
