@@ -27,7 +27,7 @@ namespace Soltetor.Crypto
 
         public static string DecryptBlock(byte[] encryptedData, string key)
         {
-            var encryptedBytes = new byte[encryptedData.Length];
+            var decryptedBytes = new byte[encryptedData.Length];
             using (var aes = new AesManaged())
             {
                 aes.Mode = CipherMode.ECB;
@@ -36,16 +36,16 @@ namespace Soltetor.Crypto
                 aes.Padding = PaddingMode.None;
                 aes.Key = Encoding.UTF8.GetBytes(key);
 
-                var encryptor = aes.CreateDecryptor(aes.Key, aes.IV);
-                encryptor.TransformBlock(encryptedData, 0, encryptedData.Length, encryptedBytes, 0);
+                var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
+                decryptor.TransformBlock(encryptedData, 0, encryptedData.Length, decryptedBytes, 0);
             }
 
-            return Encoding.UTF8.GetString(encryptedBytes);
+            return Encoding.UTF8.GetString(decryptedBytes);
         }
 
         public static string DecryptBlock(byte[] encryptedData, int length, string key)
         {
-            var encryptedBytes = new byte[length];
+            var decryptedBytes = new byte[length];
             using (var aes = new AesManaged())
             {
                 aes.Mode = CipherMode.ECB;
@@ -54,11 +54,11 @@ namespace Soltetor.Crypto
                 aes.Padding = PaddingMode.None;
                 aes.Key = Encoding.UTF8.GetBytes(key);
 
-                var encryptor = aes.CreateDecryptor(aes.Key, aes.IV);
-                encryptor.TransformBlock(encryptedData, 0, length, encryptedBytes, 0);
+                var decryptor = aes.CreateDecryptor(aes.Key, aes.IV);
+                decryptor.TransformBlock(encryptedData, 0, length, decryptedBytes, 0);
             }
 
-            return Encoding.UTF8.GetString(encryptedBytes);
+            return Encoding.UTF8.GetString(decryptedBytes);
         }
     }
 }

@@ -3,8 +3,6 @@ using System.Text;
 
 namespace Soltetor.Crypto
 {
-
-
     public static class Base64
     {
         public static string EncodeTo64(string toEncode)
@@ -16,8 +14,7 @@ namespace Soltetor.Crypto
         public static string DecodeFrom64(string encodedData)
         {
             var encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            var result = Encoding.UTF8.GetString(encodedDataAsBytes);
-            return result;
+            return Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         public static byte[] DecodeFrom64(byte[] encodedData)

@@ -23,8 +23,8 @@ namespace Soltetor.Crypto
 
         public static string GetSHA512Hash(string input)
         {
-            SHA512 md5Hash = SHA512.Create();
-            byte[] data = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
+            SHA512 sha512Hash = SHA512.Create();
+            byte[] data = sha512Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
 
             StringBuilder sBuilder = new StringBuilder();
 
@@ -44,9 +44,7 @@ namespace Soltetor.Crypto
             var result = new byte[64];
             digest.DoFinal(result, 0);
 
-            string hashString = System.BitConverter.ToString(result);
-            hashString = hashString.Replace("-", "").ToUpperInvariant();
-            return hashString;
+            return System.BitConverter.ToString(result).Replace("-", "").ToUpperInvariant();
         }
     }
 }
