@@ -20,11 +20,10 @@ namespace Soltetor.OnlineSzamla.Communication
             webRequest.ContentType = "application/xml";
             webRequest.Accept = "application/xml";
 
-            var encoding = Encoding.UTF8;
             var xml = File.ReadAllText(fileName);
             // ContentLength must be the byte count, not the character count. For UTF-8 text with
             // accented letters the two differ, so it is taken from the encoded buffer.
-            var buffer = encoding.GetBytes(xml);
+            var buffer = Encoding.UTF8.GetBytes(xml);
             webRequest.ContentLength = buffer.Length;
             var requestStream = webRequest.GetRequestStream();
             requestStream.Write(buffer, 0, buffer.Length);
