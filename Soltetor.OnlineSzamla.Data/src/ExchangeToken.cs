@@ -53,14 +53,14 @@ namespace Soltetor.OnlineSzamla.Data
             string responseFileName = $"{Directories.XMLDirectory}/token_response_{requestId}.xml";
             System.IO.File.WriteAllText(responseFileName, response);
 
-            XmlSerializer x = new XmlSerializer(typeof(TokenExchangeResponse));
+            XmlSerializer responseSerializer = new XmlSerializer(typeof(TokenExchangeResponse));
             TokenExchangeResponse tokenExchangeResponse = null;
             using (System.IO.StringReader reader = new System.IO.StringReader(response))
             {
                 // The response is deserialized without checking that it is a token response. If
                 // the cast fails, the result is null and the next line throws
                 // NullReferenceException.
-                tokenExchangeResponse = x.Deserialize(reader) as TokenExchangeResponse;
+                tokenExchangeResponse = responseSerializer.Deserialize(reader) as TokenExchangeResponse;
             }
 
             // The exchange token is extracted using the owner's second XML key.

@@ -34,18 +34,18 @@ namespace Soltetor.OnlineSzamla.Data
                 // tax number at once can both see zero and both insert.
                 if (count == 0)
                 {
-                    NpgsqlCommand dmdi = new NpgsqlCommand("INSERT INTO kr_2007_nav_kliens_info (adoszam, utolso_mukodes, nev) VALUES (:adoszam, (SELECT current_timestamp), :nev)", cn);
-                    dmdi.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                    dmdi.Parameters.AddWithValue("nev", tulajdonos.TulajdonosNev1);
-                    dmdi.ExecuteNonQuery();
+                    NpgsqlCommand insertCmd = new NpgsqlCommand("INSERT INTO kr_2007_nav_kliens_info (adoszam, utolso_mukodes, nev) VALUES (:adoszam, (SELECT current_timestamp), :nev)", cn);
+                    insertCmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                    insertCmd.Parameters.AddWithValue("nev", tulajdonos.TulajdonosNev1);
+                    insertCmd.ExecuteNonQuery();
                 }
                 else
                 {
                     // Only the timestamp is refreshed; a name change in tulajdonos never reaches
                     // an existing central row.
-                    NpgsqlCommand dmdi = new NpgsqlCommand("UPDATE kr_2007_nav_kliens_info SET utolso_mukodes = (SELECT current_timestamp) WHERE adoszam = :adoszam", cn);
-                    dmdi.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                    dmdi.ExecuteNonQuery();
+                    NpgsqlCommand updateCmd = new NpgsqlCommand("UPDATE kr_2007_nav_kliens_info SET utolso_mukodes = (SELECT current_timestamp) WHERE adoszam = :adoszam", cn);
+                    updateCmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                    updateCmd.ExecuteNonQuery();
                 }
 
                 string connectionStringKer = pc.GetConnectionString();
@@ -111,35 +111,35 @@ namespace Soltetor.OnlineSzamla.Data
 
                             // Runs on the central connection while the local reader stays open,
                             // which works because the two are separate connections.
-                            NpgsqlCommand cmdsk = new NpgsqlCommand(@"SELECT count(*) 
+                            NpgsqlCommand countKuldesCmd = new NpgsqlCommand(@"SELECT count(*) 
                                     FROM kr_2007_nav_szamla_kuldes
                                    WHERE transaction_id = :transaction_id", cn);
-                            cmdsk.Parameters.AddWithValue("transaction_id", transaction_id);
-                            long k_count = (long)cmdsk.ExecuteScalar();
+                            countKuldesCmd.Parameters.AddWithValue("transaction_id", transaction_id);
+                            long kuldesCount = (long)countKuldesCmd.ExecuteScalar();
 
                             // The transaction id is the deduplication key: if the central side
                             // already has it, nothing is inserted, and the local flag is set
                             // either way.
-                            if (k_count == 0)
+                            if (kuldesCount == 0)
                             {
-                                NpgsqlCommand dmsk = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_szamla_kuldes (fej_kod, adoszam, bizonylatszam, letrejott_datum, letrejott_ido, bizonylat_fajta, 
+                                NpgsqlCommand insertKuldesCmd = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_szamla_kuldes (fej_kod, adoszam, bizonylatszam, letrejott_datum, letrejott_ido, bizonylat_fajta, 
                                                                              transaction_id, invoice_status, query_timestamp, inv_stat_response)
                                                                      VALUES (:fej_kod, :adoszam, :bizonylatszam, :letrejott_datum, :letrejott_ido, :bizonylat_fajta, 
                                                                              :transaction_id, :invoice_status, :query_timestamp, :inv_stat_response)", cn);
-                                dmsk.Parameters.AddWithValue("fej_kod", fej_kod);
-                                dmsk.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                                dmsk.Parameters.AddWithValue("bizonylatszam", bizonylatszam);
-                                dmsk.Parameters.AddWithValue("letrejott_datum", datum);
-                                dmsk.Parameters.AddWithValue("letrejott_ido", ido);
-                                dmsk.Parameters.AddWithValue("bizonylat_fajta", bizonylat_fajta);
-                                dmsk.Parameters.AddWithValue("transaction_id", transaction_id);
-                                dmsk.Parameters.AddWithValue("invoice_status", invoice_status);
-                                dmsk.Parameters.AddWithValue("query_timestamp", query_timestamp);
+                                insertKuldesCmd.Parameters.AddWithValue("fej_kod", fej_kod);
+                                insertKuldesCmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                                insertKuldesCmd.Parameters.AddWithValue("bizonylatszam", bizonylatszam);
+                                insertKuldesCmd.Parameters.AddWithValue("letrejott_datum", datum);
+                                insertKuldesCmd.Parameters.AddWithValue("letrejott_ido", ido);
+                                insertKuldesCmd.Parameters.AddWithValue("bizonylat_fajta", bizonylat_fajta);
+                                insertKuldesCmd.Parameters.AddWithValue("transaction_id", transaction_id);
+                                insertKuldesCmd.Parameters.AddWithValue("invoice_status", invoice_status);
+                                insertKuldesCmd.Parameters.AddWithValue("query_timestamp", query_timestamp);
                                 // The response was converted from bytea to text in the query and
                                 // is stored back as UTF-8 bytes, so the central column gets the
                                 // same byte content.
-                                dmsk.Parameters.AddWithValue("inv_stat_response", NpgsqlTypes.NpgsqlDbType.Bytea, Encoding.UTF8.GetBytes(inv_stat_response));
-                                dmsk.ExecuteNonQuery();
+                                insertKuldesCmd.Parameters.AddWithValue("inv_stat_response", NpgsqlTypes.NpgsqlDbType.Bytea, Encoding.UTF8.GetBytes(inv_stat_response));
+                                insertKuldesCmd.ExecuteNonQuery();
                             }
 
                             // A separate local connection is needed because cnKer still has an
@@ -187,18 +187,18 @@ namespace Soltetor.OnlineSzamla.Data
                 {
                     // connect_date and connect_time are set only on insert, so they keep the time
                     // this IP was first seen.
-                    NpgsqlCommand dmdi = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time)
+                    NpgsqlCommand insertCmd = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time)
                                           VALUES ((SELECT current_date), (SELECT current_time), :local_ip, (SELECT current_date), (SELECT current_time))", cn);
-                    dmdi.Parameters.AddWithValue("local_ip", strLastIP);
-                    dmdi.ExecuteNonQuery();
+                    insertCmd.Parameters.AddWithValue("local_ip", strLastIP);
+                    insertCmd.ExecuteNonQuery();
                 }
                 else
                 {
-                    NpgsqlCommand dmdi = new NpgsqlCommand(@"UPDATE _currentip_NAV SET lastsign_date = (SELECT current_date), 
+                    NpgsqlCommand updateCmd = new NpgsqlCommand(@"UPDATE _currentip_NAV SET lastsign_date = (SELECT current_date), 
                                                     lastsign_time = (SELECT current_time)
                                            WHERE local_ip = :local_ip", cn);
-                    dmdi.Parameters.AddWithValue("local_ip", strLastIP);
-                    dmdi.ExecuteNonQuery();
+                    updateCmd.Parameters.AddWithValue("local_ip", strLastIP);
+                    updateCmd.ExecuteNonQuery();
                 }
             }
         }
@@ -222,19 +222,19 @@ namespace Soltetor.OnlineSzamla.Data
                 {
                     // A new row gets its heartbeat fields and comm_start together, so it counts as
                     // running right away.
-                    NpgsqlCommand dmdi = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time, comm_start)
+                    NpgsqlCommand insertCmd = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time, comm_start)
                                           VALUES ((SELECT current_date), (SELECT current_time), :local_ip, (SELECT current_date), (SELECT current_time), (SELECT current_timestamp))", cn);
-                    dmdi.Parameters.AddWithValue("local_ip", strLastIP);
-                    dmdi.ExecuteNonQuery();
+                    insertCmd.Parameters.AddWithValue("local_ip", strLastIP);
+                    insertCmd.ExecuteNonQuery();
                 }
                 else
                 {
                     // Only comm_start is touched here; the heartbeat fields are left to
                     // OnlineSzamlaKuldoProgramMukodesJelzo.
-                    NpgsqlCommand dmdi = new NpgsqlCommand(@"UPDATE _currentip_NAV SET comm_start = (SELECT current_timestamp)
+                    NpgsqlCommand updateCmd = new NpgsqlCommand(@"UPDATE _currentip_NAV SET comm_start = (SELECT current_timestamp)
                                            WHERE local_ip = :local_ip", cn);
-                    dmdi.Parameters.AddWithValue("local_ip", strLastIP);
-                    dmdi.ExecuteNonQuery();
+                    updateCmd.Parameters.AddWithValue("local_ip", strLastIP);
+                    updateCmd.ExecuteNonQuery();
                 }
             }
         }
@@ -247,11 +247,11 @@ namespace Soltetor.OnlineSzamla.Data
         public static int OnlineSzamlaKuldoProgramKommunikacioFolyamatban(PostgresConnection pc)
         {
             string strLastIP = Network.GetLocalIPAddress();
-            NavParameter np = new NavParameter(pc);
+            NavParameter navParameter = new NavParameter(pc);
             // The window is ten seconds shorter than the repeat timer, so a start from the
             // previous cycle has expired before the next cycle checks; for example, a timer of 60
             // gives 50 seconds.
-            int iIdotartam = np.RepeatTimer - 10;
+            int iIdotartam = navParameter.RepeatTimer - 10;
 
             using (NpgsqlConnection cn = new NpgsqlConnection(pc.GetConnectionString()))
             {

@@ -211,7 +211,7 @@ namespace Soltetor.OnlineSzamla.Data
         public static SupplierInfoType GetSupplierInfoType(NpgsqlDataReader reader,Tulajdonos tulajdonos)
         {
             string ts_nev1 = string.Empty;
-            string ts_nev2 = string.Empty;
+            string ts_iszam = string.Empty;
             string ts_telepules = string.Empty;
             string ts_utca = string.Empty;
 
@@ -241,7 +241,7 @@ namespace Soltetor.OnlineSzamla.Data
                         // Expects a 4-digit postal code at index 6, a separator, and the city from
                         // index 11. For example, "Cím:  1111 Budapest" gives "1111" and
                         // "Budapest".
-                        ts_nev2 = row.Substring(6, 4);
+                        ts_iszam = row.Substring(6, 4);
                         ts_telepules = row.Substring(11);
                         act = 2;
                     }
@@ -249,10 +249,10 @@ namespace Soltetor.OnlineSzamla.Data
             }
             // The fallback is all or nothing. One empty part replaces all four with the owner's
             // data.
-            if (ts_nev1 == "" || ts_utca == "" || ts_nev2 == "" || ts_telepules == "")
+            if (ts_nev1 == "" || ts_utca == "" || ts_iszam == "" || ts_telepules == "")
             {
                 ts_nev1 = tulajdonos.TulajdonosNev1;
-                ts_nev2 = tulajdonos.TulajdonosIszam;
+                ts_iszam = tulajdonos.TulajdonosIszam;
                 ts_telepules = tulajdonos.TulajdonosTelepules;
                 ts_utca = tulajdonos.TulajdonosUtca;
             }
@@ -271,7 +271,7 @@ namespace Soltetor.OnlineSzamla.Data
                     Item = new SimpleAddressType
                     {
                         countryCode = "HU",
-                        postalCode = ts_nev2.Trim(),
+                        postalCode = ts_iszam.Trim(),
                         city = ts_telepules.Trim(),
                         additionalAddressDetail = ts_utca.Trim()
                     }
@@ -308,7 +308,7 @@ namespace Soltetor.OnlineSzamla.Data
         public static int CheckAdoszam(string cAdo)
         {
             // The weights cycle 9, 7, 3, 1 over the first seven digits.
-            int[] nszz7 = new int[] { 9, 7, 3, 1 };
+            int[] weights = new int[] { 9, 7, 3, 1 };
             int ossz = 0;
 
             cAdo = Regex.Replace(cAdo,"\\s|-",""); //téres, kötőjel eleiminálása
@@ -329,7 +329,7 @@ namespace Soltetor.OnlineSzamla.Data
             {
                 // Worked example: for the digits 1234567, the sum is 1·9 + 2·7 + 3·3 + 4·1 + 5·9 +
                 // 6·7 + 7·3 = 144.
-                ossz += int.Parse(cAdo[i].ToString()) * nszz7[i % 4];
+                ossz += int.Parse(cAdo[i].ToString()) * weights[i % 4];
             }
             // The check digit is (10 − sum mod 10) mod 10. A sum of 144 gives 6, and the outer mod
             // turns a remainder of 0 into 0 instead of 10.
@@ -430,22 +430,22 @@ namespace Soltetor.OnlineSzamla.Data
                         // this value.
                         var fejKod2 = int.Parse(reader["kod"].ToString());
 
-                        DateTime dt1,dt2,dt3;
+                        DateTime issueDate,deliveryDate,paymentDeadline;
                         DateTime folyamatos_idoszak1 = DateTime.MinValue;
                         DateTime folyamatos_idoszak2 = DateTime.MinValue;
                         // Dates are compared with spaces removed against "yyyy.MM.dd.H:mm:ss". For
                         // example, "2020.01.31. 0:00:00" becomes "2020.01.31.0:00:00". A parse
                         // failure is only logged, and the field is then written as
                         // DateTime.MinValue.
-                        if (!DateTime.TryParseExact(reader["kelte"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out dt1))
+                        if (!DateTime.TryParseExact(reader["kelte"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out issueDate))
                         {
                             LogInfo($"{reader["bizonylatszam"].ToString()} számú számla kelte nem értelmezhető dátumként! Kelte: {reader["kelte"].ToString().Replace(" ", "")}");
                         }
-                        if (!DateTime.TryParseExact(reader["telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out dt2))
+                        if (!DateTime.TryParseExact(reader["telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out deliveryDate))
                         {
                             LogInfo($"{reader["bizonylatszam"].ToString()} számú számla teljesítés dátuma nem értelmezhető dátumként! Telj_datum: {reader["telj_datum"].ToString().Replace(" ", "")}");
                         }
-                        if (!DateTime.TryParseExact(reader["fiz_hatarido"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out dt3))
+                        if (!DateTime.TryParseExact(reader["fiz_hatarido"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out paymentDeadline))
                         {
                             LogInfo($"{reader["bizonylatszam"].ToString()} számú számla fizetési határideje nem értelmezhető dátumként! Fiz_hatarido: {reader["fiz_hatarido"].ToString().Replace(" ", "")}");
                         }
@@ -468,18 +468,18 @@ namespace Soltetor.OnlineSzamla.Data
                             {
                                 invoiceNumber = reader["bizonylatszam"].ToString(),
                                 invoiceCategory = InvoiceCategoryType.NORMAL,
-                                invoiceIssueDate = dt1,
+                                invoiceIssueDate = issueDate,
                                 invoiceIssueDateSpecified = true,
-                                invoiceDeliveryDate = dt2,
+                                invoiceDeliveryDate = deliveryDate,
                                 invoiceDeliveryDateSpecified = true,                                
-                                invoiceAccountingDeliveryDate = dt2,
+                                invoiceAccountingDeliveryDate = deliveryDate,
                                 invoiceAccountingDeliveryDateSpecified = true,
                                 currencyCode = reader["deviza_nev"].ToString(),
                                 selfBillingIndicator = false,
                                 // Only KerRend's fizetesmod table maps the header's payment code.
                                 paymentMethod = pc.MainProgramName == "TH_Szamla" || pc.MainProgramName == "Ber_Szamla" ? PaymentMethodType.TRANSFER : FizetesmodFajta(pc, int.Parse(reader["fizetesmod_kod"].ToString())),
                                 paymentMethodSpecified = true,
-                                paymentDate = dt3,
+                                paymentDate = paymentDeadline,
                                 paymentDateSpecified = true,
                                 cashAccountingIndicator = false,
                                 invoiceAppearance = InvoiceAppearanceType.PAPER
@@ -521,61 +521,61 @@ namespace Soltetor.OnlineSzamla.Data
                         // walk.
                         if (sztornozott_kod > 0)
                         {
-                            using (var db1 = new NpgsqlConnection(pc.GetConnectionString()))
+                            using (var chainDb = new NpgsqlConnection(pc.GetConnectionString()))
                             {
-                                db1.Open();
+                                chainDb.Open();
                                 // The loop relies on the chain ending. A cycle of cancellation
                                 // codes would keep it running.
                                 while (true)
                                 {
-                                    NpgsqlCommand comm1;
+                                    NpgsqlCommand chainComm;
                                     if (pc.MainProgramName == "TH_Szamla")
                                     {
-                                        comm1 = new NpgsqlCommand(@"SELECT rmf.kod, 
+                                        chainComm = new NpgsqlCommand(@"SELECT rmf.kod, 
                                              (SELECT kod FROM szamla WHERE (szamla.szamla_bizonylatszam = rmf.szamla_sztornobizonylat) AND (rmf.szamla_sztornozo = true)) as sztornozott_bizonylat_kod, 
                                              rmf.szamla_bizonylatszam as bizonylatszam, count(rm.*) as sztornozott_bizonylat_tetelei, count(ni.*) as sztornozott_bizonylat_eredmennyel_kuldott
                                              FROM szamla rmf 
                                             INNER JOIN tetel rm ON rmf.kod = rm.fej_kod
                                              LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod AND ni.invoice_status = 'DONE'
                                             WHERE rmf.kod = :fejKod
-                                            GROUP BY 1,2,3", db1);
+                                            GROUP BY 1,2,3", chainDb);
                                     }
                                     else if (pc.MainProgramName == "Ber_Szamla")
 									{
-                                        comm1 = new NpgsqlCommand(@"SELECT rmf.kod, 
+                                        chainComm = new NpgsqlCommand(@"SELECT rmf.kod, 
                                              (SELECT kod FROM szamla WHERE (szamla.szamla_bizonylatszam = rmf.szamla_sztornobizonylat) AND (rmf.szamla_sztornozo = true)) as sztornozott_bizonylat_kod, 
                                              rmf.szamla_bizonylatszam as bizonylatszam, count(rm.*) as sztornozott_bizonylat_tetelei, count(ni.*) as sztornozott_bizonylat_eredmennyel_kuldott
                                              FROM szamla rmf 
                                             INNER JOIN tetel rm ON rmf.kod = rm.tetel_szamla_kod
                                              LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod AND ni.invoice_status = 'DONE'
                                             WHERE rmf.kod = :fejKod
-                                            GROUP BY 1,2,3", db1);
+                                            GROUP BY 1,2,3", chainDb);
                                     }
                                     else
 									{
-                                        comm1 = new NpgsqlCommand(@"SELECT rmf.kod, rmf.sztornozott_bizonylat_kod, rmf.bizonylatszam, count(rm.*) as sztornozott_bizonylat_tetelei, count(ni.*) as sztornozott_bizonylat_eredmennyel_kuldott
+                                        chainComm = new NpgsqlCommand(@"SELECT rmf.kod, rmf.sztornozott_bizonylat_kod, rmf.bizonylatszam, count(rm.*) as sztornozott_bizonylat_tetelei, count(ni.*) as sztornozott_bizonylat_eredmennyel_kuldott
                                              FROM raktar_mozgas_fej rmf 
                                             INNER JOIN raktar_mozgas rm ON rmf.kod = rm.fej_kod
                                              LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod AND ni.invoice_status = 'DONE'
                                             WHERE rmf.kod = :fejKod
-                                            GROUP BY 1,2,3", db1);
+                                            GROUP BY 1,2,3", chainDb);
                                     }
-                                    comm1.Parameters.AddWithValue("fejKod", sztornozott_kod);
-                                    using (NpgsqlDataReader reader1 = comm1.ExecuteReader())
+                                    chainComm.Parameters.AddWithValue("fejKod", sztornozott_kod);
+                                    using (NpgsqlDataReader chainReader = chainComm.ExecuteReader())
                                     {
-                                        if (reader1.Read())
+                                        if (chainReader.Read())
                                         {
-                                            sortSorszam += int.Parse(reader1["sztornozott_bizonylat_tetelei"].ToString());
-                                            uj_fejkod = int.Parse(reader1["kod"].ToString());
+                                            sortSorszam += int.Parse(chainReader["sztornozott_bizonylat_tetelei"].ToString());
+                                            uj_fejkod = int.Parse(chainReader["kod"].ToString());
                                             // Each step overwrites the number and key, so the
                                             // values kept are those of the last invoice reached,
                                             // the top of the chain.
-                                            sztornozott_bizonylat = reader1["bizonylatszam"].ToString();
-                                            int.TryParse(reader1["sztornozott_bizonylat_kod"].ToString(), out sztornozott_kod);
+                                            sztornozott_bizonylat = chainReader["bizonylatszam"].ToString();
+                                            int.TryParse(chainReader["sztornozott_bizonylat_kod"].ToString(), out sztornozott_kod);
                                             // The count of DONE submissions is joined per line, so
                                             // any non-zero value means that invoice was submitted
                                             // successfully.
-                                            sztornozott_bizonylat_kuldes = int.Parse(reader1["sztornozott_bizonylat_eredmennyel_kuldott"].ToString());
+                                            sztornozott_bizonylat_kuldes = int.Parse(chainReader["sztornozott_bizonylat_eredmennyel_kuldott"].ToString());
                                             if (sztornozott_kod == 0) break;
                                         }
                                         else
@@ -594,56 +594,56 @@ namespace Soltetor.OnlineSzamla.Data
 
                         if (uj_fejkod != 0)
                         {
-                            DateTime dt5;
+                            DateTime creationTimestamp;
                             // The first 11 characters of the date ("yyyy.MM.dd.") are joined with
                             // the time column to fit the same format. The date must be at least 11
                             // characters after spaces are removed, or Substring throws.
-                            var d_t_2 = reader["c_date"].ToString().Replace(" ", "").Substring(0, 11) + reader["c_time"].ToString();
-                            if (!DateTime.TryParseExact(d_t_2, "yyyy.MM.dd.H:m:s", null, DateTimeStyles.None, out dt5)) LogInfo($"{reader["bizonylatszam"].ToString()} számú számla létrehozás dátuma nem értelmezhető dátumként");
+                            var creationDateTimeText = reader["c_date"].ToString().Replace(" ", "").Substring(0, 11) + reader["c_time"].ToString();
+                            if (!DateTime.TryParseExact(creationDateTimeText, "yyyy.MM.dd.H:m:s", null, DateTimeStyles.None, out creationTimestamp)) LogInfo($"{reader["bizonylatszam"].ToString()} számú számla létrehozás dátuma nem értelmezhető dátumként");
                             // Szoftverben sztornózás
                             invoiceExchange.invoiceReference = new InvoiceReferenceType
                             {
                                 originalInvoiceNumber = sztornozott_bizonylat,
-                                modificationIssueDate = dt1,
-                                modificationTimestamp = dt5,
+                                modificationIssueDate = issueDate,
+                                modificationTimestamp = creationTimestamp,
                                 modifyWithoutMaster = sztornozott_bizonylat_kuldes == 0
                             };
                         }
 
-                        using (var db1 = new NpgsqlConnection(pc.GetConnectionString()))
+                        using (var lineDb = new NpgsqlConnection(pc.GetConnectionString()))
                         {
-                            db1.Open();
+                            lineDb.Open();
 
                             // Darabszám meghatározása
-                            NpgsqlCommand comm1;
+                            NpgsqlCommand countComm;
                             if (pc.MainProgramName == "TH_Szamla")
                             {
-                                comm1 = new NpgsqlCommand(@"SELECT COUNT(*)
+                                countComm = new NpgsqlCommand(@"SELECT COUNT(*)
                                     FROM tetel rm
-                                    WHERE rm.fej_kod = :kod", db1);
+                                    WHERE rm.fej_kod = :kod", lineDb);
                             }
                             else if (pc.MainProgramName == "Ber_Szamla")
 								{
-								comm1 = new NpgsqlCommand(@"SELECT COUNT(*)
+								countComm = new NpgsqlCommand(@"SELECT COUNT(*)
                                     FROM tetel rm
-                                    WHERE rm.tetel_szamla_kod = :kod", db1);
+                                    WHERE rm.tetel_szamla_kod = :kod", lineDb);
 								}
 							else
 								{
-                                comm1 = new NpgsqlCommand(@"SELECT COUNT(*)
+                                countComm = new NpgsqlCommand(@"SELECT COUNT(*)
                                     FROM raktar_mozgas rm, bizonylatszoveg bsz, afa_kulcs
                                     WHERE rm.kod = bsz.sor_kod
                                       AND rm.afakulcs = afa_kulcs.kod
-                                      AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0", db1);
+                                      AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0", lineDb);
                             }
-                            comm1.Parameters.AddWithValue("kod", fejKod2);
+                            countComm.Parameters.AddWithValue("kod", fejKod2);
                             // COUNT(*) comes back as bigint, so the cast is to long.
-                            long darabszam = (long)comm1.ExecuteScalar();
+                            long darabszam = (long)countComm.ExecuteScalar();
                             // Tételek
-                            NpgsqlCommand comm2;
+                            NpgsqlCommand lineComm;
                             if (pc.MainProgramName == "TH_Szamla")
                             {
-                                comm2 = new NpgsqlCommand(@"SELECT rm.tetel_kod as kod, rm.tetel_mennyiseg as mennyiseg, 
+                                lineComm = new NpgsqlCommand(@"SELECT rm.tetel_kod as kod, rm.tetel_mennyiseg as mennyiseg, 
                                 rm.tetel_osszeg as netto_arbevetel, rm.tetel_osszeg as netto_arbevetel_huf, 
                                 rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel_huf, rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel, 0 as tetel_tipus,
                                 rm.tetel_egysegar as netto_egysegar, rm.tetel_egysegar as netto_egysegar_huf, rm.fej_kod, 0 as mennyiseg_szamlazva,
@@ -656,11 +656,11 @@ namespace Soltetor.OnlineSzamla.Data
                                 rm.tetel_csoportnev as nev_teljes, '' as szoveges_kod,
                                 rm.tetel_afakulcs as AFA_szazalek, 0 as AFA_mentes, sign(rm.tetel_osszeg) as elojel
                                     FROM tetel rm
-                                    WHERE rm.fej_kod = :kod", db1);
+                                    WHERE rm.fej_kod = :kod", lineDb);
                             }
                             else if (pc.MainProgramName == "Ber_Szamla")
 							{
-                                comm2 = new NpgsqlCommand(@"SELECT rm.tetel_szolgtetel as kod, rm.tetel_mennyiseg as mennyiseg, 
+                                lineComm = new NpgsqlCommand(@"SELECT rm.tetel_szolgtetel as kod, rm.tetel_mennyiseg as mennyiseg, 
                                 rm.tetel_osszeg as netto_arbevetel, rm.tetel_osszeg as netto_arbevetel_huf, 
                                 rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel_huf, rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel, 0 as tetel_tipus,
                                 rm.tetel_egysegar as netto_egysegar, rm.tetel_egysegar as netto_egysegar_huf, rm.tetel_szamla_kod as fej_kod, 0 as mennyiseg_szamlazva,
@@ -673,14 +673,14 @@ namespace Soltetor.OnlineSzamla.Data
                                 rm.tetel_nev as nev_teljes, '' as szoveges_kod,
                                 rm.tetel_afakulcs as AFA_szazalek, 0 as AFA_mentes, sign(rm.tetel_osszeg) as elojel
                                     FROM tetel rm
-                                    WHERE rm.tetel_szamla_kod = :kod", db1);
+                                    WHERE rm.tetel_szamla_kod = :kod", lineDb);
 							}
 							else
 							{
                                 // In this schema lines are ordered by VAT rate, then original
                                 // delivery date, then positive before negative amounts, then key.
                                 // The line numbers below follow this order.
-                                comm2 = new NpgsqlCommand(@"SELECT rm.kod, rm.mennyiseg, 
+                                lineComm = new NpgsqlCommand(@"SELECT rm.kod, rm.mennyiseg, 
                                 rm.netto_arbevetel, 
                                 rm.netto_arbevetel_huf, rm.brutto_arbevetel_huf, rm.brutto_arbevetel, rm.tetel_tipus,
                                 rm.netto_egysegar, rm.netto_egysegar_huf, rm.fej_kod, rm.mennyiseg_szamlazva,
@@ -694,14 +694,14 @@ namespace Soltetor.OnlineSzamla.Data
                                     WHERE rm.kod = bsz.sor_kod
                                       AND rm.afakulcs = afa_kulcs.kod
                                       AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0
-                                    ORDER BY rm.afakulcs asc, rm.eredeti_szallito_telj_datum asc, sign(rm.netto_arbevetel) desc, rm.kod asc", db1);
+                                    ORDER BY rm.afakulcs asc, rm.eredeti_szallito_telj_datum asc, sign(rm.netto_arbevetel) desc, rm.kod asc", lineDb);
                             }
-                            comm2.Parameters.AddWithValue("kod", fejKod2);
+                            lineComm.Parameters.AddWithValue("kod", fejKod2);
                             var items = new List<LineType>();
                             int sorszam = 0;
-                            using (NpgsqlDataReader reader1 = comm2.ExecuteReader())
+                            using (NpgsqlDataReader lineReader = lineComm.ExecuteReader())
                             {
-                                while (reader1.Read())
+                                while (lineReader.Read())
                                 {
                                     sorszam++;
 
@@ -709,12 +709,12 @@ namespace Soltetor.OnlineSzamla.Data
                                     // The flag is cast straight to int, so the column must come
                                     // back as a 32-bit integer and not as bigint or numeric. The
                                     // SQL-based branches return the literal 0 for this column.
-                                    if ((int) reader1["forditott_adozas"] == 1)
+                                    if ((int) lineReader["forditott_adozas"] == 1)
                                     {
                                         vatRate.ItemElementName = ItemChoiceType1.vatDomesticReverseCharge;
                                         vatRate.Item = true;
                                     }
-                                    else if ((int) reader1["afa_mentes"] == 1)
+                                    else if ((int) lineReader["afa_mentes"] == 1)
                                     {
                                         vatRate.ItemElementName = ItemChoiceType1.vatOutOfScope;
                                         vatRate.Item = true;
@@ -723,18 +723,18 @@ namespace Soltetor.OnlineSzamla.Data
                                     {
                                         vatRate.ItemElementName = ItemChoiceType1.vatPercentage;
                                         // Rates are stored as percentages, so 27 becomes 0.27.
-                                        vatRate.Item = decimal.Parse(reader1["afa_szazalek"].ToString()) / 100;
+                                        vatRate.Item = decimal.Parse(lineReader["afa_szazalek"].ToString()) / 100;
                                     }
 
-                                    DateTime dt2_2;
+                                    DateTime lineDeliveryDate;
                                     // The per-line delivery date is used only when it parses.
                                     // Otherwise the line gets no aggregate data.
-                                    var isDateValid = DateTime.TryParseExact(reader1["eredeti_szallito_telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out dt2_2);
+                                    var isDateValid = DateTime.TryParseExact(lineReader["eredeti_szallito_telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out lineDeliveryDate);
 
-                                    string value = ProductCodeValidator.ProductCodeValueModerate(reader1["Tetel_azonosito_kod"].ToString());
+                                    string productCodeValue = ProductCodeValidator.ProductCodeValueModerate(lineReader["Tetel_azonosito_kod"].ToString());
                                     // Product codes are sent only when the normalized value passes
                                     // validation. Otherwise productCodes is left null.
-                                    bool isValidCode = ProductCodeValidator.IsValidProductCode(value);
+                                    bool isValidCode = ProductCodeValidator.IsValidProductCode(productCodeValue);
 
                                     LineModificationReferenceType lineModificationReference = null;
                                     if (uj_fejkod != 0)
@@ -755,39 +755,39 @@ namespace Soltetor.OnlineSzamla.Data
                                     {
                                         lineNumber = sorszam.ToString(),
                                         lineModificationReference = lineModificationReference,
-                                        advanceIndicator = int.Parse(reader1["tetel_tipus"].ToString()) == (int)TetelTipus.elolegszamla,
+                                        advanceIndicator = int.Parse(lineReader["tetel_tipus"].ToString()) == (int)TetelTipus.elolegszamla,
                                         productCodes = isValidCode ? new ProductCodeType[] { new ProductCodeType
                                         {
                                             ItemElementName = ItemChoiceType.productCodeValue,
-                                            Item = value,
-                                            productCodeCategory = Tetel_fajta(int.Parse(reader1["tetel_tipus"].ToString()))
+                                            Item = productCodeValue,
+                                            productCodeCategory = Tetel_fajta(int.Parse(lineReader["tetel_tipus"].ToString()))
                                         }} : null,
-                                        lineDescription = reader1["nev_teljes"].ToString(),
-                                        quantity = decimal.Parse(reader1["mennyiseg"].ToString()),
+                                        lineDescription = lineReader["nev_teljes"].ToString(),
+                                        quantity = decimal.Parse(lineReader["mennyiseg"].ToString()),
                                         quantitySpecified = true,
                                         unitOfMeasure = UnitOfMeasureType.OWN,
-                                        unitOfMeasureOwn = MennyisegiEgyseg(pc, int.TryParse(reader1["mee_kod"].ToString(), out int meeKod) ? meeKod : 0),
-                                        unitPrice = decimal.Parse(reader1["netto_egysegar"].ToString()),
+                                        unitOfMeasureOwn = MennyisegiEgyseg(pc, int.TryParse(lineReader["mee_kod"].ToString(), out int meeKod) ? meeKod : 0),
+                                        unitPrice = decimal.Parse(lineReader["netto_egysegar"].ToString()),
                                         unitPriceSpecified = true,
                                         Item = new LineAmountsNormalType
                                         {
-                                            lineNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
+                                            lineNetAmount = decimal.Parse(lineReader["netto_arbevetel"].ToString()),
                                             lineVatRate = vatRate,
-                                            lineVatAmount = decimal.Parse(reader1["afa_arbevetel"].ToString()),
+                                            lineVatAmount = decimal.Parse(lineReader["afa_arbevetel"].ToString()),
                                             lineVatAmountSpecified = true,
-                                            lineVatAmountHUF = decimal.Parse(reader1["afa_arbevetel_huf"].ToString()),
+                                            lineVatAmountHUF = decimal.Parse(lineReader["afa_arbevetel_huf"].ToString()),
                                             lineVatAmountHUFSpecified = true,
-                                            lineGrossAmountNormal = decimal.Parse(reader1["brutto_arbevetel"].ToString()),
+                                            lineGrossAmountNormal = decimal.Parse(lineReader["brutto_arbevetel"].ToString()),
                                             lineGrossAmountNormalSpecified = true
                                         },
                                         intermediatedService = false,
                                         aggregateInvoiceLineData = isDateValid ? new AggregateInvoiceLineDataType
                                         {
                                             lineExchangeRate = decimal.Parse(reader["deviza_arfolyam"].ToString()),
-                                            lineDeliveryDate = dt2_2
+                                            lineDeliveryDate = lineDeliveryDate
                                         } : null, 
-                                        depositIndicator = int.Parse(reader1["tetel_tipus"].ToString()) == (int)TetelTipus.letetiszamla,
-                                        ekaerIds = string.IsNullOrEmpty(reader1["ekaer_szam"].ToString()) ? null : new string[] { reader1["ekaer_szam"].ToString() },
+                                        depositIndicator = int.Parse(lineReader["tetel_tipus"].ToString()) == (int)TetelTipus.letetiszamla,
+                                        ekaerIds = string.IsNullOrEmpty(lineReader["ekaer_szam"].ToString()) ? null : new string[] { lineReader["ekaer_szam"].ToString() },
                                         obligatedForProductFee = false
                                     });
                                 }                                
@@ -802,40 +802,40 @@ namespace Soltetor.OnlineSzamla.Data
                         };
                         var invoiceSummary = invoiceExchange.invoiceSummary.Items[0] as SummaryNormalType;
 
-                        using (var db2 = new NpgsqlConnection(pc.GetConnectionString()))
+                        using (var summaryDb = new NpgsqlConnection(pc.GetConnectionString()))
                         {
-                            db2.Open();
+                            summaryDb.Open();
 
                             // Körös összeg összesen
-                            NpgsqlCommand comm2;
+                            NpgsqlCommand summaryComm;
                             if (pc.MainProgramName == "TH_Szamla")
                             {
-                                comm2 = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
+                                summaryComm = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 
                                          SUM(rm.tetel_osszeg) as netto_arbevetel,
                                          SUM(rm.tetel_afa) as afa_arbevetel   
                                     FROM tetel rm
                                     WHERE rm.fej_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
-                                    ORDER BY rm.tetel_afakulcs", db2);
+                                    ORDER BY rm.tetel_afakulcs", summaryDb);
                             }
                             else if (pc.MainProgramName == "Ber_Szamla")
 								{
-                                comm2 = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
+                                summaryComm = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 
                                          SUM(rm.tetel_osszeg) as netto_arbevetel,
                                          SUM(rm.tetel_afa) as afa_arbevetel   
                                     FROM tetel rm
                                     WHERE rm.tetel_szamla_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
-                                    ORDER BY rm.tetel_afakulcs", db2);
+                                    ORDER BY rm.tetel_afakulcs", summaryDb);
 								}
 							else
 							{
                                 // Groups lines by VAT key. MAX picks the rate attributes, which
                                 // are the same for every row in a group, and VAT is derived as
                                 // gross minus net.
-                                comm2 = new NpgsqlCommand(@"SELECT rm.afakulcs, MAX(afa_kulcs.afakulcs) as afa_szazalek, MAX(afa_kulcs.mentes) as afa_mentes,
+                                summaryComm = new NpgsqlCommand(@"SELECT rm.afakulcs, MAX(afa_kulcs.afakulcs) as afa_szazalek, MAX(afa_kulcs.mentes) as afa_mentes,
                                          MAX(afa_kulcs.forditott_adozas) as forditott_adozas, 
                                          SUM(rm.netto_arbevetel) as netto_arbevetel,
                                          SUM(rm.brutto_arbevetel) - SUM(rm.netto_arbevetel) as afa_arbevetel   
@@ -844,19 +844,19 @@ namespace Soltetor.OnlineSzamla.Data
                                       AND rm.afakulcs = afa_kulcs.kod
                                       AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0
                                     GROUP BY rm.afakulcs
-                                    ORDER BY rm.afakulcs", db2);
+                                    ORDER BY rm.afakulcs", summaryDb);
                             }
-                            comm2.Parameters.AddWithValue("kod", fejKod2);
+                            summaryComm.Parameters.AddWithValue("kod", fejKod2);
 
                             var summaries = new List<SummaryByVatRateType>();
 
-                            using (NpgsqlDataReader reader1 = comm2.ExecuteReader())
+                            using (NpgsqlDataReader summaryReader = summaryComm.ExecuteReader())
                             {
-                                while (reader1.Read())
+                                while (summaryReader.Read())
                                 {
                                     // As with the lines, reverse charge wins over exemption. Both
                                     // report a VAT amount of zero.
-                                    if ((int)reader1["forditott_adozas"] == 1)
+                                    if ((int)summaryReader["forditott_adozas"] == 1)
                                     {
                                         summaries.Add(new SummaryByVatRateType
                                         {
@@ -865,11 +865,11 @@ namespace Soltetor.OnlineSzamla.Data
                                                 ItemElementName = ItemChoiceType1.vatDomesticReverseCharge,
                                                 Item = true
                                             },
-                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
+                                            vatRateNetAmount = decimal.Parse(summaryReader["netto_arbevetel"].ToString()),
                                             vatRateVatAmount = decimal.Zero
                                         });
                                     }
-                                    else if ((int)reader1["afa_mentes"] == 1)
+                                    else if ((int)summaryReader["afa_mentes"] == 1)
                                     {
                                         summaries.Add(new SummaryByVatRateType
                                         {
@@ -878,7 +878,7 @@ namespace Soltetor.OnlineSzamla.Data
                                                 ItemElementName = ItemChoiceType1.vatOutOfScope,
                                                 Item = true
                                             },
-                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
+                                            vatRateNetAmount = decimal.Parse(summaryReader["netto_arbevetel"].ToString()),
                                             vatRateVatAmount = decimal.Zero
                                         });
                                     }
@@ -889,19 +889,19 @@ namespace Soltetor.OnlineSzamla.Data
                                             vatRate = new VatRateType
                                             {
                                                 ItemElementName = ItemChoiceType1.vatPercentage,
-                                                Item = decimal.Parse(reader1["afa_szazalek"].ToString()) / 100
+                                                Item = decimal.Parse(summaryReader["afa_szazalek"].ToString()) / 100
                                             },
-                                            vatRateNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
-                                            vatRateVatAmount = decimal.Parse(reader1["afa_arbevetel"].ToString())
+                                            vatRateNetAmount = decimal.Parse(summaryReader["netto_arbevetel"].ToString()),
+                                            vatRateVatAmount = decimal.Parse(summaryReader["afa_arbevetel"].ToString())
                                         });
                                     }
                                 }
                             }
                             // The VAT-rate summaries keep the SQL order of the VAT keys.
                             invoiceSummary.summaryByVatRate = new SummaryByVatRateType[summaries.Count];
-                            for (int i2 = 0; i2 < summaries.Count; i2++)
+                            for (int i = 0; i < summaries.Count; i++)
                             {
-                                invoiceSummary.summaryByVatRate[i2] = summaries[i2];
+                                invoiceSummary.summaryByVatRate[i] = summaries[i];
                             }
 
                             // The totals come from the header row, not from the sum of the lines,
@@ -909,7 +909,7 @@ namespace Soltetor.OnlineSzamla.Data
                             invoiceSummary.invoiceNetAmount = decimal.Parse(reader["netto_arbevetel_vegosszeg"].ToString());
                             invoiceSummary.invoiceVatAmount = decimal.Parse(reader["afa_arbevetel_vegosszeg"].ToString());
                             invoiceSummary.invoiceVatAmountHUF = decimal.Parse(reader["afa_arbevetel_vegosszeg_huf"].ToString());
-                            db2.Close();
+                            summaryDb.Close();
                         }
 
                         invoice.Item = invoiceExchange;

@@ -29,11 +29,11 @@ namespace Soltetor.OnlineSzamla.Data
             // The invoice travels as its UTF-8 bytes. The checksum below is taken over the Base64
             // text of those bytes, not over the raw bytes, and its decimal string goes into the
             // user header.
-            byte[] invoiceBase64Text = System.Text.Encoding.UTF8.GetBytes(invoice);
-            string hashBase64 = System.Convert.ToBase64String(invoiceBase64Text);
+            byte[] invoiceBytes = System.Text.Encoding.UTF8.GetBytes(invoice);
+            string invoiceBase64 = System.Convert.ToBase64String(invoiceBytes);
 
             CRC32 crc = new CRC32();
-            crc.AddData(System.Text.Encoding.UTF8.GetBytes(hashBase64));
+            crc.AddData(System.Text.Encoding.UTF8.GetBytes(invoiceBase64));
             DateTime timestamp = DateHelper.GetUTCTime();
 
             ManageInvoiceRequest manageInvoiceRequest = new ManageInvoiceRequest
@@ -226,11 +226,11 @@ namespace Soltetor.OnlineSzamla.Data
                     // Nulls are turned into 0 first, because "nav_kuldendo = 0" in the next
                     // statement never matches NULL. Without this step, rows that were never set
                     // would never be flagged.
-                    string szoveg1 = @"UPDATE raktar_mozgas_fej
+                    string resetSql = @"UPDATE raktar_mozgas_fej
                          SET nav_kuldendo = 0
                        WHERE nav_kuldendo is null";
-                    NpgsqlCommand cmd1 = new NpgsqlCommand(szoveg1, conn);
-                    cmd1.ExecuteNonQuery();
+                    NpgsqlCommand resetCmd = new NpgsqlCommand(resetSql, conn);
+                    resetCmd.ExecuteNonQuery();
 
                     // abs() lets negative (reversing) amounts reach the threshold too. For
                     // example, with a threshold of 100000, an amount of -150000 is flagged and
@@ -251,11 +251,11 @@ namespace Soltetor.OnlineSzamla.Data
                 }
                 if (pc.MainProgramName == "Ber_Szamla")
                 {
-                    string szoveg1 = @"UPDATE szamla
+                    string resetSql = @"UPDATE szamla
                          SET nav_kuldendo = 0
                        WHERE nav_kuldendo is null";
-                    NpgsqlCommand cmd1 = new NpgsqlCommand(szoveg1, conn);
-                    cmd1.ExecuteNonQuery();
+                    NpgsqlCommand resetCmd = new NpgsqlCommand(resetSql, conn);
+                    resetCmd.ExecuteNonQuery();
 
                     string szoveg = @"UPDATE szamla
                          SET nav_kuldendo = 1
@@ -269,11 +269,11 @@ namespace Soltetor.OnlineSzamla.Data
                 }
                 if (pc.MainProgramName == "TH_Szamla")
                 {
-                    string szoveg1 = @"UPDATE szamla
+                    string resetSql = @"UPDATE szamla
                          SET nav_kuldendo = 0
                        WHERE nav_kuldendo is null";
-                    NpgsqlCommand cmd1 = new NpgsqlCommand(szoveg1, conn);
-                    cmd1.ExecuteNonQuery();
+                    NpgsqlCommand resetCmd = new NpgsqlCommand(resetSql, conn);
+                    resetCmd.ExecuteNonQuery();
 
 
                     string szoveg = @"UPDATE szamla

@@ -12,8 +12,7 @@ namespace Soltetor.OnlineSzamla.Data
         /// </summary>
         public static string ProductCodeValueModerate(string PCVInInvoice)
         {
-            string PCVModerate = PCVInInvoice.Replace("-", "").Replace(".", "");
-            return PCVModerate;
+            return PCVInInvoice.Replace("-", "").Replace(".", "");
         }
 
         /// <summary>

@@ -42,11 +42,11 @@ namespace Soltetor.OnlineSzamla.Data
             string responseFileName = $"{Directories.XMLDirectory}/query_taxpayer_response_{taxnumber}.xml";
             System.IO.File.WriteAllText(responseFileName, response);
 
-            XmlSerializer x = new XmlSerializer(typeof(QueryTaxpayerResponse));
+            XmlSerializer responseSerializer = new XmlSerializer(typeof(QueryTaxpayerResponse));
             QueryTaxpayerResponse queryTaxPayerResponse = null;
             using (System.IO.StringReader reader = new System.IO.StringReader(response))
             {
-                queryTaxPayerResponse = x.Deserialize(reader) as QueryTaxpayerResponse;
+                queryTaxPayerResponse = responseSerializer.Deserialize(reader) as QueryTaxpayerResponse;
             }
 
             return queryTaxPayerResponse;
@@ -145,15 +145,15 @@ namespace Soltetor.OnlineSzamla.Data
 
                                 // Written for every row read, including EU and foreign partners
                                 // that were never queried, so they also leave the 7-day window.
-                                NpgsqlCommand set = new NpgsqlCommand(@"UPDATE partner 
+                                NpgsqlCommand updateCmd = new NpgsqlCommand(@"UPDATE partner 
                                  SET adoszam_ellenorizve = now(),
                                      adoszam_ellenorzes_eredmenye = :statusz,
                                      adoszam_nemzetkozi_azonositas = :nemzetkozi_azonositas
                                WHERE kod = :kod", pgc2);
-                                set.Parameters.AddWithValue("kod", kod);
-                                set.Parameters.AddWithValue("statusz", statusz);
-                                set.Parameters.AddWithValue("nemzetkozi_azonositas", nemzetkozi_azon);
-                                int result_num = set.ExecuteNonQuery();
+                                updateCmd.Parameters.AddWithValue("kod", kod);
+                                updateCmd.Parameters.AddWithValue("statusz", statusz);
+                                updateCmd.Parameters.AddWithValue("nemzetkozi_azonositas", nemzetkozi_azon);
+                                updateCmd.ExecuteNonQuery();
                             }
                         }
                         pgc2.Close();
