@@ -192,18 +192,18 @@ namespace Soltetor.OnlineSzamla.Data.Base
                 // together can create duplicate rows.
                 if (pcs == 0)
                 {
-                    NpgsqlCommand pscCommand = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time)
+                    NpgsqlCommand insertCommand = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time)
                                           VALUES ((SELECT current_date), (SELECT current_time), :local_ip, (SELECT current_date), (SELECT current_time))", conn);
-                    pscCommand.Parameters.AddWithValue("local_ip", Local_IP);
-                    pscCommand.ExecuteNonQuery();
+                    insertCommand.Parameters.AddWithValue("local_ip", Local_IP);
+                    insertCommand.ExecuteNonQuery();
                 }
                 else
                 {
-                    NpgsqlCommand pscCommand = new NpgsqlCommand(@"UPDATE _currentip_NAV SET lastsign_date = (SELECT current_date), 
+                    NpgsqlCommand updateCommand = new NpgsqlCommand(@"UPDATE _currentip_NAV SET lastsign_date = (SELECT current_date), 
                                                     lastsign_time = (SELECT current_time)
                                            WHERE local_ip = :local_ip", conn);
-                    pscCommand.Parameters.AddWithValue("local_ip", Local_IP);
-                    pscCommand.ExecuteNonQuery();
+                    updateCommand.Parameters.AddWithValue("local_ip", Local_IP);
+                    updateCommand.ExecuteNonQuery();
                 }
             }
         }
@@ -227,17 +227,17 @@ namespace Soltetor.OnlineSzamla.Data.Base
                 long pcs = (long)pcsCommand.ExecuteScalar();
                 if (pcs == 0)
                 {
-                    NpgsqlCommand pscCommand = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time, comm_start)
+                    NpgsqlCommand insertCommand = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time, comm_start)
                                           VALUES ((SELECT current_date), (SELECT current_time), :local_ip, (SELECT current_date), (SELECT current_time), (SELECT current_timestamp))", conn);
-                    pscCommand.Parameters.AddWithValue("local_ip", Local_IP);
-                    pscCommand.ExecuteNonQuery();
+                    insertCommand.Parameters.AddWithValue("local_ip", Local_IP);
+                    insertCommand.ExecuteNonQuery();
                 }
                 else
                 {
-                    NpgsqlCommand pscCommand = new NpgsqlCommand(@"UPDATE _currentip_NAV SET comm_start = (SELECT current_timestamp)
+                    NpgsqlCommand updateCommand = new NpgsqlCommand(@"UPDATE _currentip_NAV SET comm_start = (SELECT current_timestamp)
                                            WHERE local_ip = :local_ip", conn);
-                    pscCommand.Parameters.AddWithValue("local_ip", Local_IP);
-                    pscCommand.ExecuteNonQuery();
+                    updateCommand.Parameters.AddWithValue("local_ip", Local_IP);
+                    updateCommand.ExecuteNonQuery();
                 }
             }
         }
@@ -310,13 +310,13 @@ namespace Soltetor.OnlineSzamla.Data.Base
             try
             {
                 string customerDBConnString = pc.GetConnectionString();
-                using (NpgsqlConnection conn_Customer_3 = new NpgsqlConnection(customerDBConnString))
+                using (NpgsqlConnection conn_Customer = new NpgsqlConnection(customerDBConnString))
                 {
-                    conn_Customer_3.Open();
-                    NpgsqlCommand saveCommand = new NpgsqlCommand(@"INSERT INTO nav_hiba (esemeny_timestamp, hiba) VALUES ((SELECT current_timestamp), :hiba_uzenet)", conn_Customer_3);
+                    conn_Customer.Open();
+                    NpgsqlCommand saveCommand = new NpgsqlCommand(@"INSERT INTO nav_hiba (esemeny_timestamp, hiba) VALUES ((SELECT current_timestamp), :hiba_uzenet)", conn_Customer);
                     saveCommand.Parameters.AddWithValue("hiba_uzenet", hiba_uzenet);
                     saveCommand.ExecuteNonQuery();
-                    conn_Customer_3.Close();
+                    conn_Customer.Close();
                 }
             }
             catch (TimeoutException)

@@ -9,8 +9,7 @@ namespace Soltetor.OnlineSzamla.Data.Base
 		/// </summary>
 		public static string ProductCodeValueModerate(string PCVInInvoice)
 		{
-			var PCVOutInvoice = PCVInInvoice.Replace("-", "").Replace(".", "");
-			return PCVOutInvoice;
+			return PCVInInvoice.Replace("-", "").Replace(".", "");
 		}
 
 		public static bool IsValidProductCode(string productCode)
