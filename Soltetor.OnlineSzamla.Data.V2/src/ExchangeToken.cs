@@ -52,11 +52,11 @@ namespace Soltetor.OnlineSzamla.Data.V2
             string responseFileName = $"{Directories.XMLDirectory}/token_response_{requestId}.xml";
             File.WriteAllText(responseFileName, response);
 
-            XmlSerializer x = new XmlSerializer(typeof(TokenExchangeResponse));
+            XmlSerializer responseSerializer = new XmlSerializer(typeof(TokenExchangeResponse));
             TokenExchangeResponse tokenExchangeResponse = null;
             using (StringReader reader = new StringReader(response))
             {
-                tokenExchangeResponse = x.Deserialize(reader) as TokenExchangeResponse;
+                tokenExchangeResponse = responseSerializer.Deserialize(reader) as TokenExchangeResponse;
             }
 
             return tokenExchangeResponse.GetExchangeToken(tulajdonos.NavXMLKey2);

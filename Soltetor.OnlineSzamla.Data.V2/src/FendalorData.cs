@@ -254,16 +254,16 @@ namespace Soltetor.OnlineSzamla.Data.V2
                     // head invoice.
                     if (npgsqlDataReader.Read())
                     {
-                        int szt;
+                        int sztornozottKod;
                         // The subquery yields NULL when the row is not a cancelling invoice, and
                         // NULL reads back as an empty string. TryParse maps that case to 0, which
                         // callers treat as "no predecessor".
-                        if (!int.TryParse(npgsqlDataReader["sztornozott_bizonylat_kod"].ToString(),out szt))
-                            szt = 0;
+                        if (!int.TryParse(npgsqlDataReader["sztornozott_bizonylat_kod"].ToString(),out sztornozottKod))
+                            sztornozottKod = 0;
 
-                        if (szt != 0)
+                        if (sztornozottKod != 0)
                         {
-                            kereso = szt;
+                            kereso = sztornozottKod;
                         }
                         // A forras_bizonylat_fajta of 5 marks a source document that is itself an
                         // invoice. When both a cancelled reference and such a source are present,
@@ -288,19 +288,19 @@ namespace Soltetor.OnlineSzamla.Data.V2
         /// </summary>
         public static int foszamla_kereso(PostgresConnection pc, int fej_kod)
         {
-            int kereso1 = fej_kod;
+            int aktualisKod = fej_kod;
             // addig keresem, amíg el nem jutok a főszámláig
             for (; ; )
             {
-                int kereso2 = elozmenyszamla_kereso(pc, kereso1);
-                if (kereso2 != 0)
+                int elozmenyKod = elozmenyszamla_kereso(pc, aktualisKod);
+                if (elozmenyKod != 0)
                 {
-                    kereso1 = kereso2;
+                    aktualisKod = elozmenyKod;
                 }
                 else
                     break;
             }
-            return kereso1;
+            return aktualisKod;
         }
 
         /// <summary>
@@ -314,7 +314,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
             talalt_szamlak szamlaBizonylatok = new talalt_szamlak();
             szamlaBizonylatok.szamlak = 0;
             szamlaBizonylatok.sorokszama = 0;
-            szamlaBizonylatok.sorszama = 0;
+            szamlaBizonylatok.utolsoSorokszama = 0;
             // Megvizsgálom, hogy elküldte e a fejet, ezgekkel a fejekkel kapcsolatos sorokat már nem tudom beküldeni
             using (NpgsqlConnection npgsqlConnection = new NpgsqlConnection(pc.GetConnectionString()))
             {
@@ -417,14 +417,14 @@ namespace Soltetor.OnlineSzamla.Data.V2
                 using (NpgsqlDataReader npgsqlDataReader = npgsqlCommand.ExecuteReader())
                 {
                     // UNION removes duplicate (kod, cnt) rows, so each submitted header is counted
-                    // once. sorszama keeps only the line count of the last row read. The
+                    // once. utolsoSorokszama keeps only the line count of the last row read. The
                     // modification-index code below adds that value again in one case, so the
                     // order of rows matters there.
                     while (npgsqlDataReader.Read())
                     {
                         szamlaBizonylatok.szamlak++;
-                        szamlaBizonylatok.sorszama = int.Parse(npgsqlDataReader["cnt"].ToString());
-                        szamlaBizonylatok.sorokszama += szamlaBizonylatok.sorszama;
+                        szamlaBizonylatok.utolsoSorokszama = int.Parse(npgsqlDataReader["cnt"].ToString());
+                        szamlaBizonylatok.sorokszama += szamlaBizonylatok.utolsoSorokszama;
                     }
                 }
             }
@@ -537,11 +537,11 @@ namespace Soltetor.OnlineSzamla.Data.V2
         /// </summary>
         public static Communication.V2.SupplierInfoType GetSupplierInfoType(NpgsqlDataReader reader,OnlineSzamla.Data.Base.Tulajdonos tulajdonos)
         {
-            string vevo_nev = string.Empty;
-            string vevo_irszam = string.Empty;
-            string vevo_cim = string.Empty;
-            string vevo_utca = string.Empty;
-            int vevo_sorszam = 0;
+            string szallito_nev = string.Empty;
+            string szallito_irszam = string.Empty;
+            string szallito_telepules = string.Empty;
+            string szallito_utca = string.Empty;
+            int szallito_sorszam = 0;
             foreach (string line in reader["kiallito_sorok"].ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
             {
                 // Lines shorter than 3 characters are skipped. Lines of 3 to 5 characters that
@@ -549,28 +549,28 @@ namespace Soltetor.OnlineSzamla.Data.V2
                 if (!(line.Length < 3))
                 {
                     if (line.Substring(0, 3) == "Név")
-                        vevo_nev = line.Substring(6);
-                    if (vevo_sorszam == 2)
+                        szallito_nev = line.Substring(6);
+                    if (szallito_sorszam == 2)
                     {
-                        vevo_utca = line.Substring(2);
-                        vevo_sorszam = 0;
+                        szallito_utca = line.Substring(2);
+                        szallito_sorszam = 0;
                     }
                     if (line.Substring(0, 3) == "Cím")
                     {
-                        vevo_irszam = line.Substring(6, 4);
-                        vevo_cim = line.Substring(11);
-                        vevo_sorszam = 2;
+                        szallito_irszam = line.Substring(6, 4);
+                        szallito_telepules = line.Substring(11);
+                        szallito_sorszam = 2;
                     }
                 }
             }
             // If any one of the four parsed parts is missing, all four are replaced by the owner
             // record. This avoids mixing parsed and stored address parts.
-            if(vevo_nev=="" || vevo_utca=="" || vevo_irszam=="" || vevo_cim=="")
+            if(szallito_nev=="" || szallito_utca=="" || szallito_irszam=="" || szallito_telepules=="")
             {
-                vevo_nev = tulajdonos.TulajdonosNev1;
-                vevo_irszam = tulajdonos.TulajdonosIszam;
-                vevo_cim = tulajdonos.TulajdonosTelepules;
-                vevo_utca = tulajdonos.TulajdonosUtca;
+                szallito_nev = tulajdonos.TulajdonosNev1;
+                szallito_irszam = tulajdonos.TulajdonosIszam;
+                szallito_telepules = tulajdonos.TulajdonosTelepules;
+                szallito_utca = tulajdonos.TulajdonosUtca;
             }
             SupplierInfoType supplierInfo = new SupplierInfoType
             {
@@ -580,15 +580,15 @@ namespace Soltetor.OnlineSzamla.Data.V2
                     vatCode = tulajdonos.TulajdonosAdoszam2,
                     countyCode = tulajdonos.TulajdonosAdoszam3
                 }, 
-                supplierName = vevo_nev.Trim(),
+                supplierName = szallito_nev.Trim(),
                 supplierAddress = new AddressType 
                 { 
                     Item = new SimpleAddressType 
                     {
                         countryCode="HU",
-                        postalCode=vevo_irszam.Trim(),
-                        city=vevo_cim.Trim(),
-                        additionalAddressDetail=vevo_utca.Trim()
+                        postalCode=szallito_irszam.Trim(),
+                        city=szallito_telepules.Trim(),
+                        additionalAddressDetail=szallito_utca.Trim()
                     }                
                 },
                 individualExemption = tulajdonos.TulajdonosAdoszam2 == "1"
@@ -697,21 +697,19 @@ namespace Soltetor.OnlineSzamla.Data.V2
                     if (npgsqlDataReader.Read())
                     {
                         int kod = int.Parse(npgsqlDataReader["kod"].ToString());
-                        DateTime datum1 = DateTime.MinValue;
-                        DateTime datum2 = DateTime.MinValue;
-                        DateTime teljDatum;
+                        DateTime idoszakKezdete = DateTime.MinValue;
+                        DateTime idoszakVege = DateTime.MinValue;
+                        DateTime kelteDatum;
                         // Dates are expected as "yyyy.MM.dd.H:mm:ss" after all spaces are removed.
                         // If parsing fails, the failure is only logged and the value stays
-                        // DateTime.MinValue, and that value is still written into the XML. Note
-                        // that the variable named teljDatum holds the issue date (kelte) and
-                        // fizDatum holds the delivery date.
-                        if (!DateTime.TryParseExact(npgsqlDataReader["kelte"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out teljDatum))
+                        // DateTime.MinValue, and that value is still written into the XML.
+                        if (!DateTime.TryParseExact(npgsqlDataReader["kelte"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out kelteDatum))
                         {
                             LogInfo($"{ npgsqlDataReader["bizonylatszam"].ToString()} számú számla kelte nem értelmezhető dátumként! Kelte: {npgsqlDataReader["kelte"].ToString().Replace(" ", "")}");
                         }
 
-                        DateTime fizDatum;
-                        if (!DateTime.TryParseExact(npgsqlDataReader["telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out fizDatum))
+                        DateTime teljesitesDatum;
+                        if (!DateTime.TryParseExact(npgsqlDataReader["telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out teljesitesDatum))
                         {
                             LogInfo($"{ npgsqlDataReader["bizonylatszam"].ToString()} számú számla teljesítés dátuma nem értelmezhető dátumként! Telj_datum: {npgsqlDataReader["telj_datum"].ToString().Replace(" ", "")}");
                         }
@@ -727,16 +725,16 @@ namespace Soltetor.OnlineSzamla.Data.V2
                         bool folyamatos = (npgsqlDataReader["folyamatos_idoszak1"].ToString() != "" && npgsqlDataReader["folyamatos_idoszak2"].ToString() != "");
                         if (folyamatos)
                         {
-                            if (!DateTime.TryParseExact(npgsqlDataReader["folyamatos_idoszak1"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out datum1))
+                            if (!DateTime.TryParseExact(npgsqlDataReader["folyamatos_idoszak1"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out idoszakKezdete))
                                 LogInfo($"{ npgsqlDataReader["bizonylatszam"].ToString()} számú számla folyamatos_idoszak1 nem értelmezhető dátumként ({npgsqlDataReader["folyamatos_idoszak1"].ToString()})");
-                            if (!DateTime.TryParseExact(npgsqlDataReader["folyamatos_idoszak2"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out datum2))
+                            if (!DateTime.TryParseExact(npgsqlDataReader["folyamatos_idoszak2"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out idoszakVege))
                                 LogInfo($"{ npgsqlDataReader["bizonylatszam"].ToString()} számú számla folyamatos_idoszak2 nem értelmezhető dátumként ({npgsqlDataReader["folyamatos_idoszak2"].ToString()})");
 
                         }
 
                         InvoiceData invoiceData = new InvoiceData();
                         invoiceData.invoiceNumber = npgsqlDataReader["bizonylatszam"].ToString();
-                        invoiceData.invoiceIssueDate = teljDatum;
+                        invoiceData.invoiceIssueDate = kelteDatum;
                         invoiceData.invoiceMain = new InvoiceMainType();
                         List<InvoiceType> lstInvoices = new List<InvoiceType>();
 
@@ -747,8 +745,8 @@ namespace Soltetor.OnlineSzamla.Data.V2
                             invoiceDetail = new InvoiceDetailType
                             {
                                 invoiceCategory = InvoiceCategoryType.NORMAL,
-                                invoiceDeliveryDate = fizDatum,
-                                invoiceAccountingDeliveryDate = fizDatum,
+                                invoiceDeliveryDate = teljesitesDatum,
+                                invoiceAccountingDeliveryDate = teljesitesDatum,
                                 invoiceAccountingDeliveryDateSpecified = true,
                                 currencyCode = npgsqlDataReader["deviza_nev"].ToString(),
                                 selfBillingIndicator = false,
@@ -764,8 +762,8 @@ namespace Soltetor.OnlineSzamla.Data.V2
                         invoiceHead.invoiceDetail.smallBusinessIndicator = (tulajdonos.kisadozo == 1);
                         if (folyamatos)
                         {
-                            invoiceHead.invoiceDetail.invoiceDeliveryPeriodStart = datum1;
-                            invoiceHead.invoiceDetail.invoiceDeliveryPeriodEnd = datum2;
+                            invoiceHead.invoiceDetail.invoiceDeliveryPeriodStart = idoszakKezdete;
+                            invoiceHead.invoiceDetail.invoiceDeliveryPeriodEnd = idoszakVege;
                             invoiceHead.invoiceDetail.invoiceDeliveryPeriodStartSpecified = true;
                             invoiceHead.invoiceDetail.invoiceDeliveryPeriodEndSpecified = true;
                         }
@@ -786,15 +784,15 @@ namespace Soltetor.OnlineSzamla.Data.V2
                         }
 
                         int bekuldottFej = 0;
-                        int szamlaSorszam = 0;
+                        int stornoKod = 0;
                         string szamlaSzam = "";
                         // The loop body always ends in the break at the bottom, so it runs exactly
                         // once. The connection opened here is not used for any command.
                         if ((stornozottID > 0) || (modositottID > 0))
                         {
-                            using (NpgsqlConnection npgsqlConnection_ = new NpgsqlConnection(pc.GetConnectionString()))
+                            using (NpgsqlConnection chainConnection = new NpgsqlConnection(pc.GetConnectionString()))
                             {
-                                npgsqlConnection_.Open();
+                                chainConnection.Open();
                                 for (; ; )
                                 {
                                     // Megvizsgálom, hogy elküldte e a fejet, ezgekkel a fejekkel kapcsolatos sorokat már nem tudom beküldeni
@@ -813,16 +811,16 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     {
                                         beKuldottFejek = 1;
                                     }
-                                    // szamlaSorszam is non-zero only for a cancellation. The
+                                    // stornoKod is non-zero only for a cancellation. The
                                     // STORNO branch below keys on it.
-                                    szamlaSorszam = stornozottID;
+                                    stornoKod = stornozottID;
                                     using (NpgsqlConnection conn = new NpgsqlConnection(pc.GetConnectionString()))
                                     {
                                         conn.Open();
-                                        NpgsqlCommand npgsqlCommand_;
+                                        NpgsqlCommand headInvoiceCommand;
                                         if (pc.MainProgramName == "Ber_Szamla")
                                         {
-                                            npgsqlCommand_ = new NpgsqlCommand(
+                                            headInvoiceCommand = new NpgsqlCommand(
                                             @"SELECT szamla_bizonylatszam as bizonylatszam, COUNT(ni.*) as kuldott
                                                      FROM szamla rmf 
                                                     LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod AND ni.invoice_status = 'DONE'  
@@ -831,7 +829,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                         }
                                         else if (pc.MainProgramName == "TH_Szamla")
                                         {
-                                            npgsqlCommand_ = new NpgsqlCommand(
+                                            headInvoiceCommand = new NpgsqlCommand(
                                             @"SELECT szamla_bizonylatszam as bizonylatszam, COUNT(ni.*) as kuldott
                                                      FROM szamla rmf 
                                                     LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod AND ni.invoice_status = 'DONE'  
@@ -840,7 +838,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                         }
                                         else
                                         {
-                                            npgsqlCommand_ = new NpgsqlCommand(
+                                            headInvoiceCommand = new NpgsqlCommand(
                                             @"SELECT bizonylatszam, COUNT(ni.*) as kuldott
                                                      FROM raktar_mozgas_fej rmf 
                                                     LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod AND ni.invoice_status = 'DONE'  
@@ -848,25 +846,25 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                                     GROUP BY 1", conn);
 
                                         }
-                                        npgsqlCommand_.Parameters.AddWithValue("fejKod", foFejKod);
-                                        using (NpgsqlDataReader reader_ = npgsqlCommand_.ExecuteReader())
+                                        headInvoiceCommand.Parameters.AddWithValue("fejKod", foFejKod);
+                                        using (NpgsqlDataReader headInvoiceReader = headInvoiceCommand.ExecuteReader())
                                         {
-                                            if (reader_.Read())
+                                            if (headInvoiceReader.Read())
                                             {
-                                                szamlaSzam = reader_["bizonylatszam"].ToString();
-                                                bekuldottFej = int.Parse(reader_["kuldott"].ToString());
+                                                szamlaSzam = headInvoiceReader["bizonylatszam"].ToString();
+                                                bekuldottFej = int.Parse(headInvoiceReader["kuldott"].ToString());
                                                 // The head invoice itself was never accepted. The
                                                 // new document then gets one index past the accepted
                                                 // ones, and the last counted document's lines are
                                                 // added again to the line reference. For example,
-                                                // with szamlak = 2, sorszama = 3 and sorokszama = 5,
+                                                // with szamlak = 2, utolsoSorokszama = 3 and sorokszama = 5,
                                                 // the index becomes 3 and the line offset becomes 8.
                                                 if (bekuldottFej == 0)
                                                 {
                                                     if (szamlaBizonylatok.szamlak >= 1)
                                                     {
                                                         beKuldottFejek = szamlaBizonylatok.szamlak + 1;
-                                                        beKuldottSorok += szamlaBizonylatok.sorszama;
+                                                        beKuldottSorok += szamlaBizonylatok.utolsoSorokszama;
                                                     }
                                                 }
                                             }
@@ -882,7 +880,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                         // MODIFY check comes second, so MODIFY wins. lastLineNumberReference
                         // starts at the count of lines already submitted in the chain, and every
                         // new line continues from there.
-                        if (szamlaSorszam != 0)
+                        if (stornoKod != 0)
                         {
                             operation = ManageInvoiceOperationType.STORNO;
                             lastLineNumberReference = beKuldottSorok;
@@ -904,13 +902,13 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                 modificationIndex = beKuldottFejek
                             };
                         }
-                        using (NpgsqlConnection conn1 = new NpgsqlConnection(pc.GetConnectionString()))
+                        using (NpgsqlConnection lineConnection = new NpgsqlConnection(pc.GetConnectionString()))
                         {
-                            conn1.Open();
-                            NpgsqlCommand npgsqlCommand2;
+                            lineConnection.Open();
+                            NpgsqlCommand lineCommand;
                             if (pc.MainProgramName == "TH_Szamla")
                             {
-                                npgsqlCommand2 = new NpgsqlCommand(
+                                lineCommand = new NpgsqlCommand(
                                 @"SELECT rm.tetel_kod as kod, rm.tetel_mennyiseg as mennyiseg, 
                                 rm.tetel_osszeg as netto_arbevetel, rm.tetel_osszeg as netto_arbevetel_huf, 
                                 rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel_huf, rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel, 0 as tetel_tipus,
@@ -925,19 +923,19 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                 rm.tetel_afakulcs as AFA_szazalek, 0 as AFA_mentes, 0 as targyi_adomentes, sign(rm.tetel_osszeg) as elojel
                                     FROM tetel rm
                                     WHERE rm.fej_kod = :kod"
-                                    , conn1);
+                                    , lineConnection);
                                 }
                             else if (pc.MainProgramName == "Ber_Szamla")
                             {
                                 // Same reason at line level: tetel_osszeg + tetel_afa would be
                                 // NULL for lines whose VAT is NULL.
-                                NpgsqlCommand npgsqlCommand2_afa = new NpgsqlCommand(
+                                NpgsqlCommand lineVatUpdateCommand = new NpgsqlCommand(
                                     @"UPDATE tetel
                                             SET tetel_afa = 0
-                                           WHERE (tetel_afa is null) and (tetel_szamla_kod = :kod)", conn1);
-                                npgsqlCommand2_afa.Parameters.AddWithValue("kod", kod);
-                                npgsqlCommand2_afa.ExecuteNonQuery();
-                                npgsqlCommand2 = new NpgsqlCommand(
+                                           WHERE (tetel_afa is null) and (tetel_szamla_kod = :kod)", lineConnection);
+                                lineVatUpdateCommand.Parameters.AddWithValue("kod", kod);
+                                lineVatUpdateCommand.ExecuteNonQuery();
+                                lineCommand = new NpgsqlCommand(
                                 @"SELECT rm.tetel_szolgtetel as kod, rm.tetel_mennyiseg as mennyiseg, 
                                 rm.tetel_osszeg as netto_arbevetel, rm.tetel_osszeg as netto_arbevetel_huf, 
                                 rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel_huf, rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel, 0 as tetel_tipus,
@@ -952,11 +950,11 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                 rm.tetel_afakulcs as AFA_szazalek, 0 as AFA_mentes, 0 as targyi_adomentes, sign(rm.tetel_osszeg) as elojel
                                     FROM tetel rm
                                     WHERE rm.tetel_szamla_kod = :kod"
-                                    , conn1);
+                                    , lineConnection);
                             }
                             else
                             {
-                                npgsqlCommand2 = new NpgsqlCommand(
+                                lineCommand = new NpgsqlCommand(
                                 @"SELECT rm.kod, rm.mennyiseg, 
                                 rm.netto_arbevetel, 
                                 rm.netto_arbevetel_huf, rm.brutto_arbevetel_huf, rm.brutto_arbevetel, rm.tetel_tipus,
@@ -972,14 +970,14 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                       AND rm.afakulcs = afa_kulcs.kod
                                       AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0
                                     ORDER BY rm.afakulcs asc, rm.eredeti_szallito_telj_datum asc, sign(rm.netto_arbevetel) desc, rm.kod asc"
-                                    , conn1);
+                                    , lineConnection);
                             }
-                            npgsqlCommand2.Parameters.AddWithValue("kod", kod);
-                            List<LineType> lst = new List<LineType>();
-                            using (NpgsqlDataReader reader1 = npgsqlCommand2.ExecuteReader())
+                            lineCommand.Parameters.AddWithValue("kod", kod);
+                            List<LineType> lines = new List<LineType>();
+                            using (NpgsqlDataReader lineReader = lineCommand.ExecuteReader())
                             {
                                 int sorszam = 0;
-                                while (reader1.Read())
+                                while (lineReader.Read())
                                 {
                                     sorszam++;
                                     VatRateType vatrate = new VatRateType();
@@ -989,12 +987,12 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     // requires the column to be an integer type. Ber_Szamla and
                                     // TH_Szamla supply literal 0s, so for them only the rate
                                     // decides.
-                                    if ((int)reader1["forditott_adozas"] == 1)
+                                    if ((int)lineReader["forditott_adozas"] == 1)
                                     {
                                         vatrate.ItemElementName = ItemChoiceType1.vatDomesticReverseCharge;
                                         vatrate.Item = true;
                                     }
-                                    else if ((int)reader1["afa_mentes"] == 1)
+                                    else if ((int)lineReader["afa_mentes"] == 1)
                                     {
                                         vatrate.ItemElementName = ItemChoiceType1.vatOutOfScope;
                                         vatrate.Item = true;
@@ -1004,10 +1002,10 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                         // A 0% rate with targyi_adomentes = 1 reports "TAM". Every
                                         // other 0% line reports "AAM", whatever the value of
                                         // TulajdonosAlanyi_adomentes.
-                                        if (decimal.Parse(reader1["afa_szazalek"].ToString()) == 0.0M)
+                                        if (decimal.Parse(lineReader["afa_szazalek"].ToString()) == 0.0M)
                                         {
                                             vatrate.ItemElementName = ItemChoiceType1.vatExemption;
-                                            if (decimal.Parse(reader1["targyi_adomentes"].ToString()) == 1.0M)
+                                            if (decimal.Parse(lineReader["targyi_adomentes"].ToString()) == 1.0M)
                                             {
                                                 vatrate.Item = "TAM";
                                             }
@@ -1029,7 +1027,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                             // The database holds the rate as a percentage and the
                                             // schema expects a fraction. For example, 27 becomes
                                             // 0.27.
-                                            vatrate.Item = decimal.Parse(reader1["afa_szazalek"].ToString()) / 100.0M;
+                                            vatrate.Item = decimal.Parse(lineReader["afa_szazalek"].ToString()) / 100.0M;
                                         }
                                     }
                                     DateTime sor_telj_datum = new DateTime();
@@ -1037,12 +1035,12 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     // aggregateInvoiceLineData, which carries the header exchange
                                     // rate and that date. If the date is empty or unparsable, the
                                     // element is left out.
-                                    bool volt_szal_telj_datum = DateTime.TryParseExact(reader1["eredeti_szallito_telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out sor_telj_datum);
+                                    bool volt_szal_telj_datum = DateTime.TryParseExact(lineReader["eredeti_szallito_telj_datum"].ToString().Replace(" ", ""), "yyyy.MM.dd.H:mm:ss", null, DateTimeStyles.None, out sor_telj_datum);
 
                                     // The product code is normalised first and validated
                                     // afterwards. When the code fails validation, productCodes is
                                     // left null rather than sent invalid.
-                                    string tetel_azonosito_kod_moderalt = ProductCodeValidator.ProductCodeValueModerate(reader1["Tetel_azonosito_kod"].ToString());
+                                    string tetel_azonosito_kod_moderalt = ProductCodeValidator.ProductCodeValueModerate(lineReader["Tetel_azonosito_kod"].ToString());
                                     bool tetel_azonosito_kod_rendben = ProductCodeValidator.IsValidProductCode(tetel_azonosito_kod_moderalt);
 
                                     LineModificationReferenceType lineModificationReferenceType = null;
@@ -1051,7 +1049,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     // example, with 4 lines already submitted, this invoice's
                                     // lines reference 5, 6 and so on, while lineNumber restarts at
                                     // 1.
-                                    if (szamlaSorszam != 0 | modositottID != 0)
+                                    if (stornoKod != 0 | modositottID != 0)
                                     {
                                         lastLineNumberReference += 1;
                                         lineModificationReferenceType = new LineModificationReferenceType
@@ -1060,11 +1058,11 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                             lineOperation = LineOperationType.CREATE
                                         };
                                     }
-                                    lst.Add(new LineType
+                                    lines.Add(new LineType
                                     {
                                         lineNumber = sorszam.ToString(),
                                         lineModificationReference = lineModificationReferenceType,
-                                        advanceIndicator = int.Parse(reader1["tetel_tipus"].ToString()) == 10,
+                                        advanceIndicator = int.Parse(lineReader["tetel_tipus"].ToString()) == 10,
                                         productCodes = tetel_azonosito_kod_rendben ?
                                         new ProductCodeType[]
                                         {
@@ -1072,36 +1070,36 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                             {
                                                 ItemElementName = ItemChoiceType.productCodeValue,
                                                 Item = tetel_azonosito_kod_moderalt,
-                                                productCodeCategory=Tetel_fajta(int.Parse(reader1["tetel_tipus"].ToString())),                                               
+                                                productCodeCategory=Tetel_fajta(int.Parse(lineReader["tetel_tipus"].ToString())),                                               
                                             }
                                         }
                                         : null,
                                         lineExpressionIndicator = true,
-                                        lineNatureIndicator = int.Parse(reader1["tetel_tipus"].ToString()) == 0 || int.Parse(reader1["tetel_tipus"].ToString()) == 7 || int.Parse(reader1["tetel_tipus"].ToString()) == 9 || int.Parse(reader1["tetel_tipus"].ToString()) == 11 ? LineNatureIndicatorType.SERVICE : LineNatureIndicatorType.PRODUCT,
-                                        lineDescription = string.IsNullOrEmpty(reader1["nev_teljes"].ToString()) ? reader1["nev"].ToString() : reader1["nev_teljes"].ToString(),
-                                        quantity = decimal.Parse(reader1["mennyiseg"].ToString()),
+                                        lineNatureIndicator = int.Parse(lineReader["tetel_tipus"].ToString()) == 0 || int.Parse(lineReader["tetel_tipus"].ToString()) == 7 || int.Parse(lineReader["tetel_tipus"].ToString()) == 9 || int.Parse(lineReader["tetel_tipus"].ToString()) == 11 ? LineNatureIndicatorType.SERVICE : LineNatureIndicatorType.PRODUCT,
+                                        lineDescription = string.IsNullOrEmpty(lineReader["nev_teljes"].ToString()) ? lineReader["nev"].ToString() : lineReader["nev_teljes"].ToString(),
+                                        quantity = decimal.Parse(lineReader["mennyiseg"].ToString()),
                                         quantitySpecified = true,
-                                        unitOfMeasure = MennyisegiEgyseg(pc, int.TryParse(reader1["mee_kod"].ToString(), out int meeKod) ? meeKod : 0),
+                                        unitOfMeasure = MennyisegiEgyseg(pc, int.TryParse(lineReader["mee_kod"].ToString(), out int meeKod) ? meeKod : 0),
                                         unitOfMeasureSpecified = true,
-                                        unitPrice = Math.Round(decimal.Parse(reader1["netto_egysegar_huf"].ToString()), 6),
+                                        unitPrice = Math.Round(decimal.Parse(lineReader["netto_egysegar_huf"].ToString()), 6),
                                         unitPriceSpecified = true,
                                         Item = new LineAmountsNormalType
                                         {
                                             lineNetAmountData = new LineNetAmountDataType
                                             {
-                                                lineNetAmount = decimal.Parse(reader1["netto_arbevetel"].ToString()),
-                                                lineNetAmountHUF = decimal.Parse(reader1["netto_arbevetel_huf"].ToString())
+                                                lineNetAmount = decimal.Parse(lineReader["netto_arbevetel"].ToString()),
+                                                lineNetAmountHUF = decimal.Parse(lineReader["netto_arbevetel_huf"].ToString())
                                             },
                                             lineVatRate = vatrate,
                                             lineVatData = new LineVatDataType
                                             {
-                                                lineVatAmount = decimal.Parse(reader1["afa_arbevetel"].ToString()),
-                                                lineVatAmountHUF = decimal.Parse(reader1["afa_arbevetel_huf"].ToString())
+                                                lineVatAmount = decimal.Parse(lineReader["afa_arbevetel"].ToString()),
+                                                lineVatAmountHUF = decimal.Parse(lineReader["afa_arbevetel_huf"].ToString())
                                             },
                                             lineGrossAmountData = new LineGrossAmountDataType
                                             {
-                                                lineGrossAmountNormal = decimal.Parse(reader1["brutto_arbevetel"].ToString()),
-                                                lineGrossAmountNormalHUF = decimal.Parse(reader1["brutto_arbevetel_huf"].ToString())
+                                                lineGrossAmountNormal = decimal.Parse(lineReader["brutto_arbevetel"].ToString()),
+                                                lineGrossAmountNormalHUF = decimal.Parse(lineReader["brutto_arbevetel_huf"].ToString())
                                             }
                                         },
                                         intermediatedService = false,
@@ -1110,8 +1108,8 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                             lineExchangeRate = decimal.Parse(npgsqlDataReader["deviza_arfolyam"].ToString()),
                                             lineDeliveryDate = sor_telj_datum,
                                         } : null,
-                                        depositIndicator= int.Parse(reader1["tetel_tipus"].ToString()) == 11,
-                                        ekaerIds = string.IsNullOrEmpty(reader1["ekaer_szam"].ToString()) ?  null : new string[] {reader1["ekaer_szam"].ToString()},
+                                        depositIndicator= int.Parse(lineReader["tetel_tipus"].ToString()) == 11,
+                                        ekaerIds = string.IsNullOrEmpty(lineReader["ekaer_szam"].ToString()) ?  null : new string[] {lineReader["ekaer_szam"].ToString()},
                                         obligatedForProductFee = false // ez látszólag kiválasztható, de nem mentődik..., ezért false mindig.
                                     });
                                 }
@@ -1124,13 +1122,13 @@ namespace Soltetor.OnlineSzamla.Data.V2
                             summaryType.summaryGrossData = new SummaryGrossDataType { invoiceGrossAmount = decimal.Round(decimal.Parse(npgsqlDataReader["brutto_arbevetel_vegosszeg"].ToString()), 2), invoiceGrossAmountHUF = decimal.Round(decimal.Parse(npgsqlDataReader["brutto_arbevetel_vegosszeg_huf"].ToString()), 2) };
 
                             SummaryNormalType summaryNormal = summaryType.Items[0] as SummaryNormalType;
-                            using (NpgsqlConnection npgsqlConnection3 = new NpgsqlConnection(pc.GetConnectionString()))
+                            using (NpgsqlConnection summaryConnection = new NpgsqlConnection(pc.GetConnectionString()))
                             {
-                                npgsqlConnection3.Open();
-                                NpgsqlCommand npgsqlCommand3;
+                                summaryConnection.Open();
+                                NpgsqlCommand summaryCommand;
                                 if (pc.MainProgramName == "TH_Szamla")
                                 {
-                                    npgsqlCommand3 = new NpgsqlCommand(
+                                    summaryCommand = new NpgsqlCommand(
                                         @"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 0 as targyi_adomentes,
                                          SUM(rm.tetel_osszeg) as netto_arbevetel_huf,
@@ -1141,11 +1139,11 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     WHERE rm.fej_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
                                     ORDER BY rm.tetel_afakulcs"
-                                        , npgsqlConnection3);
+                                        , summaryConnection);
                                 }
                                 else if (pc.MainProgramName == "Ber_Szamla")
                                 {
-                                    npgsqlCommand3 = new NpgsqlCommand(
+                                    summaryCommand = new NpgsqlCommand(
                                         @"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 0 as targyi_adomentes,
                                          SUM(rm.tetel_osszeg) as netto_arbevetel_huf,
@@ -1156,11 +1154,11 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     WHERE rm.tetel_szamla_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
                                     ORDER BY rm.tetel_afakulcs"
-                                        , npgsqlConnection3);
+                                        , summaryConnection);
                                 }
                                 else
                                 {
-                                    npgsqlCommand3 = new NpgsqlCommand(
+                                    summaryCommand = new NpgsqlCommand(
                                         @"SELECT rm.afakulcs, MAX(afa_kulcs.afakulcs) as afa_szazalek, MAX(afa_kulcs.mentes) as afa_mentes,
                                          MAX(afa_kulcs.forditott_adozas) as forditott_adozas, MAX(afa_kulcs.targyi_adomentes) as targyi_adomentes,
                                          SUM(rm.netto_arbevetel) as netto_arbevetel,
@@ -1173,60 +1171,60 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                       AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0
                                     GROUP BY rm.afakulcs
                                     ORDER BY rm.afakulcs"
-                                        , npgsqlConnection3);
+                                        , summaryConnection);
                                 }
-                                npgsqlCommand3.Parameters.AddWithValue("kod", kod);
-                                List<SummaryByVatRateType> ls = new List<SummaryByVatRateType>();
-                                using (NpgsqlDataReader reader3 = npgsqlCommand3.ExecuteReader())
+                                summaryCommand.Parameters.AddWithValue("kod", kod);
+                                List<SummaryByVatRateType> vatRateSummaries = new List<SummaryByVatRateType>();
+                                using (NpgsqlDataReader summaryReader = summaryCommand.ExecuteReader())
                                 {
-                                    while (reader3.Read())
+                                    while (summaryReader.Read())
                                     {
                                         // The summary per VAT rate uses the same priority as the
                                         // lines. For reverse charge, out-of-scope and exempt
                                         // groups, VAT is set to zero and gross is set equal to
                                         // net.
-                                        if ((int)reader3["forditott_adozas"] == 1)
+                                        if ((int)summaryReader["forditott_adozas"] == 1)
                                         {
-                                            ls.Add(new SummaryByVatRateType
+                                            vatRateSummaries.Add(new SummaryByVatRateType
                                             {
                                                 vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatDomesticReverseCharge, Item = true },
-                                                vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) },
+                                                vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) },
                                                 vatRateVatData = new VatRateVatDataType { vatRateVatAmount = decimal.Zero, vatRateVatAmountHUF = decimal.Zero },
-                                                vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) }
+                                                vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) }
                                             });
                                         }
                                         else
                                         {
-                                            if ((int)reader3["afa_mentes"] == 1)
+                                            if ((int)summaryReader["afa_mentes"] == 1)
                                             {
-                                                ls.Add(new SummaryByVatRateType
+                                                vatRateSummaries.Add(new SummaryByVatRateType
                                                 {
                                                     vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatOutOfScope, Item = true },
-                                                    vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) },
+                                                    vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) },
                                                     vatRateVatData = new VatRateVatDataType { vatRateVatAmount = decimal.Zero, vatRateVatAmountHUF = decimal.Zero },
-                                                    vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) }
+                                                    vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) }
                                                 });
                                             }
                                             else
                                             {
-                                                if (decimal.Parse(reader3["afa_szazalek"].ToString()) == 0.0M)
+                                                if (decimal.Parse(summaryReader["afa_szazalek"].ToString()) == 0.0M)
                                                 {
-                                                    ls.Add(new SummaryByVatRateType
+                                                    vatRateSummaries.Add(new SummaryByVatRateType
                                                     {
-                                                        vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatExemption, Item = decimal.Parse(reader3["targyi_adomentes"].ToString()) == 1.0M ? "TAM" : "AAM" },
-                                                        vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) },
+                                                        vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatExemption, Item = decimal.Parse(summaryReader["targyi_adomentes"].ToString()) == 1.0M ? "TAM" : "AAM" },
+                                                        vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) },
                                                         vatRateVatData = new VatRateVatDataType { vatRateVatAmount = decimal.Zero, vatRateVatAmountHUF = decimal.Zero },
-                                                        vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) }
+                                                        vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) }
                                                     });
                                                 }
                                                 else
                                                 {
-                                                    ls.Add(new SummaryByVatRateType
+                                                    vatRateSummaries.Add(new SummaryByVatRateType
                                                     {
-                                                        vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatPercentage, Item = decimal.Parse(reader3["afa_szazalek"].ToString()) / 100.0M },
-                                                        vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()), 6) },
-                                                        vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Math.Round(decimal.Parse(reader3["afa_arbevetel"].ToString()), 6), vatRateVatAmountHUF = Math.Round(decimal.Parse(reader3["afa_arbevetel_huf"].ToString()), 6) },
-                                                        vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(reader3["netto_arbevetel"].ToString()) + decimal.Parse(reader3["afa_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(reader3["netto_arbevetel_huf"].ToString()) + decimal.Parse(reader3["afa_arbevetel_huf"].ToString()), 6) }
+                                                        vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatPercentage, Item = decimal.Parse(summaryReader["afa_szazalek"].ToString()) / 100.0M },
+                                                        vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()), 6) },
+                                                        vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Math.Round(decimal.Parse(summaryReader["afa_arbevetel"].ToString()), 6), vatRateVatAmountHUF = Math.Round(decimal.Parse(summaryReader["afa_arbevetel_huf"].ToString()), 6) },
+                                                        vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(decimal.Parse(summaryReader["netto_arbevetel"].ToString()) + decimal.Parse(summaryReader["afa_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(decimal.Parse(summaryReader["netto_arbevetel_huf"].ToString()) + decimal.Parse(summaryReader["afa_arbevetel_huf"].ToString()), 6) }
                                                     });
                                                 }
 
@@ -1236,9 +1234,9 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                 }
                                 // The summary needs at least one VAT rate entry, so an invoice
                                 // with no lines gets a single all-zero 27% row.
-                                if (ls.Count == 0)
+                                if (vatRateSummaries.Count == 0)
                                 {
-                                    ls.Add(new SummaryByVatRateType
+                                    vatRateSummaries.Add(new SummaryByVatRateType
                                     {
                                         vatRate = new VatRateType { ItemElementName = ItemChoiceType1.vatPercentage, Item = 0.27M },
                                         vatRateNetData = new VatRateNetDataType { vatRateNetAmount = decimal.Zero, vatRateNetAmountHUF = decimal.Zero },
@@ -1246,20 +1244,20 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                         vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = decimal.Zero, vatRateGrossAmountHUF = decimal.Zero }
                                     });
                                 }
-                                summaryNormal.summaryByVatRate = new SummaryByVatRateType[ls.Count];
-                                for (int i = 0; i < ls.Count; i++)
+                                summaryNormal.summaryByVatRate = new SummaryByVatRateType[vatRateSummaries.Count];
+                                for (int i = 0; i < vatRateSummaries.Count; i++)
                                 {
-                                    summaryNormal.summaryByVatRate[i] = ls[i];
+                                    summaryNormal.summaryByVatRate[i] = vatRateSummaries[i];
                                 }
                                 summaryNormal.invoiceNetAmount = decimal.Round(decimal.Parse(npgsqlDataReader["netto_arbevetel_vegosszeg"].ToString()), 2);
                                 summaryNormal.invoiceNetAmountHUF = decimal.Round(decimal.Parse(npgsqlDataReader["netto_arbevetel_vegosszeg_huf"].ToString()), 2);
                                 summaryNormal.invoiceVatAmount = decimal.Round(decimal.Parse(npgsqlDataReader["afa_arbevetel_vegosszeg"].ToString()), 2);
                                 summaryNormal.invoiceVatAmountHUF = decimal.Round(decimal.Parse(npgsqlDataReader["afa_arbevetel_vegosszeg_huf"].ToString()), 2);
 
-                                npgsqlConnection3.Close();
+                                summaryConnection.Close();
                                 // With no lines, invoiceLines is left unset, so the element is
                                 // omitted rather than serialised empty.
-                                if (lst.Count == 0)
+                                if (lines.Count == 0)
                                 {
                                     lstInvoices.Add(new InvoiceType
                                     {
@@ -1274,7 +1272,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
                                     {
                                         invoiceHead = invoiceHead,
                                         invoiceReference = invoiceRef,
-                                        invoiceLines = lst.ToArray(),
+                                        invoiceLines = lines.ToArray(),
                                         invoiceSummary = summaryType
                                     });
                                 }

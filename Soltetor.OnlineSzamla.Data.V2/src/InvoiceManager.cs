@@ -43,7 +43,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
             // The same UTC time goes into both the header and the user header of the request.
             DateTime utcTime = DateHelper.GetUTCTime();
 
-            var mir = new ManageInvoiceRequest()
+            var request = new ManageInvoiceRequest()
             {
                 header = new BasicHeaderType(requestId, utcTime),
 
@@ -72,20 +72,20 @@ namespace Soltetor.OnlineSzamla.Data.V2
             };
 
             // Serialize XML
-            string xmlQueryData = $"{Directories.XMLDirectory}/manage_inv_request_{requestId}.xml";
+            string requestFileName = $"{Directories.XMLDirectory}/manage_inv_request_{requestId}.xml";
 
             var xs = new XmlSerializer(typeof(ManageInvoiceRequest));
-            using (var fs = new FileStream(xmlQueryData, FileMode.Create))
+            using (var fs = new FileStream(requestFileName, FileMode.Create))
             {
-                xs.Serialize(fs, mir);
+                xs.Serialize(fs, request);
             }
 
             // Modify the XML
-            XMLModifier.ModifyXMLFile(xmlQueryData);
+            XMLModifier.ModifyXMLFile(requestFileName);
 
             // Send request
             RequestSender sender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.ManageInvoice));
-            string response = sender.Send(xmlQueryData);
+            string response = sender.Send(requestFileName);
 
             // write response XML into file
             string responseFileName = $"{Directories.XMLDirectory}/manage_inv_response_{requestId}.xml";
@@ -94,17 +94,17 @@ namespace Soltetor.OnlineSzamla.Data.V2
             File.WriteAllText(responseFileName, response);
 
             //Deserialize
-            XmlSerializer xs2 = new XmlSerializer(typeof(ManageInvoiceResponse));
+            XmlSerializer responseSerializer = new XmlSerializer(typeof(ManageInvoiceResponse));
 
-            ManageInvoiceResponse req = null;
+            ManageInvoiceResponse deserializedResponse = null;
             using (StringReader sr = new StringReader(response))
             {
                 // The "as" cast yields null when the root element is not a ManageInvoiceResponse.
                 // Callers then fail on result.result.
-                req = xs2.Deserialize(sr) as ManageInvoiceResponse;
+                deserializedResponse = responseSerializer.Deserialize(sr) as ManageInvoiceResponse;
             }
 
-            return req;
+            return deserializedResponse;
         }
 
         private void LogManageInvoice(int fejKod, ManageInvoiceResponse result, string invoiceFileName)
@@ -140,15 +140,15 @@ namespace Soltetor.OnlineSzamla.Data.V2
                 cmd.Parameters.AddWithValue("inv_request", NpgsqlDbType.Bytea, UTF8Encoding.UTF8.GetBytes(File.ReadAllText(invoiceFileName)));
 
                 XmlSerializer xs = new XmlSerializer(typeof(ManageInvoiceResponse));
-                string xmlReq = string.Empty;
+                string xmlResponse = string.Empty;
 
                 using (StringWriter sw = new StringWriter())
                 {
                     xs.Serialize(sw, result);
-                    xmlReq = sw.ToString();
+                    xmlResponse = sw.ToString();
                 }
 
-                cmd.Parameters.AddWithValue("inv_response", NpgsqlDbType.Bytea, UTF8Encoding.UTF8.GetBytes(xmlReq));
+                cmd.Parameters.AddWithValue("inv_response", NpgsqlDbType.Bytea, UTF8Encoding.UTF8.GetBytes(xmlResponse));
                 cmd.ExecuteNonQuery();
 
                 con.Close();
@@ -260,7 +260,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
             string requestId = new RequestId(pc).Value;
             DateTime utcTime = DateHelper.GetUTCTime();
 
-            var qtr = new QueryTransactionStatusRequest()
+            var request = new QueryTransactionStatusRequest()
             {
                 header = new BasicHeaderType(requestId, utcTime),
 
@@ -272,35 +272,35 @@ namespace Soltetor.OnlineSzamla.Data.V2
             };
 
             // Serialize XML
-            string xmlQueryData = $"{Directories.XMLDirectory}/query_transaction_status_request_{requestId}.xml";
+            string requestFileName = $"{Directories.XMLDirectory}/query_transaction_status_request_{requestId}.xml";
 
             var xs = new XmlSerializer(typeof(QueryTransactionStatusRequest));
-            using (var fs = new FileStream(xmlQueryData, FileMode.Create))
+            using (var fs = new FileStream(requestFileName, FileMode.Create))
             {
-                xs.Serialize(fs, qtr);
+                xs.Serialize(fs, request);
             }
 
             // Modify the XML
-            XMLModifier.ModifyXMLFile(xmlQueryData);
+            XMLModifier.ModifyXMLFile(requestFileName);
 
             // Send request
             RequestSender sender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.QueryTransactionStatus));
-            string response = sender.Send(xmlQueryData);
+            string response = sender.Send(requestFileName);
 
             // write response XML into file
             string responseFileName = $"{Directories.XMLDirectory}/query_transaction_status_response_{requestId}.xml";
             File.WriteAllText(responseFileName, response);
 
             //Deserialize
-            XmlSerializer xs2 = new XmlSerializer(typeof(QueryTransactionStatusResponse));
+            XmlSerializer responseSerializer = new XmlSerializer(typeof(QueryTransactionStatusResponse));
 
-            QueryTransactionStatusResponse req = null;
+            QueryTransactionStatusResponse deserializedResponse = null;
             using (StringReader sr = new StringReader(response))
             {
-                req = xs2.Deserialize(sr) as QueryTransactionStatusResponse;
+                deserializedResponse = responseSerializer.Deserialize(sr) as QueryTransactionStatusResponse;
             }
 
-            return req;
+            return deserializedResponse;
         }
 
         /// <summary>
@@ -325,15 +325,15 @@ namespace Soltetor.OnlineSzamla.Data.V2
                 cmd.Parameters.AddWithValue("transaction_id", transactionId);
 
                 XmlSerializer xs = new XmlSerializer(typeof(QueryTransactionStatusResponse));
-                string xmlReq = string.Empty;
+                string xmlResponse = string.Empty;
 
                 using (StringWriter sw = new StringWriter())
                 {
                     xs.Serialize(sw, result);
-                    xmlReq = sw.ToString();
+                    xmlResponse = sw.ToString();
                 }
 
-                cmd.Parameters.AddWithValue("inv_stat_response", NpgsqlDbType.Bytea, UTF8Encoding.UTF8.GetBytes(xmlReq));
+                cmd.Parameters.AddWithValue("inv_stat_response", NpgsqlDbType.Bytea, UTF8Encoding.UTF8.GetBytes(xmlResponse));
                 cmd.ExecuteNonQuery();
 
                 con.Close();

@@ -7,7 +7,7 @@ namespace Soltetor.OnlineSzamla.Data.V2
     public class talalt_szamlak
     {
         public int szamlak;
-        public int sorszama;
+        public int utolsoSorokszama;
         public int sorokszama;
     }
 }
