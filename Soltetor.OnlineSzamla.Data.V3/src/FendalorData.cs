@@ -215,7 +215,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
         /// </summary>
         public static Int32 elozmenyszamla_kereso(PostgresConnection pc, Int32 fej_kod)
         {
-            Int32 _fej_kod = 0;
+            Int32 elozmeny_fej_kod = 0;
             NpgsqlCommand cmd;
             var conn = new NpgsqlConnection(pc.GetConnectionString());
             try
@@ -245,14 +245,14 @@ namespace Soltetor.OnlineSzamla.Data.V3
                             SztornozottBizonylatKod = 0;
                         if (SztornozottBizonylatKod != 0)
                         {
-                            _fej_kod = SztornozottBizonylatKod;
+                            elozmeny_fej_kod = SztornozottBizonylatKod;
                         }
 
                         // Only source kinds 5, 16 and 18 count as a preceding invoice. The billing
                         // databases always return source 0, so only storno links apply to them.
                         if (Int32.Parse(rdr["forras_bizonylat_kod"].ToString()) != 0 && (Int32.Parse(rdr["forras_bizonylat_fajta"].ToString()) == 5 || Int32.Parse(rdr["forras_bizonylat_fajta"].ToString()) == 16 || Int32.Parse(rdr["forras_bizonylat_fajta"].ToString()) == 18))
                         {
-                            _fej_kod = Int32.Parse(rdr["forras_bizonylat_kod"].ToString());
+                            elozmeny_fej_kod = Int32.Parse(rdr["forras_bizonylat_kod"].ToString());
                         }
                     }
                 }
@@ -262,7 +262,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
                 conn?.Dispose();
             }
 
-            return _fej_kod;
+            return elozmeny_fej_kod;
         }
 
         /// <summary>
@@ -584,8 +584,8 @@ namespace Soltetor.OnlineSzamla.Data.V3
             string banksor = String.Empty;
 
             int len = 0;
-            int nextLine = 0;
-            int nextNextLine = 0;
+            int streetLineNext = 0;
+            int bankLineNext = 0;
             SupplierInfoType supplierInfoType = new SupplierInfoType();
             try
             {
@@ -605,12 +605,12 @@ namespace Soltetor.OnlineSzamla.Data.V3
                         if (s.Substring(0, 3) == "Név") { if (len >= 6) kiallito_nev = s.Substring(6); }
                         // This check comes before the "Cím" check, so the street is read on the
                         // line after the address line and not on the address line itself.
-                        if (nextLine == 2) { if (len >= 2) kiallito_utca = s.Substring(2); nextLine = 0; }
-                        if (s.Substring(0, 3) == "Cím") { if (len >= 10) kiallito_iszam = s.Substring(6, 4); if (len >= 11) kiallito_telepules = s.Substring(11); nextLine = 2; }
-                        if (nextNextLine == 2)
+                        if (streetLineNext == 2) { if (len >= 2) kiallito_utca = s.Substring(2); streetLineNext = 0; }
+                        if (s.Substring(0, 3) == "Cím") { if (len >= 10) kiallito_iszam = s.Substring(6, 4); if (len >= 11) kiallito_telepules = s.Substring(11); streetLineNext = 2; }
+                        if (bankLineNext == 2)
                         {
                             if (len >= 2) banksor = s.Substring(2).Trim();
-                            nextNextLine = 0;
+                            bankLineNext = 0;
                             // Accounts are normalised to the 8-8-8 form. 18 characters (8-8- with
                             // a trailing dash) get "00000000", and 17 characters (8-8) get
                             // "-00000000". Anything without dashes at 8 and 17 is dropped.
@@ -628,11 +628,11 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                 banksor = "";
                             }
                         }
-                        if (s.Substring(0, 3) == "Ban") { if (len >= 7) kiallito_bankszamla = s.Substring(7); nextNextLine = 2; }
+                        if (s.Substring(0, 3) == "Ban") { if (len >= 7) kiallito_bankszamla = s.Substring(7); bankLineNext = 2; }
                     }
                     else
                     {
-                        nextLine = 0; nextNextLine = 0;
+                        streetLineNext = 0; bankLineNext = 0;
                     }
                 }
             }
@@ -744,22 +744,22 @@ namespace Soltetor.OnlineSzamla.Data.V3
                             {
                                 // rdr is still open, so this second command runs on its own
                                 // connection.
-                                using (NpgsqlConnection conn2 = new NpgsqlConnection(pc.GetConnectionString()))
+                                using (NpgsqlConnection headerConn = new NpgsqlConnection(pc.GetConnectionString()))
                                 {
-                                    conn2.Open();
-                                    NpgsqlCommand cmd2 = new NpgsqlCommand(@"SELECT fiz_hatarido, kelte 
+                                    headerConn.Open();
+                                    NpgsqlCommand headerCmd = new NpgsqlCommand(@"SELECT fiz_hatarido, kelte 
                                                           FROM raktar_mozgas_fej 
                                                          WHERE raktar_mozgas_fej.kod = (SELECT fej_kod FROM raktar_mozgas WHERE raktar_mozgas.kod = :sorKod LIMIT 1) 
-                                                        LIMIT 1", conn2);
-                                    cmd2.Parameters.AddWithValue("sorKod", sor_kod);
-                                    using (NpgsqlDataReader rdr2 = cmd2.ExecuteReader())
+                                                        LIMIT 1", headerConn);
+                                    headerCmd.Parameters.AddWithValue("sorKod", sor_kod);
+                                    using (NpgsqlDataReader headerRdr = headerCmd.ExecuteReader())
                                     {
-                                        if (rdr2.Read())
+                                        if (headerRdr.Read())
                                         {
 
-                                            if (!DateTime.TryParse(rdr2["fiz_hatarido"].ToString(), out fiz_nap))
+                                            if (!DateTime.TryParse(headerRdr["fiz_hatarido"].ToString(), out fiz_nap))
                                             {
-                                                if (!DateTime.TryParse(rdr2["kelte"].ToString(), out fiz_nap))
+                                                if (!DateTime.TryParse(headerRdr["kelte"].ToString(), out fiz_nap))
                                                 {
 
                                                 }
@@ -999,9 +999,9 @@ namespace Soltetor.OnlineSzamla.Data.V3
                         // tetel_count and the references at 0.
                         if (sztornozott_bizonylat_kod > 0 || forras_bizonylat_kod > 0)
                         {
-                            using (NpgsqlConnection conn2 = new NpgsqlConnection(pc.GetConnectionString()))
+                            using (NpgsqlConnection chainConn = new NpgsqlConnection(pc.GetConnectionString()))
                             {
-                                conn2.Open();
+                                chainConn.Open();
                                 // The loop body always ends in the break below, so it runs once.
                                 // It only scopes the chain lookups.
                                 while (true)
@@ -1039,34 +1039,34 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                         fejkodszam = forras_bizonylat_kod;
                                     }
 
-                                    using (NpgsqlConnection conn3 = new NpgsqlConnection(pc.GetConnectionString()))
+                                    using (NpgsqlConnection foszamlaConn = new NpgsqlConnection(pc.GetConnectionString()))
                                     {
-                                        conn3.Open();
-                                        NpgsqlCommand cmd2;
+                                        foszamlaConn.Open();
+                                        NpgsqlCommand foszamlaCmd;
                                         if (pc.MainProgramName == "Ber_Szamla")
-                                            cmd2 = new NpgsqlCommand(@"SELECT szamla_bizonylatszam as bizonylatszam, COUNT(ni.*) as kuldott
+                                            foszamlaCmd = new NpgsqlCommand(@"SELECT szamla_bizonylatszam as bizonylatszam, COUNT(ni.*) as kuldott
                                                      FROM szamla rmf 
                                                     LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod
                                                     WHERE rmf.kod = :fejKod
-                                                    GROUP BY 1", conn3);
+                                                    GROUP BY 1", foszamlaConn);
                                         else if (pc.MainProgramName == "TH_Szamla")
-                                            cmd2 = new NpgsqlCommand(@"SELECT szamla_bizonylatszam as bizonylatszam, COUNT(ni.*) as kuldott
+                                            foszamlaCmd = new NpgsqlCommand(@"SELECT szamla_bizonylatszam as bizonylatszam, COUNT(ni.*) as kuldott
                                                      FROM szamla rmf 
                                                     LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod
                                                     WHERE rmf.kod = :fejKod
-                                                    GROUP BY 1", conn3);
-                                        else cmd2 = new NpgsqlCommand(@"SELECT bizonylatszam, COUNT(ni.*) as kuldott
+                                                    GROUP BY 1", foszamlaConn);
+                                        else foszamlaCmd = new NpgsqlCommand(@"SELECT bizonylatszam, COUNT(ni.*) as kuldott
                                                      FROM raktar_mozgas_fej rmf 
                                                     LEFT JOIN nav_invoices ni ON ni.fej_kod = rmf.kod
                                                     WHERE rmf.kod = :fejKod
-                                                    GROUP BY 1", conn3);
-                                        cmd2.Parameters.AddWithValue("fejKod", foszamlaKod);
-                                        using (NpgsqlDataReader rdr2 = cmd2.ExecuteReader())
+                                                    GROUP BY 1", foszamlaConn);
+                                        foszamlaCmd.Parameters.AddWithValue("fejKod", foszamlaKod);
+                                        using (NpgsqlDataReader foszamlaRdr = foszamlaCmd.ExecuteReader())
                                         {
-                                            if (rdr2.Read())
+                                            if (foszamlaRdr.Read())
                                             {
-                                                foSzamlaSzamlaszam = rdr2["bizonylatszam"].ToString().Trim();
-                                                foSzamlaSzamlainfoPD = Int32.Parse(rdr2["kuldott"].ToString());
+                                                foSzamlaSzamlaszam = foszamlaRdr["bizonylatszam"].ToString().Trim();
+                                                foSzamlaSzamlainfoPD = Int32.Parse(foszamlaRdr["kuldott"].ToString());
                                             }
                                         }
 
@@ -1102,13 +1102,13 @@ namespace Soltetor.OnlineSzamla.Data.V3
                         // tetelCount is not read afterwards.
                         Int64 tetelCount = SzamlaTetelek(pc, kodszam);
 
-                        using (NpgsqlConnection conn4 = new NpgsqlConnection(pc.GetConnectionString()))
+                        using (NpgsqlConnection lineConn = new NpgsqlConnection(pc.GetConnectionString()))
                         {
-                            conn4.Open();
-                            NpgsqlCommand cmd3;
+                            lineConn.Open();
+                            NpgsqlCommand lineCmd;
 
                             if (pc.MainProgramName == "TH_Szamla")
-                                cmd3 = new NpgsqlCommand(@"SELECT rm.tetel_kod as kod, rm.tetel_mennyiseg as mennyiseg, 0 as termekdij_aktiv, 
+                                lineCmd = new NpgsqlCommand(@"SELECT rm.tetel_kod as kod, rm.tetel_mennyiseg as mennyiseg, 0 as termekdij_aktiv, 
                                 rm.tetel_osszeg as netto_arbevetel, rm.tetel_osszeg as netto_arbevetel_huf, 
                                 rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel_huf, rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel, 0 as tetel_tipus,
                                 rm.tetel_egysegar as netto_egysegar, rm.tetel_egysegar as netto_egysegar_huf, rm.fej_kod, 0 as mennyiseg_szamlazva,
@@ -1122,18 +1122,18 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                 rm.tetel_afakulcs as AFA_szazalek, 0 as AFA_mentes, 0 as targyi_adomentes, sign(rm.tetel_osszeg) as elojel,
                                 0 as eus_tagorszagbeli_ertekesiteshez, 0 as harmadik_orszagbeli_ertekesiteshez_am
                                     FROM tetel rm
-                                    WHERE rm.fej_kod = :kod", conn4);
+                                    WHERE rm.fej_kod = :kod", lineConn);
                             else if (pc.MainProgramName == "Ber_Szamla")
                             {
                                 // Null line VAT is set to 0 in the database before reading,
                                 // because gross is computed as amount plus VAT.
                                 NpgsqlCommand cmdUpdate = new NpgsqlCommand(@"UPDATE tetel
                                             SET tetel_afa = 0
-                                           WHERE (tetel_afa is null) and (tetel_szamla_kod = :kod)", conn4);
+                                           WHERE (tetel_afa is null) and (tetel_szamla_kod = :kod)", lineConn);
                                 cmdUpdate.Parameters.AddWithValue("kod", kodszam);
                                 cmdUpdate.ExecuteNonQuery();
 
-                                cmd3 = new NpgsqlCommand(@"SELECT rm.tetel_szolgtetel as kod, rm.tetel_mennyiseg as mennyiseg, 0 as termekdij_aktiv, 
+                                lineCmd = new NpgsqlCommand(@"SELECT rm.tetel_szolgtetel as kod, rm.tetel_mennyiseg as mennyiseg, 0 as termekdij_aktiv, 
                                 rm.tetel_osszeg as netto_arbevetel, rm.tetel_osszeg as netto_arbevetel_huf, 
                                 rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel_huf, rm.tetel_osszeg + rm.tetel_afa as brutto_arbevetel, 0 as tetel_tipus,
                                 rm.tetel_egysegar as netto_egysegar, rm.tetel_egysegar as netto_egysegar_huf, rm.tetel_szamla_kod as fej_kod, 0 as mennyiseg_szamlazva,
@@ -1147,10 +1147,10 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                 rm.tetel_afakulcs as AFA_szazalek, 0 as AFA_mentes, 0 as targyi_adomentes, sign(rm.tetel_osszeg) as elojel,
                                 0 as eus_tagorszagbeli_ertekesiteshez, 0 as harmadik_orszagbeli_ertekesiteshez_am
                                     FROM tetel rm
-                                    WHERE rm.tetel_szamla_kod = :kod", conn4);
+                                    WHERE rm.tetel_szamla_kod = :kod", lineConn);
                             }
                             else
-                                cmd3 = new NpgsqlCommand(@"SELECT rm.kod, rm.mennyiseg, 
+                                lineCmd = new NpgsqlCommand(@"SELECT rm.kod, rm.mennyiseg, 
                                 rm.netto_arbevetel, rm.termekdij_aktiv,  
                                 rm.netto_arbevetel_huf, rm.brutto_arbevetel_huf, rm.brutto_arbevetel, rm.tetel_tipus,
                                 rm.netto_egysegar, rm.netto_egysegar_huf, rm.fej_kod, rm.mennyiseg_szamlazva,
@@ -1165,45 +1165,45 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                     WHERE rm.kod = bsz.sor_kod
                                       AND rm.afakulcs = afa_kulcs.kod
                                       AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0
-                                    ORDER BY rm.afakulcs asc, rm.eredeti_szallito_telj_datum asc, sign(rm.netto_arbevetel) desc, rm.kod asc", conn4);
-                            cmd3.Parameters.AddWithValue("kod", kodszam);
+                                    ORDER BY rm.afakulcs asc, rm.eredeti_szallito_telj_datum asc, sign(rm.netto_arbevetel) desc, rm.kod asc", lineConn);
+                            lineCmd.Parameters.AddWithValue("kod", kodszam);
                             List<LineType> Lines = new List<LineType>();
                             int sorszam = 0;
-                            using (NpgsqlDataReader rdr3 = cmd3.ExecuteReader())
+                            using (NpgsqlDataReader lineRdr = lineCmd.ExecuteReader())
                             {
-                                while (rdr3.Read())
+                                while (lineRdr.Read())
                                 {
                                     sorszam++;
                                     VatRateType lineVatRate = new VatRateType();
                                     // The same classification as the summary: reverse charge, then
                                     // out of scope, then a 0% rate split by exemption reason, then
                                     // a percentage. A stored rate of 27 is sent as 0.27.
-                                    if ((int)rdr3["forditott_adozas"] == 1)
+                                    if ((int)lineRdr["forditott_adozas"] == 1)
                                     {
                                         lineVatRate.ItemElementName = ItemChoiceType2.vatDomesticReverseCharge;
                                         lineVatRate.Item = true;
                                     }
                                     else
                                     {
-                                        if ((int)rdr3["afa_mentes"] == 1)
+                                        if ((int)lineRdr["afa_mentes"] == 1)
                                         {
                                             lineVatRate.ItemElementName = ItemChoiceType2.vatOutOfScope;
                                             lineVatRate.Item = new DetailedReasonType { @case = "ATK", reason = "ÁFA hatályán kívül" };
                                         }
                                         else
                                         {
-                                            if (Decimal.Parse(rdr3["afa_szazalek"].ToString()) == 0)
+                                            if (Decimal.Parse(lineRdr["afa_szazalek"].ToString()) == 0)
                                             {
                                                 lineVatRate.ItemElementName = ItemChoiceType2.vatExemption;
-                                                if (Decimal.Parse(rdr3["targyi_adomentes"].ToString()) == 1)
+                                                if (Decimal.Parse(lineRdr["targyi_adomentes"].ToString()) == 1)
                                                 {
                                                     lineVatRate.Item = new DetailedReasonType { @case = "TAM", reason = "Tárgyi Adómentes" };
                                                 }
-                                                else if (Decimal.Parse(rdr3["eus_tagorszagbeli_ertekesiteshez"].ToString()) == 1)
+                                                else if (Decimal.Parse(lineRdr["eus_tagorszagbeli_ertekesiteshez"].ToString()) == 1)
                                                 {
                                                     lineVatRate.Item = new DetailedReasonType { @case = "KBAET", reason = "Áfa tv. 89. §" };
                                                 }
-                                                else if (Decimal.Parse(rdr3["harmadik_orszagbeli_ertekesiteshez_am"].ToString()) == 1)
+                                                else if (Decimal.Parse(lineRdr["harmadik_orszagbeli_ertekesiteshez_am"].ToString()) == 1)
                                                 {
                                                     lineVatRate.Item = new DetailedReasonType { @case = "EAM", reason = "Export értékesítés harmadik országba" };
                                                 }
@@ -1215,7 +1215,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                             else
                                             {
                                                 lineVatRate.ItemElementName = ItemChoiceType2.vatPercentage;
-                                                lineVatRate.Item = Decimal.Parse(rdr3["afa_szazalek"].ToString()) / 100;
+                                                lineVatRate.Item = Decimal.Parse(lineRdr["afa_szazalek"].ToString()) / 100;
                                             }
                                         }
                                     }
@@ -1225,23 +1225,23 @@ namespace Soltetor.OnlineSzamla.Data.V3
                                     // kind 4.
                                     bool etr_setinfo = false;
                                     // Keresni kell van-e felette az eloleg bizonylatnak szallito bizonylatszama
-                                    if (pc.MainProgramName == "KerRend" && Int32.Parse(rdr3["szallitos_tetel_kod"].ToString()) != 0)
+                                    if (pc.MainProgramName == "KerRend" && Int32.Parse(lineRdr["szallitos_tetel_kod"].ToString()) != 0)
                                     {
-                                        using (NpgsqlConnection conn5 = new NpgsqlConnection(pc.GetConnectionString()))
+                                        using (NpgsqlConnection deliveryNoteConn = new NpgsqlConnection(pc.GetConnectionString()))
                                         {
-                                            conn5.Open();
-                                            NpgsqlCommand cmd4 = new NpgsqlCommand(@"SELECT count(rm_sz.kod) as db
+                                            deliveryNoteConn.Open();
+                                            NpgsqlCommand deliveryNoteCmd = new NpgsqlCommand(@"SELECT count(rm_sz.kod) as db
 FROM raktar_mozgas rm_sz 
 INNER JOIN raktar_mozgas_fej rmf_sz ON rmf_sz.kod = rm_sz.fej_kod AND rmf_sz.bizonylat_fajta = 4
-WHERE rm_sz.kod = :kod", conn5);
-                                            cmd4.Parameters.AddWithValue("kod", Int32.Parse(rdr3["szallitos_tetel_kod"].ToString()));
-                                            using (NpgsqlDataReader rdr4 = cmd4.ExecuteReader())
+WHERE rm_sz.kod = :kod", deliveryNoteConn);
+                                            deliveryNoteCmd.Parameters.AddWithValue("kod", Int32.Parse(lineRdr["szallitos_tetel_kod"].ToString()));
+                                            using (NpgsqlDataReader deliveryNoteRdr = deliveryNoteCmd.ExecuteReader())
                                             {
-                                                if (rdr4.Read())
+                                                if (deliveryNoteRdr.Read())
                                                 {
                                                     // Any matching row of kind 4 makes the delivery note
                                                     // reference eligible.
-                                                    etr_setinfo = Int32.Parse(rdr4["db"].ToString()) > 0;
+                                                    etr_setinfo = Int32.Parse(deliveryNoteRdr["db"].ToString()) > 0;
                                                 }
                                             }
                                         }
@@ -1250,9 +1250,9 @@ WHERE rm_sz.kod = :kod", conn5);
                                     DateTime _etsnap;
                                     // When the original delivery date does not parse, aggregate
                                     // invoices use the header delivery date for the line instead.
-                                    bool tetelDatumOK = DateTime.TryParseExact(rdr3["eredeti_szallito_telj_datum"].ToString().Replace(" ", ""), @"yyyy.MM.dd.H:mm:ss", null, System.Globalization.DateTimeStyles.None, out _etsnap);
+                                    bool tetelDatumOK = DateTime.TryParseExact(lineRdr["eredeti_szallito_telj_datum"].ToString().Replace(" ", ""), @"yyyy.MM.dd.H:mm:ss", null, System.Globalization.DateTimeStyles.None, out _etsnap);
 
-                                    string _tetel_azonosito_kod = ProductCodeValidator.ProductCodeValueModerate(rdr3["Tetel_azonosito_kod"].ToString());
+                                    string _tetel_azonosito_kod = ProductCodeValidator.ProductCodeValueModerate(lineRdr["Tetel_azonosito_kod"].ToString());
                                     // A product code is only sent when it validates after
                                     // normalisation. Otherwise the line has no product codes.
                                     bool _TetelazonositoValidated = ProductCodeValidator.IsValidProductCode(_tetel_azonosito_kod);
@@ -1283,34 +1283,34 @@ WHERE rm_sz.kod = :kod", conn5);
                                     // row.
                                     if (pc.MainProgramName == "KerRend")
                                     {
-                                        using (NpgsqlConnection conn6 = new NpgsqlConnection(pc.GetConnectionString()))
+                                        using (NpgsqlConnection feeConn = new NpgsqlConnection(pc.GetConnectionString()))
                                         {
-                                            conn6.Open();
-                                            NpgsqlCommand cmd5 = new NpgsqlCommand(@"SELECT termek_kod_kategoria, termekdij_kod, mennyiseg, dijtetel_egysege, termekdij_dijtetele, termekdij_osszege, atvallalas_kod, atvallalt_osszeg
+                                            feeConn.Open();
+                                            NpgsqlCommand feeCmd = new NpgsqlCommand(@"SELECT termek_kod_kategoria, termekdij_kod, mennyiseg, dijtetel_egysege, termekdij_dijtetele, termekdij_osszege, atvallalas_kod, atvallalt_osszeg
                                     FROM raktar_mozgas_termekdij rmt
                                     WHERE rmt.rm_kod = :rm_kod
-                                    ORDER BY kod", conn6);
+                                    ORDER BY kod", feeConn);
                                             // Fee rows are looked up by the line key and read in
                                             // key order.
-                                            cmd5.Parameters.AddWithValue("rm_kod", (int)rdr3["kod"]);
+                                            feeCmd.Parameters.AddWithValue("rm_kod", (int)lineRdr["kod"]);
                                             Int32 lastCnt = 0;
-                                            using (NpgsqlDataReader rdr5 = cmd5.ExecuteReader())
+                                            using (NpgsqlDataReader feeRdr = feeCmd.ExecuteReader())
                                             {
-                                                while (rdr5.Read())
+                                                while (feeRdr.Read())
                                                 {
                                                     lastCnt = lastCnt + 1;
                                                     _etrContent.Add(new ProductFeeDataType
                                                     {
                                                         productFeeCode = new ProductCodeType
                                                         {
-                                                            productCodeCategory = (rdr5["termek_kod_kategoria"].ToString() == "Csk") ? ProductCodeCategoryType.CSK : ProductCodeCategoryType.KT,
+                                                            productCodeCategory = (feeRdr["termek_kod_kategoria"].ToString() == "Csk") ? ProductCodeCategoryType.CSK : ProductCodeCategoryType.KT,
                                                             ItemElementName = ItemChoiceType1.productCodeValue,
-                                                            Item = rdr5["termekdij_kod"].ToString()
+                                                            Item = feeRdr["termekdij_kod"].ToString()
                                                         },
-                                                        productFeeQuantity = Decimal.Parse(rdr5["mennyiseg"].ToString()),
-                                                        productFeeMeasuringUnit = (rdr5["dijtetel_egysege"].ToString() == "kg") ? ProductFeeMeasuringUnitType.KG : ProductFeeMeasuringUnitType.DARAB,
-                                                        productFeeRate = Decimal.Parse(rdr5["termekdij_dijtetele"].ToString()),
-                                                        productFeeAmount = Decimal.Parse(rdr5["termekdij_osszege"].ToString())
+                                                        productFeeQuantity = Decimal.Parse(feeRdr["mennyiseg"].ToString()),
+                                                        productFeeMeasuringUnit = (feeRdr["dijtetel_egysege"].ToString() == "kg") ? ProductFeeMeasuringUnitType.KG : ProductFeeMeasuringUnitType.DARAB,
+                                                        productFeeRate = Decimal.Parse(feeRdr["termekdij_dijtetele"].ToString()),
+                                                        productFeeAmount = Decimal.Parse(feeRdr["termekdij_osszege"].ToString())
                                                     });
                                                 }
                                             }
@@ -1328,26 +1328,26 @@ WHERE rm_sz.kod = :kod", conn5);
                                                 // a takeover code. An unrecognised code is reported
                                                 // as TKT_01. The amount is only serialised when it
                                                 // is non-zero.
-                                                if (rdr3["atvallalas_kod"].ToString() != "")
+                                                if (lineRdr["atvallalas_kod"].ToString() != "")
                                                 {
                                                     _etrClause = new ProductFeeClauseType
                                                     {
                                                         Item = new ProductFeeTakeoverDataType
                                                         {
-                                                            takeoverReason = (rdr3["atvallalas_kod"].ToString() == "01") ? TakeoverType.TKT_01 :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_aa") ? TakeoverType.TKT_02_AA :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_ab") ? TakeoverType.TKT_02_AB :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_b") ? TakeoverType.TKT_02_B :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_c") ? TakeoverType.TKT_02_C :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_d") ? TakeoverType.TKT_02_D :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_ea") ? TakeoverType.TKT_02_EA :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_eb") ? TakeoverType.TKT_02_EB :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_fa") ? TakeoverType.TKT_02_FA :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_fb") ? TakeoverType.TKT_02_FB :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_ga") ? TakeoverType.TKT_02_GA :
-                                                            (rdr3["atvallalas_kod"].ToString() == "02_gb") ? TakeoverType.TKT_02_GB : TakeoverType.TKT_01,
-                                                            takeoverAmount = Decimal.Parse(rdr3["atvallalt_osszeg"].ToString()),
-                                                            takeoverAmountSpecified = (Decimal.Parse(rdr3["atvallalt_osszeg"].ToString()) != 0) ? true : false
+                                                            takeoverReason = (lineRdr["atvallalas_kod"].ToString() == "01") ? TakeoverType.TKT_01 :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_aa") ? TakeoverType.TKT_02_AA :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_ab") ? TakeoverType.TKT_02_AB :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_b") ? TakeoverType.TKT_02_B :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_c") ? TakeoverType.TKT_02_C :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_d") ? TakeoverType.TKT_02_D :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_ea") ? TakeoverType.TKT_02_EA :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_eb") ? TakeoverType.TKT_02_EB :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_fa") ? TakeoverType.TKT_02_FA :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_fb") ? TakeoverType.TKT_02_FB :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_ga") ? TakeoverType.TKT_02_GA :
+                                                            (lineRdr["atvallalas_kod"].ToString() == "02_gb") ? TakeoverType.TKT_02_GB : TakeoverType.TKT_01,
+                                                            takeoverAmount = Decimal.Parse(lineRdr["atvallalt_osszeg"].ToString()),
+                                                            takeoverAmountSpecified = (Decimal.Parse(lineRdr["atvallalt_osszeg"].ToString()) != 0) ? true : false
                                                         }
                                                     };
                                                 }
@@ -1373,29 +1373,29 @@ WHERE rm_sz.kod = :kod", conn5);
                                     {
                                         lineNumber = sorszam.ToString(),
                                         lineModificationReference = LineModificationReference,
-                                        advanceData = (Int32.Parse(rdr3["tetel_tipus"].ToString()) == 10) ? new AdvanceDataType { advanceIndicator = true, advancePaymentData = (Int32.Parse(rdr3["szallitos_tetel_kod"].ToString()) == 0) ? null : new AdvancePaymentDataType { advanceOriginalInvoice = rdr3["szallito_szama"].ToString(), advancePaymentDate = Soltetor.OnlineSzamla.Data.V3.FendalorData.eloleg_tetel_fizetes_nap(pc, Int32.Parse(rdr3["szallitos_tetel_kod"].ToString())), advanceExchangeRate = Soltetor.OnlineSzamla.Data.V3.FendalorData.eloleg_tetel_arfolyam(pc, Int32.Parse(rdr3["szallitos_tetel_kod"].ToString())) } } : null,
-                                        productCodes = (_TetelazonositoValidated ? new ProductCodeType[] { new ProductCodeType { ItemElementName = ItemChoiceType1.productCodeValue, Item = _tetel_azonosito_kod, productCodeCategory = Soltetor.OnlineSzamla.Data.V3.FendalorData.Tetel_fajta(Int32.Parse(rdr3["tetel_tipus"].ToString())) } } : null),
+                                        advanceData = (Int32.Parse(lineRdr["tetel_tipus"].ToString()) == 10) ? new AdvanceDataType { advanceIndicator = true, advancePaymentData = (Int32.Parse(lineRdr["szallitos_tetel_kod"].ToString()) == 0) ? null : new AdvancePaymentDataType { advanceOriginalInvoice = lineRdr["szallito_szama"].ToString(), advancePaymentDate = Soltetor.OnlineSzamla.Data.V3.FendalorData.eloleg_tetel_fizetes_nap(pc, Int32.Parse(lineRdr["szallitos_tetel_kod"].ToString())), advanceExchangeRate = Soltetor.OnlineSzamla.Data.V3.FendalorData.eloleg_tetel_arfolyam(pc, Int32.Parse(lineRdr["szallitos_tetel_kod"].ToString())) } } : null,
+                                        productCodes = (_TetelazonositoValidated ? new ProductCodeType[] { new ProductCodeType { ItemElementName = ItemChoiceType1.productCodeValue, Item = _tetel_azonosito_kod, productCodeCategory = Soltetor.OnlineSzamla.Data.V3.FendalorData.Tetel_fajta(Int32.Parse(lineRdr["tetel_tipus"].ToString())) } } : null),
                                         lineExpressionIndicator = true,
-                                        lineNatureIndicator = ((Int32.Parse(rdr3["tetel_tipus"].ToString()) == 0 | Int32.Parse(rdr3["tetel_tipus"].ToString()) == 7 | Int32.Parse(rdr3["tetel_tipus"].ToString()) == 9 | Int32.Parse(rdr3["tetel_tipus"].ToString()) == 11) ? LineNatureIndicatorType.SERVICE : LineNatureIndicatorType.PRODUCT),
-                                        lineDescription = string.IsNullOrEmpty(rdr3["nev_teljes"].ToString()) ? rdr3["nev"].ToString() : rdr3["nev_teljes"].ToString(),
-                                        quantity = Decimal.Parse(rdr3["mennyiseg"].ToString()),
+                                        lineNatureIndicator = ((Int32.Parse(lineRdr["tetel_tipus"].ToString()) == 0 | Int32.Parse(lineRdr["tetel_tipus"].ToString()) == 7 | Int32.Parse(lineRdr["tetel_tipus"].ToString()) == 9 | Int32.Parse(lineRdr["tetel_tipus"].ToString()) == 11) ? LineNatureIndicatorType.SERVICE : LineNatureIndicatorType.PRODUCT),
+                                        lineDescription = string.IsNullOrEmpty(lineRdr["nev_teljes"].ToString()) ? lineRdr["nev"].ToString() : lineRdr["nev_teljes"].ToString(),
+                                        quantity = Decimal.Parse(lineRdr["mennyiseg"].ToString()),
                                         quantitySpecified = true,
-                                        unitOfMeasure = FendalorData.MennyisegiEgyseg(pc, Int32.Parse(rdr3["mee_kod"].ToString())),
+                                        unitOfMeasure = FendalorData.MennyisegiEgyseg(pc, Int32.Parse(lineRdr["mee_kod"].ToString())),
                                         unitOfMeasureSpecified = true,
-                                        unitOfMeasureOwn = (FendalorData.MennyisegiEgyseg(pc, Int32.Parse(rdr3["mee_kod"].ToString())) == UnitOfMeasureType.OWN ? rdr3["mee"].ToString() : null),
-                                        unitPrice = Math.Round(Decimal.Parse(rdr3["netto_egysegar"].ToString()), 6),
+                                        unitOfMeasureOwn = (FendalorData.MennyisegiEgyseg(pc, Int32.Parse(lineRdr["mee_kod"].ToString())) == UnitOfMeasureType.OWN ? lineRdr["mee"].ToString() : null),
+                                        unitPrice = Math.Round(Decimal.Parse(lineRdr["netto_egysegar"].ToString()), 6),
                                         unitPriceSpecified = true,
                                         Item = new LineAmountsNormalType
                                         {
-                                            lineNetAmountData = new LineNetAmountDataType { lineNetAmount = Math.Round(Decimal.Parse(rdr3["netto_arbevetel"].ToString()), 2), lineNetAmountHUF = Math.Round(Decimal.Parse(rdr3["netto_arbevetel_huf"].ToString()), 2) },
+                                            lineNetAmountData = new LineNetAmountDataType { lineNetAmount = Math.Round(Decimal.Parse(lineRdr["netto_arbevetel"].ToString()), 2), lineNetAmountHUF = Math.Round(Decimal.Parse(lineRdr["netto_arbevetel_huf"].ToString()), 2) },
                                             lineVatRate = lineVatRate,
-                                            lineVatData = new LineVatDataType { lineVatAmount = Math.Round(Decimal.Parse(rdr3["afa_arbevetel"].ToString()), 2), lineVatAmountHUF = Math.Round(Decimal.Parse(rdr3["afa_arbevetel_huf"].ToString()), 2) },
-                                            lineGrossAmountData = new LineGrossAmountDataType { lineGrossAmountNormal = Math.Round(Decimal.Parse(rdr3["brutto_arbevetel"].ToString()), 2), lineGrossAmountNormalHUF = Math.Round(Decimal.Parse(rdr3["brutto_arbevetel_huf"].ToString()), 2) },
+                                            lineVatData = new LineVatDataType { lineVatAmount = Math.Round(Decimal.Parse(lineRdr["afa_arbevetel"].ToString()), 2), lineVatAmountHUF = Math.Round(Decimal.Parse(lineRdr["afa_arbevetel_huf"].ToString()), 2) },
+                                            lineGrossAmountData = new LineGrossAmountDataType { lineGrossAmountNormal = Math.Round(Decimal.Parse(lineRdr["brutto_arbevetel"].ToString()), 2), lineGrossAmountNormalHUF = Math.Round(Decimal.Parse(lineRdr["brutto_arbevetel_huf"].ToString()), 2) },
                                         },
                                         intermediatedService = false,
                                         aggregateInvoiceLineData = gyujtoszamla_e ? (!tetelDatumOK ? new AggregateInvoiceLineDataType { lineExchangeRate = Decimal.Parse(rdr["deviza_arfolyam"].ToString()), lineExchangeRateSpecified = true, lineDeliveryDate = _fizTeljesites } : new AggregateInvoiceLineDataType { lineExchangeRate = Decimal.Parse(rdr["deviza_arfolyam"].ToString()), lineExchangeRateSpecified = true, lineDeliveryDate = _etsnap }) : null,
-                                        conventionalLineInfo = (etr_setinfo && gyujtoszamla_e) ? new ConventionalInvoiceInfoType { deliveryNotes = new string[] { rdr3["szallito_szama"].ToString() } } : null,
-                                        depositIndicator = Int32.Parse(rdr3["tetel_tipus"].ToString()) == 11,
+                                        conventionalLineInfo = (etr_setinfo && gyujtoszamla_e) ? new ConventionalInvoiceInfoType { deliveryNotes = new string[] { lineRdr["szallito_szama"].ToString() } } : null,
+                                        depositIndicator = Int32.Parse(lineRdr["tetel_tipus"].ToString()) == 11,
                                         obligatedForProductFee = (productFeeStatus == 1),
                                         obligatedForProductFeeSpecified = (productFeeStatus == 1),
                                         productFeeClause = _etrClause,
@@ -1411,16 +1411,16 @@ WHERE rm_sz.kod = :kod", conn5);
                                 // the line query. With no rows it is left out.
                                 if (pc.MainProgramName == "KerRend")
                                 {
-                                    using (NpgsqlConnection conn7 = new NpgsqlConnection(pc.GetConnectionString()))
+                                    using (NpgsqlConnection feeSummaryConn = new NpgsqlConnection(pc.GetConnectionString()))
                                     {
-                                        conn7.Open();
+                                        feeSummaryConn.Open();
                                         NpgsqlCommand cmd_summary_etr = new NpgsqlCommand(@"SELECT rmt.termek_kod_kategoria, rmt.termekdij_kod, 
        rmt.dijtetel_egysege, rmt.termekdij_dijtetele, 
        SUM(rmt.mennyiseg) as mennyiseg, SUM(rmt.termekdij_osszege) as termekdij_osszege
     FROM raktar_mozgas rm
     INNER JOIN raktar_mozgas_termekdij rmt ON rmt.rm_kod = rm.kod
     WHERE fej_kod = :kod
-    GROUP BY rmt.termek_kod_kategoria, rmt.termekdij_kod, rmt.dijtetel_egysege, rmt.termekdij_dijtetele", conn7);
+    GROUP BY rmt.termek_kod_kategoria, rmt.termekdij_kod, rmt.dijtetel_egysege, rmt.termekdij_dijtetele", feeSummaryConn);
                                         cmd_summary_etr.Parameters.AddWithValue("kod", kodszam);
 
                                         List<ProductFeeDataType> _etrSummaryData = new List<ProductFeeDataType>();
@@ -1465,15 +1465,14 @@ WHERE rm_sz.kod = :kod", conn5);
                                 // Gross totals come from the header row and are not the sum of the
                                 // lines.
                                 summaryType.summaryGrossData = new SummaryGrossDataType { invoiceGrossAmount = decimal.Round(Decimal.Parse(rdr["brutto_arbevetel_vegosszeg"].ToString()), 2), invoiceGrossAmountHUF = decimal.Round(Decimal.Parse(rdr["brutto_arbevetel_vegosszeg_huf"].ToString()), 2) };
-                                SummaryType xxx = summaryType;
-                                var summaryNormal = xxx.Items[0] as SummaryNormalType;
+                                var summaryNormal = summaryType.Items[0] as SummaryNormalType;
                                 using (var con = new NpgsqlConnection(pc.GetConnectionString()))
                                 {
                                     con.Open();
-                                    NpgsqlCommand cmd4;
+                                    NpgsqlCommand vatSummaryCmd;
 
                                     if (pc.MainProgramName == "TH_Szamla")
-                                        cmd4 = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
+                                        vatSummaryCmd = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 0 as targyi_adomentes,
                                           0 as eus_tagorszagbeli_ertekesiteshez, 0 as harmadik_orszagbeli_ertekesiteshez_am, 
                                          round( CAST(SUM(rm.tetel_osszeg) as numeric), 2) as netto_arbevetel_huf,
@@ -1485,7 +1484,7 @@ WHERE rm_sz.kod = :kod", conn5);
                                     GROUP BY rm.tetel_afakulcs
                                     ORDER BY rm.tetel_afakulcs", con);
                                     else if (pc.MainProgramName == "Ber_Szamla")
-                                        cmd4 = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
+                                        vatSummaryCmd = new NpgsqlCommand(@"SELECT rm.tetel_afakulcs as afakulcs, rm.tetel_afakulcs as afa_szazalek,
                                           0 as afa_mentes, 0 as forditott_adozas, 0 as targyi_adomentes,
                                           0 as eus_tagorszagbeli_ertekesiteshez, 0 as harmadik_orszagbeli_ertekesiteshez_am,  
                                          round( CAST(SUM(rm.tetel_osszeg) as numeric), 2) as netto_arbevetel_huf,
@@ -1496,7 +1495,7 @@ WHERE rm_sz.kod = :kod", conn5);
                                     WHERE rm.tetel_szamla_kod = :kod
                                     GROUP BY rm.tetel_afakulcs
                                     ORDER BY rm.tetel_afakulcs", con);
-                                    else cmd4 = new NpgsqlCommand(@"SELECT rm.afakulcs, MAX(afa_kulcs.afakulcs) as afa_szazalek, MAX(afa_kulcs.mentes) as afa_mentes,
+                                    else vatSummaryCmd = new NpgsqlCommand(@"SELECT rm.afakulcs, MAX(afa_kulcs.afakulcs) as afa_szazalek, MAX(afa_kulcs.mentes) as afa_mentes,
                                          MAX(afa_kulcs.forditott_adozas) as forditott_adozas, MAX(afa_kulcs.targyi_adomentes) as targyi_adomentes,
                                          MAX(afa_kulcs.eus_tagorszagbeli_ertekesiteshez) as eus_tagorszagbeli_ertekesiteshez, 
                                          MAX(afa_kulcs.harmadik_orszagbeli_ertekesiteshez_am) as harmadik_orszagbeli_ertekesiteshez_am, 
@@ -1510,42 +1509,42 @@ WHERE rm_sz.kod = :kod", conn5);
                                       AND rm.fej_kod = :kod and fobizonylaton_nem_jelenik_meg = 0
                                     GROUP BY rm.afakulcs
                                     ORDER BY rm.afakulcs", con);
-                                    cmd4.Parameters.AddWithValue("kod", kodszam);
+                                    vatSummaryCmd.Parameters.AddWithValue("kod", kodszam);
                                     List<SummaryByVatRateType> summaryByVatRateTypes = new List<SummaryByVatRateType>();
-                                    using (NpgsqlDataReader rdr4 = cmd4.ExecuteReader())
+                                    using (NpgsqlDataReader vatSummaryRdr = vatSummaryCmd.ExecuteReader())
                                     {
-                                        while (rdr4.Read())
+                                        while (vatSummaryRdr.Read())
                                         {
                                             // For reverse-charge, out-of-scope and exempt rates,
                                             // VAT is forced to zero and gross is set equal to net,
                                             // whatever VAT the database holds.
-                                            if ((int)rdr4["forditott_adozas"] == 1)
+                                            if ((int)vatSummaryRdr["forditott_adozas"] == 1)
                                             {
-                                                summaryByVatRateTypes.Add(new SummaryByVatRateType { vatRate = new VatRateType { ItemElementName = ItemChoiceType2.vatDomesticReverseCharge, Item = true }, vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Decimal.Zero, vatRateVatAmountHUF = Decimal.Zero }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) } });
+                                                summaryByVatRateTypes.Add(new SummaryByVatRateType { vatRate = new VatRateType { ItemElementName = ItemChoiceType2.vatDomesticReverseCharge, Item = true }, vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Decimal.Zero, vatRateVatAmountHUF = Decimal.Zero }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) } });
                                             }
                                             else
                                             {
-                                                if ((int)rdr4["afa_mentes"] == 1)
+                                                if ((int)vatSummaryRdr["afa_mentes"] == 1)
                                                 {
-                                                    summaryByVatRateTypes.Add(new SummaryByVatRateType { vatRate = new VatRateType { ItemElementName = ItemChoiceType2.vatOutOfScope, Item = new DetailedReasonType { @case = "ATK", reason = "ÁFA hatályán kívül" } }, vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Decimal.Zero, vatRateVatAmountHUF = Decimal.Zero }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) } });
+                                                    summaryByVatRateTypes.Add(new SummaryByVatRateType { vatRate = new VatRateType { ItemElementName = ItemChoiceType2.vatOutOfScope, Item = new DetailedReasonType { @case = "ATK", reason = "ÁFA hatályán kívül" } }, vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Decimal.Zero, vatRateVatAmountHUF = Decimal.Zero }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) } });
                                                 }
                                                 else
                                                 {
-                                                    if (Decimal.Parse(rdr4["afa_szazalek"].ToString()) == 0)
+                                                    if (Decimal.Parse(vatSummaryRdr["afa_szazalek"].ToString()) == 0)
                                                     {
                                                         summaryByVatRateTypes.Add(new SummaryByVatRateType
                                                         {
                                                             vatRate = new VatRateType
                                                             {
                                                                 ItemElementName = ItemChoiceType2.vatExemption,
-                                                                Item = new DetailedReasonType { @case = (Decimal.Parse(rdr4["targyi_adomentes"].ToString()) == 1) ? "TAM" : (Decimal.Parse(rdr4["eus_tagorszagbeli_ertekesiteshez"].ToString()) == 1) ? "KBAET" : (Decimal.Parse(rdr4["harmadik_orszagbeli_ertekesiteshez_am"].ToString()) == 1) ? "EAM" : "AAM", reason = (Decimal.Parse(rdr4["targyi_adomentes"].ToString()) == 1) ? "Tárgyi Adómentes" : (Decimal.Parse(rdr4["eus_tagorszagbeli_ertekesiteshez"].ToString()) == 1) ? "Áfa tv. 89. §" : (Decimal.Parse(rdr4["harmadik_orszagbeli_ertekesiteshez_am"].ToString()) == 1) ? "Export értékesítés harmadik országba" : "Alanyi adómentes" }
+                                                                Item = new DetailedReasonType { @case = (Decimal.Parse(vatSummaryRdr["targyi_adomentes"].ToString()) == 1) ? "TAM" : (Decimal.Parse(vatSummaryRdr["eus_tagorszagbeli_ertekesiteshez"].ToString()) == 1) ? "KBAET" : (Decimal.Parse(vatSummaryRdr["harmadik_orszagbeli_ertekesiteshez_am"].ToString()) == 1) ? "EAM" : "AAM", reason = (Decimal.Parse(vatSummaryRdr["targyi_adomentes"].ToString()) == 1) ? "Tárgyi Adómentes" : (Decimal.Parse(vatSummaryRdr["eus_tagorszagbeli_ertekesiteshez"].ToString()) == 1) ? "Áfa tv. 89. §" : (Decimal.Parse(vatSummaryRdr["harmadik_orszagbeli_ertekesiteshez_am"].ToString()) == 1) ? "Export értékesítés harmadik országba" : "Alanyi adómentes" }
                                                             },
-                                                            vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Decimal.Zero, vatRateVatAmountHUF = Decimal.Zero }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) }
+                                                            vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Decimal.Zero, vatRateVatAmountHUF = Decimal.Zero }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateGrossAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) }
                                                         });
                                                     }
                                                     else
                                                     {
-                                                        summaryByVatRateTypes.Add(new SummaryByVatRateType { vatRate = new VatRateType { ItemElementName = ItemChoiceType2.vatPercentage, Item = Decimal.Parse(rdr4["afa_szazalek"].ToString()) / 100 }, vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(rdr4["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Math.Round(Decimal.Parse(rdr4["afa_arbevetel"].ToString()), 6), vatRateVatAmountHUF = Math.Round(Decimal.Parse(rdr4["afa_arbevetel_huf"].ToString()), 6) }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round((Decimal.Parse(rdr4["netto_arbevetel"].ToString()) + Decimal.Parse(rdr4["afa_arbevetel"].ToString())), 6), vatRateGrossAmountHUF = Math.Round((Decimal.Parse(rdr4["netto_arbevetel_huf"].ToString()) + Decimal.Parse(rdr4["afa_arbevetel_huf"].ToString())), 6) } });
+                                                        summaryByVatRateTypes.Add(new SummaryByVatRateType { vatRate = new VatRateType { ItemElementName = ItemChoiceType2.vatPercentage, Item = Decimal.Parse(vatSummaryRdr["afa_szazalek"].ToString()) / 100 }, vatRateNetData = new VatRateNetDataType { vatRateNetAmount = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()), 6), vatRateNetAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()), 6) }, vatRateVatData = new VatRateVatDataType { vatRateVatAmount = Math.Round(Decimal.Parse(vatSummaryRdr["afa_arbevetel"].ToString()), 6), vatRateVatAmountHUF = Math.Round(Decimal.Parse(vatSummaryRdr["afa_arbevetel_huf"].ToString()), 6) }, vatRateGrossData = new VatRateGrossDataType { vatRateGrossAmount = Math.Round((Decimal.Parse(vatSummaryRdr["netto_arbevetel"].ToString()) + Decimal.Parse(vatSummaryRdr["afa_arbevetel"].ToString())), 6), vatRateGrossAmountHUF = Math.Round((Decimal.Parse(vatSummaryRdr["netto_arbevetel_huf"].ToString()) + Decimal.Parse(vatSummaryRdr["afa_arbevetel_huf"].ToString())), 6) } });
                                                     }
                                                 }
                                             }

@@ -48,7 +48,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
         {
             var tulajdonos = new Tulajdonos(pc);
             var navParameter = new NavParameter(pc);
-            var bqiFilenames = new QueryInvoiceDigestFilenames(Directories.XMLDirectory, DateTime.Now);
+            var filenames = new QueryInvoiceDigestFilenames(Directories.XMLDirectory, DateTime.Now);
 
             var actualRequestId = new RequestId(pc).Value;
             var requestDateTime = DateHelper.GetUTCTime();
@@ -74,17 +74,17 @@ namespace Soltetor.OnlineSzamla.Data.V3
             };
 
             var serializer = new XmlSerializer(typeof(QueryInvoiceDigestRequest));
-            using (FileStream stream = new FileStream(bqiFilenames.RequestFullName, FileMode.Create))
+            using (FileStream stream = new FileStream(filenames.RequestFullName, FileMode.Create))
             {
                 serializer.Serialize(stream, queryInvoiceDigestRequest);
             }
             // The request file is adjusted on disk after serialization and before sending, so the
             // file that is sent is the adjusted one, not the serializer's direct output.
-            XMLModifier.ModifyXMLFile(bqiFilenames.RequestFullName);
+            XMLModifier.ModifyXMLFile(filenames.RequestFullName);
 
-            var rs = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.queryInvoiceDigest));
-            var response = rs.Send(bqiFilenames.RequestFullName);
-            File.WriteAllText(bqiFilenames.ResponseFullName, response);
+            var requestSender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.queryInvoiceDigest));
+            var response = requestSender.Send(filenames.RequestFullName);
+            File.WriteAllText(filenames.ResponseFullName, response);
 
             var messageSerializer = new XmlSerializer(typeof(QueryInvoiceDigestResponse));
             using (var reader = new StringReader(response))
@@ -110,7 +110,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
         {
             var tulajdonos = new Tulajdonos(pc);
             var navParameter = new NavParameter(pc);
-            var bqiFilenames = new QueryInvoiceDataFilenames(Directories.XMLDirectory, queryInvoiceNumber, querySupplierTaxNumber);
+            var filenames = new QueryInvoiceDataFilenames(Directories.XMLDirectory, queryInvoiceNumber, querySupplierTaxNumber);
 
             var actualRequestId = new RequestId(pc).Value;
             var requestDateTime = DateHelper.GetUTCTime();
@@ -129,15 +129,15 @@ namespace Soltetor.OnlineSzamla.Data.V3
             };
 
             var serializer = new XmlSerializer(typeof(QueryInvoiceDataRequest));
-            using (FileStream stream = new FileStream(bqiFilenames.RequestFullName, FileMode.Create))
+            using (FileStream stream = new FileStream(filenames.RequestFullName, FileMode.Create))
             {
                 serializer.Serialize(stream, queryInvoiceDataRequest);
             }
-            XMLModifier.ModifyXMLFile(bqiFilenames.RequestFullName);
+            XMLModifier.ModifyXMLFile(filenames.RequestFullName);
 
-            var rs = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.queryInvoiceData));
-            var response = rs.Send(bqiFilenames.RequestFullName);
-            File.WriteAllText(bqiFilenames.ResponseFullName, response);
+            var requestSender = new RequestSender(URLBuilder.GetURL(navParameter.InvoiceEnvironment, InvoiceOperation.queryInvoiceData));
+            var response = requestSender.Send(filenames.RequestFullName);
+            File.WriteAllText(filenames.ResponseFullName, response);
 
             var messageSerializer = new XmlSerializer(typeof(QueryInvoiceDataResponse));
 
@@ -151,15 +151,15 @@ namespace Soltetor.OnlineSzamla.Data.V3
             // exists in both cases.
             if (queryInvoiceDataResponse.invoiceDataResult.compressedContentIndicator)
             {
-                File.WriteAllBytes(bqiFilenames.GzipFullName, queryInvoiceDataResponse.invoiceDataResult.invoiceData);
-                Gzip.DecompressFile(Directories.XMLDirectory, bqiFilenames.GzipFilename, bqiFilenames.InvoiceDataFilename);
+                File.WriteAllBytes(filenames.GzipFullName, queryInvoiceDataResponse.invoiceDataResult.invoiceData);
+                Gzip.DecompressFile(Directories.XMLDirectory, filenames.GzipFilename, filenames.InvoiceDataFilename);
 
-                queryInvoiceData = File.ReadAllText(bqiFilenames.InvoiceDataFullName);
+                queryInvoiceData = File.ReadAllText(filenames.InvoiceDataFullName);
             }
             else
             {
                 queryInvoiceData = Encoding.UTF8.GetString(queryInvoiceDataResponse.invoiceDataResult.invoiceData);
-                File.WriteAllText(bqiFilenames.InvoiceDataFullName, queryInvoiceData);
+                File.WriteAllText(filenames.InvoiceDataFullName, queryInvoiceData);
             }
 
             var invoiceData = DeserializeInvoiceData(queryInvoiceData);
@@ -356,7 +356,7 @@ namespace Soltetor.OnlineSzamla.Data.V3
                             cmd.Parameters.AddWithValue("@mennyiseg", line.quantity);
                             cmd.Parameters.AddWithValue("@megjegyzes", string.Empty);
                             cmd.Parameters.AddWithValue("@netto_egysegar", line.unitPrice);
-                            cmd.Parameters.AddWithValue("@originalinvoicenumber", inv.invoiceReference != null && !string.IsNullOrEmpty(inv.invoiceReference.originalInvoiceNumber) ? (object)inv.invoiceReference.originalInvoiceNumber : string.Empty);
+                            cmd.Parameters.AddWithValue("@originalinvoicenumber", inv.invoiceReference != null && !string.IsNullOrEmpty(inv.invoiceReference.originalInvoiceNumber) ? inv.invoiceReference.originalInvoiceNumber : string.Empty);
                             cmd.Parameters.AddWithValue("@mee", (object)line.unitOfMeasureOwn ?? DBNull.Value);
 
                             // unitOfMeasure is an enum, stored by its label
