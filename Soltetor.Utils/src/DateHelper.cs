@@ -9,9 +9,7 @@ namespace Soltetor.Utils {
         public static DateTime GetUTCTime() {
             // Round-trips through a string with seconds precision, so milliseconds are dropped;
             // the parsed result has Kind Unspecified, not Utc.
-            DateTime utc = DateTime.ParseExact(DateTime.UtcNow.ToString(@"yyyyMMddHHmmss"), "yyyyMMddHHmmss", null);
-
-            return utc;
+            return DateTime.ParseExact(DateTime.UtcNow.ToString(@"yyyyMMddHHmmss"), "yyyyMMddHHmmss", null);
         }
     }
 }

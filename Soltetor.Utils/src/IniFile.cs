@@ -30,7 +30,7 @@ namespace Soltetor.Utils {
             // Read as UTF-8; a missing file throws from the constructor.
             string[] inirows = File.ReadAllLines(FileName, Encoding.UTF8);
 
-            char[] arr = new char[] { '=' };
+            char[] separator = new char[] { '=' };
             string section = string.Empty;
 
             foreach (string inirow in inirows) {
@@ -50,8 +50,8 @@ namespace Soltetor.Utils {
                 } else if (inirow.Contains("=")) {
                     // Splits at the first '=' only, so values may contain '='; "a=b=c" gives key
                     // "a" and value "b=c". Spaces around key and value are kept.
-                    string[] arrValue = inirow.Split(arr, 2);
-                    rows.Add(new IniRow(section, arrValue[0], arrValue[1]));
+                    string[] keyAndValue = inirow.Split(separator, 2);
+                    rows.Add(new IniRow(section, keyAndValue[0], keyAndValue[1]));
                     continue;
                 }
             }

@@ -47,8 +47,7 @@ namespace Soltetor.Utils {
         public static DialogResult MsgYesNo(string text) {
             // Callers should compare the result with DialogResult.Yes; anything else counts as a
             // refusal.
-            DialogResult result = MessageBox.Show(text, "Megerősítés", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            return result;
+            return MessageBox.Show(text, "Megerősítés", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
         }
     }
 }

@@ -13,12 +13,11 @@ namespace Soltetor.Utils {
             // Takes the first active, non-loopback interface in enumeration order. The address is
             // hex digits without separators and can be empty for some adapters; null if no
             // interface qualifies.
-            string res = NetworkInterface
+            return NetworkInterface
                         .GetAllNetworkInterfaces()
                         .Where(nic => nic.OperationalStatus == OperationalStatus.Up && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                         .Select(nic => nic.GetPhysicalAddress().ToString())
                         .FirstOrDefault();
-            return res;
         }
 
         /// <summary>

@@ -96,9 +96,7 @@ namespace Soltetor.Utils {
                         // %LocalAppData%\Soltetor\KerRend2007\D_Lokalis_\KerRend.ini: the colon
                         // is removed, backslashes become underscores, and one underscore is
                         // appended.
-                        string ret = lAppDir + @"\Soltetor\KerRend2007\" + exeDir.Replace(":", "").Replace("\\", "_") + "_" + @"\KerRend.ini"; ;
-
-                        return ret;
+                        return lAppDir + @"\Soltetor\KerRend2007\" + exeDir.Replace(":", "").Replace("\\", "_") + "_" + @"\KerRend.ini";
                     } else {
                         return $"{Directories.ExecutableDirectory}/KerRend.ini";
                     }
