@@ -121,7 +121,7 @@ namespace OnlineSzamla.Konzol.V2 {
             try { tulajdonos = new Tulajdonos(pc); } catch (Exception) { }
 
             var connectAttempts = 1;
-            var hibaVolt = false;
+            var connected = false;
             // Retries connecting while a SocketException is thrown (Npgsql wraps it as the inner
             // exception), waiting 10 s between attempts.
             // After the fifth failure the program exits, so there are at most five attempts. Any
@@ -131,9 +131,9 @@ namespace OnlineSzamla.Konzol.V2 {
                     MultiDebug.WriteInfo($"Kapcsolódási kísérlet a szerverhez, {connectAttempts}.");
                     tulajdonos = new Tulajdonos(pc);
                     Directories.CreateXMLDirectory();
-                    // Despite its name, this flag means the connection succeeded and ends the
+                    // This flag means the connection succeeded and ends the
                     // retry loop.
-                    hibaVolt = true;
+                    connected = true;
                 } catch (Exception sex) when (sex is System.Net.Sockets.SocketException || sex.InnerException is System.Net.Sockets.SocketException) {
                     MultiDebug.WriteException(sex);
                     Fendalor.FendalorHibaNaplozas(tulajdonos, $"program:191: {sex.GetType().Name} Message : {sex.Message} Detail: {sex.StackTrace}");
@@ -151,7 +151,7 @@ namespace OnlineSzamla.Konzol.V2 {
                     Fendalor.HibaNaplozas(pc, $"{ex.GetType().Name} Message : {ex.Message}");
                     return;
                 }
-            } while (!hibaVolt);
+            } while (!connected);
 
             MultiDebug.WriteInfo("A program elindult");
             Console.WriteLine("A program elindult");
