@@ -17,9 +17,9 @@ namespace OnlineSzamla.V2
 
 		private System.Windows.Forms.Button AdoszamButton;
 		private System.Windows.Forms.Label labelDatabase;
-		private System.Windows.Forms.Label label2;
+		private System.Windows.Forms.Label labelDatabaseCaption;
 		private System.Windows.Forms.Label labelHost;
-		private System.Windows.Forms.Label label1;
+		private System.Windows.Forms.Label labelHostCaption;
 		private System.Windows.Forms.Button buttonKuldes;
 		private System.Windows.Forms.TextBox textBoxEredmeny;
 		private System.Windows.Forms.Timer timerMain;
@@ -30,7 +30,7 @@ namespace OnlineSzamla.V2
 		private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
 		private System.Windows.Forms.ToolStripMenuItem toolStripMenuItemExit;
 		private System.Windows.Forms.Label labelProgram;
-		private System.Windows.Forms.Label label4;
+		private System.Windows.Forms.Label labelProgramCaption;
 		private System.ComponentModel.IContainer components = null;
 
 		public FormMain()
@@ -180,8 +180,8 @@ namespace OnlineSzamla.V2
 		{
 			try
 			{
-				var im = new InvoiceManager(pc, LogInfo);
-				im.SzamlakKuldese();
+				var invoiceManager = new InvoiceManager(pc, LogInfo);
+				invoiceManager.SzamlakKuldese();
 				LogInfo("A számlák küldése megtörtént!");
 			}
 			catch (WebException webException)
@@ -214,8 +214,8 @@ namespace OnlineSzamla.V2
 		{
 			try
 			{
-				var im = new InvoiceManager(pc, LogInfo);
-				im.SzamlakAllapotanakLekerdezese();
+				var invoiceManager = new InvoiceManager(pc, LogInfo);
+				invoiceManager.SzamlakAllapotanakLekerdezese();
 				LogInfo("A számlák állapotának lekérdezése megtörtént!");
 			}
 			catch (WebException webException)
@@ -377,9 +377,9 @@ namespace OnlineSzamla.V2
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(FormMain));
 			this.AdoszamButton = new System.Windows.Forms.Button();
 			this.labelDatabase = new System.Windows.Forms.Label();
-			this.label2 = new System.Windows.Forms.Label();
+			this.labelDatabaseCaption = new System.Windows.Forms.Label();
 			this.labelHost = new System.Windows.Forms.Label();
-			this.label1 = new System.Windows.Forms.Label();
+			this.labelHostCaption = new System.Windows.Forms.Label();
 			this.buttonKuldes = new System.Windows.Forms.Button();
 			this.textBoxEredmeny = new System.Windows.Forms.TextBox();
 			this.timerMain = new System.Windows.Forms.Timer(this.components);
@@ -390,7 +390,7 @@ namespace OnlineSzamla.V2
 			this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
 			this.toolStripMenuItemExit = new System.Windows.Forms.ToolStripMenuItem();
 			this.labelProgram = new System.Windows.Forms.Label();
-			this.label4 = new System.Windows.Forms.Label();
+			this.labelProgramCaption = new System.Windows.Forms.Label();
 			this.contextMenuStripSmallIcon.SuspendLayout();
 			this.SuspendLayout();
 			// 
@@ -413,15 +413,15 @@ namespace OnlineSzamla.V2
 			this.labelDatabase.TabIndex = 13;
 			this.labelDatabase.Text = "DatabaseName";
 			// 
-			// label2
+			// labelDatabaseCaption
 			// 
-			this.label2.AutoSize = true;
-			this.label2.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
-			this.label2.Location = new System.Drawing.Point(19, 55);
-			this.label2.Name = "label2";
-			this.label2.Size = new System.Drawing.Size(56, 13);
-			this.label2.TabIndex = 12;
-			this.label2.Text = "Database:";
+			this.labelDatabaseCaption.AutoSize = true;
+			this.labelDatabaseCaption.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
+			this.labelDatabaseCaption.Location = new System.Drawing.Point(19, 55);
+			this.labelDatabaseCaption.Name = "labelDatabaseCaption";
+			this.labelDatabaseCaption.Size = new System.Drawing.Size(56, 13);
+			this.labelDatabaseCaption.TabIndex = 12;
+			this.labelDatabaseCaption.Text = "Database:";
 			// 
 			// labelHost
 			// 
@@ -433,15 +433,15 @@ namespace OnlineSzamla.V2
 			this.labelHost.Text = "HostName";
 			this.labelHost.Click += new System.EventHandler(this.labelHost_Click);
 			// 
-			// label1
+			// labelHostCaption
 			// 
-			this.label1.AutoSize = true;
-			this.label1.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
-			this.label1.Location = new System.Drawing.Point(43, 42);
-			this.label1.Name = "label1";
-			this.label1.Size = new System.Drawing.Size(32, 13);
-			this.label1.TabIndex = 10;
-			this.label1.Text = "Host:";
+			this.labelHostCaption.AutoSize = true;
+			this.labelHostCaption.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
+			this.labelHostCaption.Location = new System.Drawing.Point(43, 42);
+			this.labelHostCaption.Name = "labelHostCaption";
+			this.labelHostCaption.Size = new System.Drawing.Size(32, 13);
+			this.labelHostCaption.TabIndex = 10;
+			this.labelHostCaption.Text = "Host:";
 			// 
 			// buttonKuldes
 			// 
@@ -518,15 +518,15 @@ namespace OnlineSzamla.V2
 			this.labelProgram.TabIndex = 16;
 			this.labelProgram.Text = "labelProgram";
 			// 
-			// label4
+			// labelProgramCaption
 			// 
-			this.label4.AutoSize = true;
-			this.label4.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
-			this.label4.Location = new System.Drawing.Point(222, 55);
-			this.label4.Name = "label4";
-			this.label4.Size = new System.Drawing.Size(49, 13);
-			this.label4.TabIndex = 15;
-			this.label4.Text = "Program:";
+			this.labelProgramCaption.AutoSize = true;
+			this.labelProgramCaption.Font = new System.Drawing.Font("Microsoft Sans Serif", 8.25F, System.Drawing.FontStyle.Underline, System.Drawing.GraphicsUnit.Point, ((byte)(238)));
+			this.labelProgramCaption.Location = new System.Drawing.Point(222, 55);
+			this.labelProgramCaption.Name = "labelProgramCaption";
+			this.labelProgramCaption.Size = new System.Drawing.Size(49, 13);
+			this.labelProgramCaption.TabIndex = 15;
+			this.labelProgramCaption.Text = "Program:";
 			// 
 			// FormMain
 			// 
@@ -534,12 +534,12 @@ namespace OnlineSzamla.V2
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.ClientSize = new System.Drawing.Size(372, 537);
 			this.Controls.Add(this.labelProgram);
-			this.Controls.Add(this.label4);
+			this.Controls.Add(this.labelProgramCaption);
 			this.Controls.Add(this.AdoszamButton);
 			this.Controls.Add(this.labelDatabase);
-			this.Controls.Add(this.label2);
+			this.Controls.Add(this.labelDatabaseCaption);
 			this.Controls.Add(this.labelHost);
-			this.Controls.Add(this.label1);
+			this.Controls.Add(this.labelHostCaption);
 			this.Controls.Add(this.buttonKuldes);
 			this.Controls.Add(this.textBoxEredmeny);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
