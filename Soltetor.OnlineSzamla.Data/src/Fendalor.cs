@@ -34,18 +34,18 @@ namespace Soltetor.OnlineSzamla.Data
                 // tax number at once can both see zero and both insert.
                 if (count == 0)
                 {
-                    NpgsqlCommand insertCmd = new NpgsqlCommand("INSERT INTO kr_2007_nav_kliens_info (adoszam, utolso_mukodes, nev) VALUES (:adoszam, (SELECT current_timestamp), :nev)", cn);
-                    insertCmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                    insertCmd.Parameters.AddWithValue("nev", tulajdonos.TulajdonosNev1);
-                    insertCmd.ExecuteNonQuery();
+                    NpgsqlCommand insertCommand = new NpgsqlCommand("INSERT INTO kr_2007_nav_kliens_info (adoszam, utolso_mukodes, nev) VALUES (:adoszam, (SELECT current_timestamp), :nev)", cn);
+                    insertCommand.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                    insertCommand.Parameters.AddWithValue("nev", tulajdonos.TulajdonosNev1);
+                    insertCommand.ExecuteNonQuery();
                 }
                 else
                 {
                     // Only the timestamp is refreshed; a name change in tulajdonos never reaches
                     // an existing central row.
-                    NpgsqlCommand updateCmd = new NpgsqlCommand("UPDATE kr_2007_nav_kliens_info SET utolso_mukodes = (SELECT current_timestamp) WHERE adoszam = :adoszam", cn);
-                    updateCmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                    updateCmd.ExecuteNonQuery();
+                    NpgsqlCommand updateCommand = new NpgsqlCommand("UPDATE kr_2007_nav_kliens_info SET utolso_mukodes = (SELECT current_timestamp) WHERE adoszam = :adoszam", cn);
+                    updateCommand.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                    updateCommand.ExecuteNonQuery();
                 }
 
                 string connectionStringKer = pc.GetConnectionString();
@@ -111,35 +111,35 @@ namespace Soltetor.OnlineSzamla.Data
 
                             // Runs on the central connection while the local reader stays open,
                             // which works because the two are separate connections.
-                            NpgsqlCommand countKuldesCmd = new NpgsqlCommand(@"SELECT count(*) 
+                            NpgsqlCommand countKuldesCommand = new NpgsqlCommand(@"SELECT count(*) 
                                     FROM kr_2007_nav_szamla_kuldes
                                    WHERE transaction_id = :transaction_id", cn);
-                            countKuldesCmd.Parameters.AddWithValue("transaction_id", transaction_id);
-                            long kuldesCount = (long)countKuldesCmd.ExecuteScalar();
+                            countKuldesCommand.Parameters.AddWithValue("transaction_id", transaction_id);
+                            long kuldesCount = (long)countKuldesCommand.ExecuteScalar();
 
                             // The transaction id is the deduplication key: if the central side
                             // already has it, nothing is inserted, and the local flag is set
                             // either way.
                             if (kuldesCount == 0)
                             {
-                                NpgsqlCommand insertKuldesCmd = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_szamla_kuldes (fej_kod, adoszam, bizonylatszam, letrejott_datum, letrejott_ido, bizonylat_fajta, 
+                                NpgsqlCommand insertKuldesCommand = new NpgsqlCommand(@"INSERT INTO kr_2007_nav_szamla_kuldes (fej_kod, adoszam, bizonylatszam, letrejott_datum, letrejott_ido, bizonylat_fajta, 
                                                                              transaction_id, invoice_status, query_timestamp, inv_stat_response)
                                                                      VALUES (:fej_kod, :adoszam, :bizonylatszam, :letrejott_datum, :letrejott_ido, :bizonylat_fajta, 
                                                                              :transaction_id, :invoice_status, :query_timestamp, :inv_stat_response)", cn);
-                                insertKuldesCmd.Parameters.AddWithValue("fej_kod", fej_kod);
-                                insertKuldesCmd.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
-                                insertKuldesCmd.Parameters.AddWithValue("bizonylatszam", bizonylatszam);
-                                insertKuldesCmd.Parameters.AddWithValue("letrejott_datum", datum);
-                                insertKuldesCmd.Parameters.AddWithValue("letrejott_ido", ido);
-                                insertKuldesCmd.Parameters.AddWithValue("bizonylat_fajta", bizonylat_fajta);
-                                insertKuldesCmd.Parameters.AddWithValue("transaction_id", transaction_id);
-                                insertKuldesCmd.Parameters.AddWithValue("invoice_status", invoice_status);
-                                insertKuldesCmd.Parameters.AddWithValue("query_timestamp", query_timestamp);
+                                insertKuldesCommand.Parameters.AddWithValue("fej_kod", fej_kod);
+                                insertKuldesCommand.Parameters.AddWithValue("adoszam", tulajdonos.TulajdonosAdoszam);
+                                insertKuldesCommand.Parameters.AddWithValue("bizonylatszam", bizonylatszam);
+                                insertKuldesCommand.Parameters.AddWithValue("letrejott_datum", datum);
+                                insertKuldesCommand.Parameters.AddWithValue("letrejott_ido", ido);
+                                insertKuldesCommand.Parameters.AddWithValue("bizonylat_fajta", bizonylat_fajta);
+                                insertKuldesCommand.Parameters.AddWithValue("transaction_id", transaction_id);
+                                insertKuldesCommand.Parameters.AddWithValue("invoice_status", invoice_status);
+                                insertKuldesCommand.Parameters.AddWithValue("query_timestamp", query_timestamp);
                                 // The response was converted from bytea to text in the query and
                                 // is stored back as UTF-8 bytes, so the central column gets the
                                 // same byte content.
-                                insertKuldesCmd.Parameters.AddWithValue("inv_stat_response", NpgsqlTypes.NpgsqlDbType.Bytea, Encoding.UTF8.GetBytes(inv_stat_response));
-                                insertKuldesCmd.ExecuteNonQuery();
+                                insertKuldesCommand.Parameters.AddWithValue("inv_stat_response", NpgsqlTypes.NpgsqlDbType.Bytea, Encoding.UTF8.GetBytes(inv_stat_response));
+                                insertKuldesCommand.ExecuteNonQuery();
                             }
 
                             // A separate local connection is needed because cnKer still has an
@@ -187,18 +187,18 @@ namespace Soltetor.OnlineSzamla.Data
                 {
                     // connect_date and connect_time are set only on insert, so they keep the time
                     // this IP was first seen.
-                    NpgsqlCommand insertCmd = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time)
+                    NpgsqlCommand insertCommand = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time)
                                           VALUES ((SELECT current_date), (SELECT current_time), :local_ip, (SELECT current_date), (SELECT current_time))", cn);
-                    insertCmd.Parameters.AddWithValue("local_ip", strLastIP);
-                    insertCmd.ExecuteNonQuery();
+                    insertCommand.Parameters.AddWithValue("local_ip", strLastIP);
+                    insertCommand.ExecuteNonQuery();
                 }
                 else
                 {
-                    NpgsqlCommand updateCmd = new NpgsqlCommand(@"UPDATE _currentip_NAV SET lastsign_date = (SELECT current_date), 
+                    NpgsqlCommand updateCommand = new NpgsqlCommand(@"UPDATE _currentip_NAV SET lastsign_date = (SELECT current_date), 
                                                     lastsign_time = (SELECT current_time)
                                            WHERE local_ip = :local_ip", cn);
-                    updateCmd.Parameters.AddWithValue("local_ip", strLastIP);
-                    updateCmd.ExecuteNonQuery();
+                    updateCommand.Parameters.AddWithValue("local_ip", strLastIP);
+                    updateCommand.ExecuteNonQuery();
                 }
             }
         }
@@ -222,19 +222,19 @@ namespace Soltetor.OnlineSzamla.Data
                 {
                     // A new row gets its heartbeat fields and comm_start together, so it counts as
                     // running right away.
-                    NpgsqlCommand insertCmd = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time, comm_start)
+                    NpgsqlCommand insertCommand = new NpgsqlCommand(@"INSERT INTO _currentip_NAV (lastsign_date, lastsign_time, local_ip, connect_date, connect_time, comm_start)
                                           VALUES ((SELECT current_date), (SELECT current_time), :local_ip, (SELECT current_date), (SELECT current_time), (SELECT current_timestamp))", cn);
-                    insertCmd.Parameters.AddWithValue("local_ip", strLastIP);
-                    insertCmd.ExecuteNonQuery();
+                    insertCommand.Parameters.AddWithValue("local_ip", strLastIP);
+                    insertCommand.ExecuteNonQuery();
                 }
                 else
                 {
                     // Only comm_start is touched here; the heartbeat fields are left to
                     // OnlineSzamlaKuldoProgramMukodesJelzo.
-                    NpgsqlCommand updateCmd = new NpgsqlCommand(@"UPDATE _currentip_NAV SET comm_start = (SELECT current_timestamp)
+                    NpgsqlCommand updateCommand = new NpgsqlCommand(@"UPDATE _currentip_NAV SET comm_start = (SELECT current_timestamp)
                                            WHERE local_ip = :local_ip", cn);
-                    updateCmd.Parameters.AddWithValue("local_ip", strLastIP);
-                    updateCmd.ExecuteNonQuery();
+                    updateCommand.Parameters.AddWithValue("local_ip", strLastIP);
+                    updateCommand.ExecuteNonQuery();
                 }
             }
         }

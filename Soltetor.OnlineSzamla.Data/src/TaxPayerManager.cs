@@ -65,23 +65,23 @@ namespace Soltetor.OnlineSzamla.Data
             {
                 LogInfo("Adószám ellenőrzési folyamat kezdődik...");
 
-                using (NpgsqlConnection pgc = new NpgsqlConnection(pc.GetConnectionString()))
+                using (NpgsqlConnection selectConnection = new NpgsqlConnection(pc.GetConnectionString()))
                 {
                     // A second connection is needed because the reader keeps the first one busy
-                    // until it is disposed. The updates are sent on pgc2 while the rows are still
+                    // until it is disposed. The updates are sent on updateConnection while the rows are still
                     // being read.
-                    using (NpgsqlConnection pgc2 = new NpgsqlConnection(pc.GetConnectionString()))
+                    using (NpgsqlConnection updateConnection = new NpgsqlConnection(pc.GetConnectionString()))
                     {
-                        pgc.Open();
-                        pgc2.Open();
-                        NpgsqlCommand sql = new NpgsqlCommand("SELECT kod, adoszam, afa_mentes_forgalom, afa_mentes_forgalom_eu\r\n" +
+                        selectConnection.Open();
+                        updateConnection.Open();
+                        NpgsqlCommand selectCommand = new NpgsqlCommand("SELECT kod, adoszam, afa_mentes_forgalom, afa_mentes_forgalom_eu\r\n" +
                                                               "                    FROM partner p\r\n" +
                                                               "                   WHERE ((adoszam_ellenorizve is null) or (adoszam_ellenorizve < CURRENT_TIMESTAMP - interval '7 day'))\r\n" +
                                                               "                     AND (not(adoszam is null)) AND (not(adoszam = ''))\r\n" +
                                                               "                     AND ((orszag = 'Magyarország') or (orszag = ''))\r\n" +
                                                               "                   ORDER BY 1\r\n" +
-                                                              "                   LIMIT 30", pgc);
-                        using (NpgsqlDataReader sqlDataReader = sql.ExecuteReader())
+                                                              "                   LIMIT 30", selectConnection);
+                        using (NpgsqlDataReader sqlDataReader = selectCommand.ExecuteReader())
                         {
                             while (sqlDataReader.Read())
                             {
@@ -145,19 +145,19 @@ namespace Soltetor.OnlineSzamla.Data
 
                                 // Written for every row read, including EU and foreign partners
                                 // that were never queried, so they also leave the 7-day window.
-                                NpgsqlCommand updateCmd = new NpgsqlCommand(@"UPDATE partner 
+                                NpgsqlCommand updateCommand = new NpgsqlCommand(@"UPDATE partner 
                                  SET adoszam_ellenorizve = now(),
                                      adoszam_ellenorzes_eredmenye = :statusz,
                                      adoszam_nemzetkozi_azonositas = :nemzetkozi_azonositas
-                               WHERE kod = :kod", pgc2);
-                                updateCmd.Parameters.AddWithValue("kod", kod);
-                                updateCmd.Parameters.AddWithValue("statusz", statusz);
-                                updateCmd.Parameters.AddWithValue("nemzetkozi_azonositas", nemzetkozi_azon);
-                                updateCmd.ExecuteNonQuery();
+                               WHERE kod = :kod", updateConnection);
+                                updateCommand.Parameters.AddWithValue("kod", kod);
+                                updateCommand.Parameters.AddWithValue("statusz", statusz);
+                                updateCommand.Parameters.AddWithValue("nemzetkozi_azonositas", nemzetkozi_azon);
+                                updateCommand.ExecuteNonQuery();
                             }
                         }
-                        pgc2.Close();
-                        pgc.Close();
+                        updateConnection.Close();
+                        selectConnection.Close();
                     }
                 }
                 LogInfo("... adószám ellenőrzési folyamat végetért.");
